@@ -194,6 +194,11 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
         public class PkiStatus
         {
+            public static class PkiStatusType
+            {
+                public const int Valid = (int) PkiStatusFlags.PkiStatusGranted;
+            }
+
             public PkiStatus(PkiStatusStruct pkiStatusStr)
             {
                 Status = pkiStatusStr.status;

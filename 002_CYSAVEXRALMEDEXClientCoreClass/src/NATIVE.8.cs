@@ -763,7 +763,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             /// </summary>
             CheckByCrl = 0x20,
             SilentMode = 0x40,
-            CheckByQualify = 0x80
+            CheckByQualify = 0x80,
+            QualifyGreen = 0x100,
+            QualifyYellow = 0x200
         }
 
         public struct CertBlobStruct
@@ -916,6 +918,12 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             public IntPtr szName;
 
             public IntPtr szLongName;
+
+            public enum enumCP_ALG_INFO_TYPE
+            {
+                cpAlgInfoTypeKeyWithParams = 4,
+                cpAlgInfoTypeSignWithParams = 5
+            }
         }
 
         [Flags]
@@ -927,7 +935,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             AddEds = 8,
             NotStream = 0x20,
             DataOutput = 0x40,
-            IncludeCert = 0x80
+            IncludeCert = 0x80,
+            CMSG_DETACHED_FLAG = DetachedEds,
+            CRYPT_MESSAGE_KEYID_SIGNER_FLAG = 0x100,
+            CRYPT_MESSAGE_BARE_CONTENT_OID = 0
         }
 
         public enum CrlCertStatus

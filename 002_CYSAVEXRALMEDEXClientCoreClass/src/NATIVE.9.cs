@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace CYSAVEX.RALMEDEX.ClientCore.Class
 {
-    public class NATIVE
+    public partial class NATIVE
     {
         #region Structures
 
@@ -401,6 +401,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
         #region Native struct
 
         // Memory allocation flags
+
+        public const uint LMEM_ZEROINIT = (uint) LocalMemoryFlags.LmemZeroinit;
+
+        /// <summary>
+        /// Tag of a DVCS target whose object the view describes (a CRL)
+        /// </summary>
+        public static class DvcsTargetEtcChainTag
+        {
+            public const int OBJECT = CertEtcToken.Crl;
+        }
 
         [Flags]
         public enum LocalMemoryFlags : uint

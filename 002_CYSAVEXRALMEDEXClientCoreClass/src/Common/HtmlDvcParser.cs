@@ -172,21 +172,21 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 
             switch (type)
             {
-                case (int)NATIVE.DvcServiceType.DVC_SERVICE_TYPE_VPKCH:
+                case (int)NATIVE.DvcServiceType.Cpd:
                     return eType == ImgEnum.Ok
                                ? "<font color='#009933' size='5'>Удостоверение обладания информацией с предоставлением ее сервису</font>"
                                : "<font color='#ff0000' size='5'>Ошибка! Удостоверение обладания информацией с предоставлением ее сервису</font>";
 
-                case (int) NATIVE.DvcServiceType.DVC_SERVICE_TYPE_VPKC:
+                case (int) NATIVE.DvcServiceType.Vsd:
                     return eType == ImgEnum.Ok
                                ? "<font color='#009933' size='5'>Проверка ЭП на документе</font>"
                                : "<font color='#ff0000' size='5'>Ошибка! Проверка ЭП на документе</font>";
 
-                case (int) NATIVE.DvcServiceType.DVC_SERVICE_TYPE_VPKC_DOCVALID:
+                case (int) NATIVE.DvcServiceType.Vpkc:
                     return eType == ImgEnum.Ok
                                ? "<font color='#009933' size='5'>Проверка действительности сертификата</font>"
                                : "<font color='#ff0000' size='5'>Ошибка! Проверка действительности сертификата</font>";
-                case (int) NATIVE.DvcServiceType.DVC_SERVICE_TYPE_VPKH:
+                case (int) NATIVE.DvcServiceType.Ccpd:
                     return eType == ImgEnum.Ok
                                ? "<font color='#009933' size='5'>Удостоверение обладания информацией без предоставления ее сервису (хеш)</font>"
                                : "<font color='#ff0000' size='5'>Ошибка! Удостоверение обладания информацией без предоставления ее сервису (хеш)</font>";

@@ -4,7 +4,6 @@ using CYSAVEX.RALMEDEX.ClientCore.Class;
 using CYSAVEX.RALMEDEX.ClientCore.Class.Common;
 using System.Security.Cryptography.X509Certificates;
 using CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser;
-using CYSAVEX.RALMEDEX.ClientCore.Class.TRUST_SERVICE_PROTOCOL;
 using System.Net;
 using Microsoft.JScript;
 using System.Numerics;
