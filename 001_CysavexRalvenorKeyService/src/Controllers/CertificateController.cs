@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Web.Http;
-using CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
+using static CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
 using Cysavex.RalvenorKeyService.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Web.Http;
 using CYSAVEX.RALMEDEX.ClientCore;
 using CYSAVEX.RALMEDEX.ClientCore.Class.Common;
-using CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
+using static CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
 using Cysavex.RalvenorKeyService.Core;
 using Newtonsoft.Json;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using CYSAVEX.RALMEDEX.ClientCore;
-using CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
+using static CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
 using Cysavex.RalvenorKeyService.Core;
 using Newtonsoft.Json;
 

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using CYSAVEX.RALMEDEX.ClientCore;
+using CYSAVEX.RALMEDEX.ClientCore.Class;
 using CYSAVEX.RALMEDEX.ClientCore.Class.Common;
-using CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
-using CYSAVEX.RALMEDEX.ClientCore.Class.UI;
+using static CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
 using Cysavex.RalvenorKeyService.Core;
 using Newtonsoft.Json;
 

@@ -5,7 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using CYSAVEX.RALMEDEX.ClientCore;
 using CYSAVEX.RALMEDEX.ClientCore.Class.Common;
-using CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
+using static CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE;
 
 namespace Cysavex.RalvenorKeyService.Core
 {
@@ -175,7 +175,7 @@ namespace Cysavex.RalvenorKeyService.Core
                     var a = arr.Where(p => !string.IsNullOrEmpty(p.SubjectInfoCert.Inn)).ToList();
                     foreach (var res in a)
                     {
-                        if (!ENGINE.CertAnalyse(res.X509CertificateNet.GetRawCertData(), null, CertAnalyseFlags.CheckQualify, out var info)) continue;
+                        if (!ENGINE.CertAnalyse(res.X509CertificateNet.GetRawCertData(), null, CertAnalyseFlags.CheckByQualify, out var info)) continue;
                         if (info == null) continue;
                         if (string.IsNullOrEmpty(info.CertExtensionsInfo.SubSignTool?.SignTool)) continue;
                         if (string.IsNullOrEmpty(info.CertExtensionsInfo.IsSignTool?.SignTool)) continue;
@@ -275,7 +275,7 @@ namespace Cysavex.RalvenorKeyService.Core
             var certInfo = cert.X509CertificateNet.GetRawCertData();
 
             return ENGINE.AnalyseCert(certInfo,
-                CertAnalyseFlags.CheckQualify |
+                CertAnalyseFlags.CheckByQualify |
                 CertAnalyseFlags.QualifyGreen |
                 CertAnalyseFlags.QualifyYellow, out var reasons)
                 ? new List<string>(new[] { @"Сертификат действителен!" })
