@@ -15,6 +15,8 @@ namespace Security.Tests
     /// <summary>
     /// A store seeded by seed-store.sh in a temp folder (BH_STORE is read by the native stand-in when it
     /// first loads, so every test that reaches it belongs to this collection) and the Web API started on it.
+    /// The store is TEMP/.mono/certs with XDG_CONFIG_HOME=TEMP: Mono's X509Store for CurrentUser reads the
+    /// same folders, so the .NET path of ExportGetAllCertFromStoreNet sees the same certificates.
     /// </summary>
     public class StoreFixture : IDisposable
     {
@@ -28,7 +30,8 @@ namespace Security.Tests
         public StoreFixture()
         {
             Folder = Path.Combine(Path.GetTempPath(), "bhtest-" + Guid.NewGuid().ToString("N"));
-            Store = Path.Combine(Folder, "store");
+            Store = Path.Combine(Folder, ".mono", "certs");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
             Directory.CreateDirectory(Store);
             var seed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed-store.sh");
             foreach (var line in Run("bash", $"\"{seed}\" \"{Store}\"").Split('\n'))
