@@ -154,6 +154,8 @@ namespace BHCysaVexCryptography
                 problems.Add("the subject has no INN: not a qualified certificate");
             if (Certs.IsSelfIssued(cert))
                 problems.Add("a self-issued certificate is not a qualified certificate");
+            if (TrustList.OnlyQualified && !OnTrustList(cert))
+                problems.Add("the issuer is not an accredited CA of the trust list (SetQualifiedParam): not a qualified certificate");
             return problems;
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Entry points GetCryptoProvNames / FreeCryptoProvNames (the providers of Providers.cs) and
+// Entry points GetCryptoProvNames / FreeCryptoProvNames (the trusted providers of Providers.cs) and
 // CreateCertRequest: a new key pair of the provider's algorithm, its private key kept as PKCS#8
 // PEM in $BH_STORE/REQUEST/<SHA-1 of the public key, hex>.key until its certificate is installed,
 // and a DER PKCS#10 request with the caller's subject and extensions, signed by the new key.
@@ -25,10 +25,11 @@ namespace BHCysaVexCryptography
         {
             Errors.Clear();
             var block = new NativeBlock();
-            var array = (nint*)block.Alloc(Providers.All.Length * sizeof(nint));
-            for (var i = 0; i < Providers.All.Length; i++) array[i] = block.Utf8(Providers.All[i].Name);
+            var trusted = Providers.Trusted;
+            var array = (nint*)block.Alloc(trusted.Length * sizeof(nint));
+            for (var i = 0; i < trusted.Length; i++) array[i] = block.Utf8(trusted[i].Name);
             *cryptoProvNames = block.Publish((nint)array);
-            return Providers.All.Length;
+            return trusted.Length;
         }
 
         /// <summary>void FreeCryptoProvNames(ref IntPtr names, int count): frees the names and their block.</summary>

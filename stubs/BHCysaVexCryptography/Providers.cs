@@ -83,11 +83,14 @@ namespace BHCysaVexCryptography
             },
         };
 
+        /// <summary>The providers offered and used: all, or those SetTrustedCSP named last.</summary>
+        public static Provider[] Trusted = All;
+
         public static Provider ByName(string name)
         {
             if (string.IsNullOrEmpty(name)) throw new StandInException("no crypto provider name given");
-            return All.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
-                   ?? throw new StandInException($"unknown crypto provider '{name}' (known: {string.Join(", ", All.Select(p => p.Name))})");
+            return Trusted.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
+                   ?? throw new StandInException($"unknown or untrusted crypto provider '{name}' (trusted: {string.Join(", ", Trusted.Select(p => p.Name))})");
         }
 
         /// <summary>The provider for a certificate's key (by its public key algorithm), or null.</summary>
