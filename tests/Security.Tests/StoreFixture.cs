@@ -48,6 +48,9 @@ namespace Security.Tests
             _app = WebApp.Start<Startup>(new StartOptions {Urls = {Url}});
         }
 
+        /// <summary>The seeded CA's files (ca.pem, ca.key), kept beside the store folder</summary>
+        public string CaFile(string name) => Path.Combine(Store, "..", name);
+
         public static string Run(string program, string arguments, byte[] input = null)
         {
             var info = new ProcessStartInfo(program, arguments)

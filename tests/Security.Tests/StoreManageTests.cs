@@ -23,8 +23,6 @@ namespace Security.Tests
 
         private byte[] UserCert => File.ReadAllBytes(Path.Combine(_store.Store, "MY", "user.cer"));
 
-        private string CaFile(string name) => Path.Combine(_store.Store, "..", name);
-
         [Fact]
         public void InstallPickAndDeleteInOwnStore()
         {
@@ -52,7 +50,7 @@ namespace Security.Tests
             var csr = Path.Combine(_store.Folder, "test8.csr");
             var cer = Path.Combine(_store.Folder, "test8.cer");
             File.WriteAllText(csr, request.Response);
-            StoreFixture.Run("openssl", $"x509 -req -in {csr} -CA {CaFile("ca.pem")} -CAkey {CaFile("ca.key")} -days 30 -outform DER -out {cer}");
+            StoreFixture.Run("openssl", $"x509 -req -in {csr} -CA {_store.CaFile("ca.pem")} -CAkey {_store.CaFile("ca.key")} -days 30 -outform DER -out {cer}");
 
             Assert.True(CORE.ExportInstallCertToStoreWithPrivateKeyRef(File.ReadAllBytes(cer), "TEST8K"), CORE.GetLastError());
             var key = Directory.GetFiles(Path.Combine(_store.Store, "TEST8K"), "*.key").Single();
@@ -86,7 +84,7 @@ namespace Security.Tests
             var index = Path.Combine(_store.Folder, "index.txt");
             File.WriteAllText(index, "");
             File.WriteAllText(conf, $"[ca]\ndefault_ca=d\n[d]\ndatabase={index}\n");
-            StoreFixture.Run("openssl", $"ca -gencrl -config {conf} -keyfile {CaFile("ca.key")} -cert {CaFile("ca.pem")} -md sha256 -crldays 30 -out {index}.crl");
+            StoreFixture.Run("openssl", $"ca -gencrl -config {conf} -keyfile {_store.CaFile("ca.key")} -cert {_store.CaFile("ca.pem")} -md sha256 -crldays 30 -out {index}.crl");
             var crl = File.ReadAllBytes(index + ".crl");
 
             Assert.True(CORE.ExportInstallCrlToStore(false, crl, "TEST8"), CORE.GetLastError());

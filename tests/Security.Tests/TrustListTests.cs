@@ -40,7 +40,7 @@ namespace Security.Tests
         [Fact]
         public void TrustListGivesItsCertificatesAndTheChecksFollowIt()
         {
-            var ca = new X509Certificate2(Path.Combine(_store.Folder, "ca.pem")).RawData;
+            var ca = new X509Certificate2(_store.CaFile("ca.pem")).RawData;
             var xml = Xml(ca, SecondCa());
             Assert.True(CORE.ExportGetCertListFromXml(xml, out var list), CORE.GetLastError());
             Assert.Equal(new[] {"Test Root CA", "Second Test CA"}, list.ConvertAll(c => c.GetNameInfo(X509NameType.SimpleName, false)));
@@ -55,7 +55,7 @@ namespace Security.Tests
         [Fact]
         public void CertificateOutsideTheTrustListIsNotQualified()
         {
-            var ca = new X509Certificate2(Path.Combine(_store.Folder, "ca.pem")).RawData;
+            var ca = new X509Certificate2(_store.CaFile("ca.pem")).RawData;
             var onlySecond = Xml(SecondCa());
             try
             {
