@@ -2,8 +2,9 @@
 // Certificate extensions <-> CertExtensionsStruct. Reading fills what CertExtensionsClass reads:
 // EKU, key usage, CRL and freshest-CRL points, AIA, policies, the subject and issuer sign tools
 // (1.2.643.100.111 / .112), alternative names, basic constraints, key identifiers, OCSP no-check;
-// every other extension goes to notInterpretedCertExts as its raw value. Writing (requests) takes
-// key usage, EKU, the two sign tools, alternative names and OCSP no-check from the caller's struct.
+// every other extension goes to notInterpretedCertExts as its raw value. Writing (requests, issued
+// certificates) takes key usage, EKU, the two sign tools, alternative names, OCSP no-check, basic
+// constraints, CRL and freshest-CRL points and AIA from the caller's struct.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -195,19 +196,64 @@ namespace BHCysaVexCryptography
                 if (names.Count > 0) generator.AddExtension(X509Extensions.SubjectAlternativeName, alt.fCritical != 0, new GeneralNames(names.ToArray()));
             }
             if (s.ocspNoCheck != 0) generator.AddExtension(OcspNoCheckOid, false, DerNull.Instance);
+            if (s.basicConstraints != 0)
+            {
+                var bc = *(BasicConstraints*)s.basicConstraints;
+                generator.AddExtension(X509Extensions.BasicConstraints, bc.fCritical != 0, bc.cA == 0
+                    ? new Org.BouncyCastle.Asn1.X509.BasicConstraints(false)
+                    : bc.pathLenConstraint >= 0 ? new Org.BouncyCastle.Asn1.X509.BasicConstraints(bc.pathLenConstraint) : new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
+            }
+            if (s.crlPoints != 0)
+                generator.AddExtension(X509Extensions.CrlDistributionPoints, ((CrlDistrPoints*)s.crlPoints)->fCritical != 0, DistributionPoints(s.crlPoints));
+            if (s.deltaCrlPoints != 0)
+                generator.AddExtension(X509Extensions.FreshestCrl, ((CrlDistrPoints*)s.deltaCrlPoints)->fCritical != 0, DistributionPoints(s.deltaCrlPoints));
+            if (s.authInfoAccess != 0)
+            {
+                var aia = *(AuthInfoAccess*)s.authInfoAccess;
+                var items = new List<AccessDescription>();
+                for (var i = 0; aia.accessDestr != 0 && i < aia.destrCount; i++)
+                {
+                    var d = *(AuthAccessDestription*)((nint*)aia.accessDestr)[i];
+                    items.Add(new AccessDescription(Oids.Parse(NativeBlock.ReadUtf8(d.accessMethod), "access method"),
+                        new GeneralName(GeneralName.UniformResourceIdentifier, NativeBlock.ReadUtf8(d.accessLocation) ?? string.Empty)));
+                }
+                if (items.Count > 0) generator.AddExtension(X509Extensions.AuthorityInfoAccess, aia.fCritical != 0, new DerSequence(items.ToArray<Asn1Encodable>()));
+            }
             var unsupported = new List<string>();
-            if (s.crlPoints != 0) unsupported.Add("CRL distribution points");
-            if (s.deltaCrlPoints != 0) unsupported.Add("freshest CRL");
-            if (s.authInfoAccess != 0) unsupported.Add("authority information access");
             if (s.certPolicies != 0) unsupported.Add("certificate policies");
-            if (s.basicConstraints != 0) unsupported.Add("basic constraints");
             if (s.authKeyIdentifier != 0) unsupported.Add("authority key identifier");
             if (s.subjKeyIdentifier != 0) unsupported.Add("subject key identifier");
             if (s.policyMappings != 0 || s.policyConstraints != 0 || s.inhibitAnyPolicy != 0 || s.nameConstraints != 0) unsupported.Add("policy constraints");
             if (s.sOAIdentifier != 0 || s.notInterpretedCertExts != 0) unsupported.Add("other extensions");
             if (unsupported.Count > 0)
-                throw new StandInException($"this stand-in does not put these extensions into a request: {string.Join(", ", unsupported)}");
+                throw new StandInException($"this stand-in does not put these extensions into a request or certificate: {string.Join(", ", unsupported)}");
             return generator.IsEmpty ? null : generator.Generate();
+        }
+
+        /// <summary>The CRLDistributionPoints syntax of a caller's CrlDistrPoints (URLs and directory names
+        /// of each point's full name, its reasons); also the FreshestCRL of a CRL.</summary>
+        public static CrlDistPoint DistributionPoints(nint crlDistrPoints)
+        {
+            var s = *(CrlDistrPoints*)crlDistrPoints;
+            var points = new List<DistributionPoint>();
+            for (var i = 0; s.distrPoint != 0 && i < s.pointsCount; i++)
+            {
+                var dp = *(DistrPoint*)((nint*)s.distrPoint)[i];
+                var names = new List<GeneralName>();
+                var full = dp.pointName != 0 ? ((DistrPointName*)dp.pointName)->fullName : 0;
+                if (full != 0)
+                {
+                    var f = *(DistrPointFullName*)full;
+                    for (var j = 0; f.urls != 0 && j < f.urlsCount; j++)
+                        names.Add(new GeneralName(GeneralName.UniformResourceIdentifier, NativeBlock.ReadUtf8(((nint*)f.urls)[j]) ?? string.Empty));
+                    for (var j = 0; f.crlNames != 0 && j < f.nameCount; j++)
+                        names.Add(new GeneralName(Names.FromRdn(*(CertRdnStruct*)((nint*)f.crlNames)[j])));
+                }
+                var name = names.Count > 0 ? new DistributionPointName(new GeneralNames(names.ToArray())) : null;
+                var issuer = dp.crlIssuer != 0 ? new GeneralNames(new GeneralName(Names.FromRdn(*(CertRdnStruct*)dp.crlIssuer))) : null;
+                points.Add(new DistributionPoint(name, dp.reasons != 0 ? new ReasonFlags((int)dp.reasons) : null, issuer));
+            }
+            return new CrlDistPoint(points.ToArray());
         }
 
         private static nint DistributionPoints(NativeBlock block, Asn1Object value, byte critical)
