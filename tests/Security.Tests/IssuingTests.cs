@@ -24,10 +24,10 @@ namespace Security.Tests
             _store = store;
             var folder = Path.Combine(store.Store, "TEST9");
             Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(store.Folder, "ca.key"), Path.Combine(folder, "ca.key"), true);
+            File.Copy(store.CaFile("ca.key"), Path.Combine(folder, "ca.key"), true);
             File.Copy(Path.Combine(store.Store, "ROOT", "ca.cer"), Path.Combine(folder, "ca.cer"), true);
             _ca = File.ReadAllBytes(Path.Combine(folder, "ca.cer"));
-            _caPem = Path.Combine(store.Folder, "ca.pem");
+            _caPem = store.CaFile("ca.pem");
         }
 
         private static IntPtr Ptr<T>(T value)

@@ -1012,14 +1012,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 
         /// <summary>
         /// Полный список (deltaIndicator = 0) или дельта-список к полному списку с номером deltaIndicator;
-        /// адреса точек распространения попадают в расширение FreshestCRL, если тип не только полный
+        /// в полный список, если тип не только полный, адреса точек распространения дельта-списков
+        /// попадают в расширение FreshestCRL
         /// </summary>
         public static bool CreateCrlList(List<NATIVE.RevokedCertificateStruct> listRevCertInfos, List<string> crlDistPoints,
             byte[] ucCert, int periodHour, int certSerial, string pin, NATIVE.CrlType type, out byte[] file, int deltaIndicator)
         {
             file = null;
             NATIVE.CrlDistrPoints? freshest = null;
-            if (type != NATIVE.CrlType.Full && crlDistPoints != null && crlDistPoints.Count > 0)
+            if (type != NATIVE.CrlType.Full && deltaIndicator == 0 && crlDistPoints != null && crlDistPoints.Count > 0)
             {
                 freshest = new NATIVE.CrlDistrPoints(crlDistPoints.Select(url => new NATIVE.DistrPoint(
                     new NATIVE.DistrPointName(new List<string> {url}, new List<NATIVE.CertRdn>(), null), 0, null)).ToList(), false);
