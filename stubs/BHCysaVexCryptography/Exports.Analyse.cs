@@ -68,10 +68,17 @@ namespace BHCysaVexCryptography
         /// its first problem, the error strings hold every problem, extra ones (the qualified check) too.</summary>
         private static nint Chain(NativeBlock block, X509Certificate cert, List<string> extraProblems)
         {
+            var chain = ChainProblems(cert, out var problems);
+            return ChainStruct(block, chain, problems, extraProblems);
+        }
+
+        /// <summary>The chain from the certificate up (stores ROOT and CA) and each element's problems.</summary>
+        internal static List<X509Certificate> ChainProblems(X509Certificate cert, out List<List<string>> problems)
+        {
             var roots = Store.List("ROOT").Select(e => e.Cert).ToList();
             var pool = roots.Concat(Store.List("CA").Select(e => e.Cert)).ToList();
             var chain = new List<X509Certificate> { cert };
-            var problems = new List<List<string>> { new List<string>() };
+            problems = new List<List<string>> { new List<string>() };
             var now = DateTime.UtcNow;
 
             for (var current = cert; chain.Count <= 16;)
@@ -105,7 +112,11 @@ namespace BHCysaVexCryptography
                 problems.Add(issuerProblems);
                 current = issuer;
             }
+            return chain;
+        }
 
+        private static nint ChainStruct(NativeBlock block, List<X509Certificate> chain, List<List<string>> problems, List<string> extraProblems)
+        {
             var elements = new List<nint>();
             for (var i = 0; i < chain.Count; i++)
             {
