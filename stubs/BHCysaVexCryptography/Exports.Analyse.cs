@@ -73,7 +73,7 @@ namespace BHCysaVexCryptography
         }
 
         /// <summary>The chain from the certificate up (stores ROOT and CA) and each element's problems.</summary>
-        internal static List<X509Certificate> ChainProblems(X509Certificate cert, out List<List<string>> problems)
+        private static List<X509Certificate> ChainProblems(X509Certificate cert, out List<List<string>> problems)
         {
             var roots = Store.List("ROOT").Select(e => e.Cert).ToList();
             var pool = roots.Concat(Store.List("CA").Select(e => e.Cert)).ToList();
