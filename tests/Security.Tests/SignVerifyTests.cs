@@ -83,7 +83,7 @@ namespace Security.Tests
             var content = Path.Combine(_store.Folder, "signed.txt");
             File.WriteAllBytes(content, Data);
             Assert.Contains("Verification successful", StoreFixture.Run("openssl",
-                $"cms -verify -binary -inform DER -content \"{content}\" -CAfile \"{Path.Combine(_store.Folder, "ca.pem")}\" -purpose any -out /dev/null", signed));
+                $"cms -verify -binary -inform DER -content \"{content}\" -CAfile \"{_store.CaFile("ca.pem")}\" -purpose any -out /dev/null", signed));
         }
 
         [Fact]
