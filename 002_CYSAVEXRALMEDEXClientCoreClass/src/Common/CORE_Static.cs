@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 {
@@ -12,11 +13,17 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
     public static class CORE_Static
     {
         /// <summary>
-        /// Строка в неуправляемой памяти (кодировка платформы, как CharSet.Auto); освобождается Marshal.FreeHGlobal
+        /// Строка в неуправляемой памяти (кодировка платформы, как CharSet.Auto); освобождается Marshal.FreeHGlobal.
+        /// Буфер вмещает строку и в UTF-16: SlDvcs копирует поверх неё символы строки
         /// </summary>
         public static IntPtr GetPtr(this string value)
         {
-            return Marshal.StringToHGlobalAuto(value);
+            if (value == null)
+                return IntPtr.Zero;
+            var bytes = (Marshal.SystemDefaultCharSize == 2 ? Encoding.Unicode : Encoding.UTF8).GetBytes(value + "\0");
+            var ptr = Marshal.AllocHGlobal(Math.Max(bytes.Length, (value.Length + 1) * 2));
+            Marshal.Copy(bytes, 0, ptr, bytes.Length);
+            return ptr;
         }
 
         /// <summary>
