@@ -113,12 +113,15 @@ namespace Security.Tests
     internal sealed class TspServer : IDisposable
     {
         private readonly Process _process;
-        public string Url { get; } = FreeUrl();
+        public string Url { get; }
 
-        public TspServer()
+        /// <param name="url">the address to listen on (a free one when null)</param>
+        /// <param name="arguments">further arguments, e.g. "--ocsp ca.pem ca.key revoked.crl"</param>
+        public TspServer(string url = null, string arguments = "")
         {
+            Url = url ?? FreeUrl();
             var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/TspServer/bin/Debug/net10.0/TspServer.dll");
-            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.GetFullPath(dll)}\" {new Uri(Url).Port}")
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.GetFullPath(dll)}\" {new Uri(Url).Port} {arguments}")
                 {UseShellExecute = false, RedirectStandardOutput = true});
             Assert.StartsWith("TspServer on", _process.StandardOutput.ReadLine()); // written once it listens
         }
@@ -135,6 +138,7 @@ namespace Security.Tests
         public void Dispose()
         {
             _process.Kill();
+            _process.WaitForExit();
             _process.Dispose();
         }
     }
