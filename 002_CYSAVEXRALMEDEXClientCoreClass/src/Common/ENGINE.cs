@@ -188,9 +188,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 
         public static bool IsDataSigned(byte[] file, out int status)
         {
-            status = NATIVE.IsDataSigned(file, (uint) file.Length);
+            status = -1;
             try
             {
+                status = NATIVE.IsDataSigned(file, (uint) file.Length);
                 Check(status >= 0);
                 return true;
             }
