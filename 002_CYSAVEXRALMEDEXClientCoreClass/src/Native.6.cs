@@ -824,16 +824,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
                 if (dvcsPkiStatusInfoStruct.statusStringCount != 0 && dvcsPkiStatusInfoStruct.statusString != IntPtr.Zero)
                 {
-                    // The string pointers are read into an int array and widened to IntPtr one by
-                    // one.
-                    var statusStringPtr = new int[dvcsPkiStatusInfoStruct.statusStringCount];
+                    // The string pointers are read into an IntPtr array, one pointer-sized value
+                    // each.
+                    var statusStringPtr = new IntPtr[dvcsPkiStatusInfoStruct.statusStringCount];
 
                     if (IntPtr.Zero != dvcsPkiStatusInfoStruct.statusString)
                     {
                         Marshal.Copy(dvcsPkiStatusInfoStruct.statusString, statusStringPtr, 0, dvcsPkiStatusInfoStruct.statusStringCount);
                     }
 
-                    var convValues = statusStringPtr.Select(t => new IntPtr(t)).ToList();
+                    var convValues = statusStringPtr.ToList();
 
 
                     foreach (var value in convValues)

@@ -1,7 +1,7 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
 // Reading CMS signed data without checking it: the signed content of an attached signature
 // (GetDataFromSignData, GetDataFromSignFile, GetDataFromResignRequest), whether data is a CMS
-// signature at all (IsDataSigned) and the signed attributes of one signature (GetAttrFromSign).
+// signature at all (IsDataSigned) and the signed and unsigned attributes of one signature (GetAttrFromSign).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -108,7 +108,7 @@ namespace BHCysaVexCryptography
         }
 
         /// <summary>bool GetAttrFromSign(byte[] sign, uint len, LPWStr oid, uint signatureIndex, out SingAttributes):
-        /// the signed attributes of that signature, all of them for a null OID, else those of the OID (none found
+        /// the signed and then the unsigned attributes of that signature, all of them for a null OID, else those of the OID (none found
         /// fails); one BhAttribute per attribute value, attrBuf the value's DER.</summary>
         [UnmanagedCallersOnly(EntryPoint = "GetAttrFromSign", CallConvs = new[] { typeof(CallConvCdecl) })]
         public static int GetAttrFromSign(byte* pbSignData, uint cbSignData, char* attrType, uint signatureIndex, SingAttributes* signAttributes)
@@ -122,7 +122,8 @@ namespace BHCysaVexCryptography
                 var type = attrType == null ? null : Oids.Parse(Marshal.PtrToStringUni((nint)attrType), "attribute type");
 
                 var found = new List<nint>();
-                foreach (var item in signers[(int)signatureIndex].SignerInfo.SignedAttrs?.Cast<Asn1Encodable>() ?? Enumerable.Empty<Asn1Encodable>())
+                var info = signers[(int)signatureIndex].SignerInfo;
+                foreach (var item in new[] { info.SignedAttrs, info.UnsignedAttrs }.SelectMany(s => s?.Cast<Asn1Encodable>() ?? Enumerable.Empty<Asn1Encodable>()))
                 {
                     var attribute = CmsAttribute.GetInstance(item);
                     if (type != null && !attribute.AttrType.Equals(type)) continue;
@@ -140,7 +141,7 @@ namespace BHCysaVexCryptography
                     }
                 }
                 if (type != null && found.Count == 0)
-                    throw new StandInException($"signature {signatureIndex} has no signed attribute {type.Id}");
+                    throw new StandInException($"signature {signatureIndex} has no attribute {type.Id}");
 
                 if (found.Count > 0)
                 {

@@ -18,7 +18,8 @@ namespace BHCysaVexCryptography
 {
     internal static class Tsp
     {
-        private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        /// <summary>Replaced by SetProxy.</summary>
+        internal static HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         /// <summary>The body of the answer to a POST (or GET) of the request; a failure names the address.</summary>
         public static byte[] Send(string address, byte[] body, bool isPost, string contentType)

@@ -1,7 +1,8 @@
 // Stand-in for the network time-stamp server (RFC 3161) that the ClientCore library calls.
-// Usage: TspServer <port> [tsa-cert.pem tsa-key.pem]
+// Usage: TspServer <port> [tsa-cert.pem tsa-key.pem] [--dvcs dvcs-cert.pem dvcs-key.pem ca.pem]
 // Listens on http://127.0.0.1:<port>/ and answers every POSTed TimeStampReq with a TimeStampResp
-// signed by the TSA certificate it is given, or by one it makes at start.
+// signed by the TSA certificate it is given, or by one it makes at start. With --dvcs it also answers
+// POST /dvcs as a DVCS server (Dvcs.cs).
 using System.Net;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
@@ -18,9 +19,13 @@ using Org.BouncyCastle.X509;
 
 if (args.Length < 1 || !int.TryParse(args[0], out var port))
 {
-    Console.Error.WriteLine("usage: TspServer <port> [tsa-cert.pem tsa-key.pem]");
+    Console.Error.WriteLine("usage: TspServer <port> [tsa-cert.pem tsa-key.pem] [--dvcs dvcs-cert.pem dvcs-key.pem ca.pem]");
     return 2;
 }
+
+var dvcsAt = Array.IndexOf(args, "--dvcs");
+var dvcs = dvcsAt > 0 ? new Dvcs(args[dvcsAt + 1], args[dvcsAt + 2], args[dvcsAt + 3]) : null;
+if (dvcs != null) args = args[..dvcsAt];
 
 var (tsaCert, tsaKey) = args.Length >= 3 ? Load(args[1], args[2]) : MakeTsa();
 var tsp = new TimeStamps(tsaCert, tsaKey);
@@ -37,8 +42,9 @@ while (true)
     {
         using var body = new MemoryStream();
         context.Request.InputStream.CopyTo(body);
-        var reply = tsp.Answer(body.ToArray());
-        context.Response.ContentType = "application/timestamp-reply";
+        var isDvcs = dvcs != null && context.Request.Url.AbsolutePath == "/dvcs";
+        var reply = isDvcs ? dvcs.Answer(body.ToArray()) : tsp.Answer(body.ToArray());
+        context.Response.ContentType = isDvcs ? "application/dvcs" : "application/timestamp-reply";
         context.Response.OutputStream.Write(reply);
     }
     catch (Exception ex)

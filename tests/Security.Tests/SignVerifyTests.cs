@@ -115,10 +115,10 @@ namespace Security.Tests
         private readonly Process _process;
         public string Url { get; } = FreeUrl();
 
-        public TspServer()
+        public TspServer(string arguments = "")
         {
             var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/TspServer/bin/Debug/net10.0/TspServer.dll");
-            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.GetFullPath(dll)}\" {new Uri(Url).Port}")
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.GetFullPath(dll)}\" {new Uri(Url).Port} {arguments}")
                 {UseShellExecute = false, RedirectStandardOutput = true});
             Assert.StartsWith("TspServer on", _process.StandardOutput.ReadLine()); // written once it listens
         }

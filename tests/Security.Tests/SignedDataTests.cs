@@ -99,7 +99,7 @@ namespace Security.Tests
                 new[] {"1.2.840.113549.1.9.3", "1.2.840.113549.1.9.4", "1.2.840.113549.1.9.5", "1.2.840.113549.1.9.13"}.ToHashSet());
 
             Assert.False(CORE.ExportGetAttrFromFile(signed, "1.2.840.113549.1.9.16.2.29", out attrs));
-            Assert.Contains("no signed attribute 1.2.840.113549.1.9.16.2.29", CORE.GetLastError());
+            Assert.Contains("has no attribute 1.2.840.113549.1.9.16.2.29", CORE.GetLastError());
         }
 
         [Fact]
