@@ -269,7 +269,7 @@ namespace BHCysaVexCryptography
             try
             {
                 var keyInfo = Certs.Parse(NativeBlock.ReadBytes((nint)pbCert, cbCert)).CertificateStructure.SubjectPublicKeyInfo;
-                if (algType != 32768) throw new StandInException($"algorithm class {algType} is not supported (32768, hash, is)");
+                if (algType != 32768) throw new StandInException($"algorithm class {algType} is not supported (only 32768, the hash class, is)");
                 var oid = (Providers.ForKey(keyInfo) ?? throw new StandInException($"no crypto provider for key algorithm {keyInfo.Algorithm.Algorithm.Id}")).HashOid;
                 lock (KeptOids)
                 {
