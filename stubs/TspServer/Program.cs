@@ -1,11 +1,12 @@
-// Stand-in for the network time-stamp server (RFC 3161) and the OCSP responder (RFC 6960) that the ClientCore
-// library calls.
+// Stand-in for the network time-stamp server (RFC 3161), the OCSP responder (RFC 6960) and the DVCS server
+// (RFC 3029) that the ClientCore library calls.
 // Usage: TspServer <port> [tsa-cert.pem tsa-key.pem] [--ocsp ca-cert.pem ca-key.pem revoked.crl|SERIAL[,SERIAL...]]
+//                         [--dvcs dvcs-cert.pem dvcs-key.pem ca.pem]
 // Listens on http://127.0.0.1:<port>/ and answers every POSTed TimeStampReq with a TimeStampResp
 // signed by the TSA certificate it is given, or by one it makes at start. With --ocsp it also answers
 // OCSP requests POSTed to /ocsp for the certificates the CA issued (revoked when the CRL or the list of
 // hex serials names them, else good; unknown for other issuers), signed by the CA's key, and serves the
-// CRL it was given at GET /crl.
+// CRL it was given at GET /crl. With --dvcs it also answers POST /dvcs as a DVCS server (Dvcs.cs).
 using System.Net;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Ocsp;
@@ -26,12 +27,15 @@ using Org.BouncyCastle.X509;
 
 if (args.Length < 1 || !int.TryParse(args[0], out var port))
 {
-    Console.Error.WriteLine("usage: TspServer <port> [tsa-cert.pem tsa-key.pem] [--ocsp ca-cert.pem ca-key.pem revoked.crl|SERIAL[,SERIAL...]]");
+    Console.Error.WriteLine("usage: TspServer <port> [tsa-cert.pem tsa-key.pem] [--ocsp ca-cert.pem ca-key.pem revoked.crl|SERIAL[,SERIAL...]] [--dvcs dvcs-cert.pem dvcs-key.pem ca.pem]");
     return 2;
 }
 
 var ocspAt = Array.IndexOf(args, "--ocsp");
-var (tsaCert, tsaKey) = (ocspAt < 0 ? args.Length : ocspAt) >= 3 ? Load(args[1], args[2]) : MakeTsa();
+var dvcsAt = Array.IndexOf(args, "--dvcs");
+var optionsAt = new[] { ocspAt, dvcsAt, args.Length }.Where(i => i >= 0).Min();
+var (tsaCert, tsaKey) = optionsAt >= 3 ? Load(args[1], args[2]) : MakeTsa();
+var dvcs = dvcsAt > 0 ? new Dvcs(args[dvcsAt + 1], args[dvcsAt + 2], args[dvcsAt + 3]) : null;
 var tsp = new TimeStamps(tsaCert, tsaKey);
 var ocsp = ocspAt >= 0 && args.Length >= ocspAt + 4 ? new Responder(args[ocspAt + 1], args[ocspAt + 2], args[ocspAt + 3]) : null;
 
@@ -57,6 +61,11 @@ while (true)
         {
             context.Response.ContentType = "application/pkix-crl";
             context.Response.OutputStream.Write(ocsp.Crl);
+        }
+        else if (dvcs != null && path == "/dvcs")
+        {
+            context.Response.ContentType = "application/dvcs";
+            context.Response.OutputStream.Write(dvcs.Answer(body.ToArray()));
         }
         else
         {
