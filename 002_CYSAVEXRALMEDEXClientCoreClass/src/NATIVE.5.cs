@@ -541,8 +541,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     {
                         // Each RDN is marshaled by value into its own block; the pointer array
                         // collects those blocks.
-                        tmp[i] = Marshal.AllocHGlobal(Marshal.SizeOf(crlNames[i]));
-                        Marshal.StructureToPtr(crlNames[i],tmp[i], false);
+                        var name = new CertRdnStruct(crlNames[i]);
+                        tmp[i] = Marshal.AllocHGlobal(Marshal.SizeOf(name));
+                        Marshal.StructureToPtr(name,tmp[i], false);
                     }
                     this.crlNames = Marshal.AllocHGlobal(Marshal.SizeOf(this.crlNames) * tmp.Length);
                     Marshal.Copy(tmp, 0, this.crlNames, tmp.Length);

@@ -531,7 +531,12 @@ namespace BHCysaVexCryptography
                 var unsigned = signer.UnsignedAttributes ?? new AttributeTable(new Dictionary<DerObjectIdentifier, object>());
                 if (replaceExisting != 0) unsigned = unsigned.Remove(type);
                 signers[(int)signatureIndex] = SignerInformation.ReplaceUnsignedAttributes(signer, unsigned.Add(type, value));
-                *newSignPtr = Issuing.Publish(CmsSignedData.ReplaceSigners(signed, new SignerInformationStore(signers)).GetEncoded(Asn1Encodable.Der), cbNewSign);
+                // The signers keep their order (a DER set would sort them): callers address them by index.
+                var data = signed.SignedData;
+                var infos = DLSet.FromVector(new Asn1EncodableVector(signers.Select(s => (Asn1Encodable)s.ToSignerInfo()).ToArray()));
+                var content = new ContentInfo(CmsObjectIdentifiers.SignedData,
+                    new SignedData(data.DigestAlgorithms, data.EncapContentInfo, data.Certificates, data.CRLs, infos));
+                *newSignPtr = Issuing.Publish(content.GetEncoded(Asn1Encodable.DL), cbNewSign);
                 return true;
             });
         }

@@ -112,6 +112,8 @@ namespace Security.Tests
             using (var proxy = new Proxy())
             {
                 var request = Request(NATIVE.DvcServiceType.Cpd, Data);
+                Assert.False(CORE.ExportSetProxy("http://[bad", "user", "pass"));
+                Assert.Contains("SetProxy", CORE.GetLastError());
                 Assert.True(CORE.ExportSetProxy(proxy.Address, null, null), CORE.GetLastError());
                 try
                 {
@@ -156,6 +158,13 @@ namespace Security.Tests
             Assert.Equal(receipt, Assert.Single(attrs).AttrBuf);
             Assert.True(CORE.ExportVerifyEds(withReceipt, out var list), CORE.GetLastError()); // the signature still verifies
             Assert.True(Assert.Single(list).GetSIgnatureInfo.VerifyResult);
+
+            // with a second signer (the DVCS key, EC) the receipt stays on signature 0
+            File.WriteAllBytes(file, signature);
+            StoreFixture.Run("openssl", $"cms -resign -inform DER -in \"{file}\" -signer \"{InFolder("dvcs.pem")}\" -inkey \"{InFolder("dvcs.key")}\" -outform DER -out \"{file}.2\"");
+            Assert.True(CORE.ExportAddAttrToFile(receipt, File.ReadAllBytes(file + ".2"), out withReceipt), CORE.GetLastError());
+            Assert.True(CORE.ExportGetAttrFromFile(withReceipt, "1.2.840.113549.1.9.16.2.29", out attrs), CORE.GetLastError());
+            Assert.Equal(receipt, Assert.Single(attrs).AttrBuf);
 
             Assert.True(CORE.ExportCheckCorrespondDataDvc(signature, receipt, out var correspond), CORE.GetLastError());
             Assert.True(correspond);

@@ -74,12 +74,13 @@ namespace Security.Tests
             return Encoding.ASCII.GetBytes(pem);
         }
 
-        private byte[] Issue(byte[] request, byte serial)
+        private byte[] Issue(byte[] request, byte serial, NATIVE.CertExtensionsStruct extensions = default(NATIVE.CertExtensionsStruct))
         {
             var info = new NATIVE.UserCertInfo
             {
                 certRequest = Bytes(request), certRequestSize = (uint) request.Length, serialNumber = Bytes(new byte[] {0x09, serial}),
-                serialNumberSize = 2, notBefore = Time(DateTime.UtcNow.AddHours(-1)), notAfter = Time(DateTime.UtcNow.AddDays(30))
+                serialNumberSize = 2, notBefore = Time(DateTime.UtcNow.AddHours(-1)), notAfter = Time(DateTime.UtcNow.AddDays(30)),
+                certExtensionStruct = extensions
             };
             Assert.True(CORE.ExportCreateUserSignedCert(new NATIVE.IssuerCertInfo(_ca, null), info, out var cert), CORE.GetLastError());
             return cert;
@@ -113,8 +114,13 @@ namespace Security.Tests
         [Fact]
         public void UserCertificateSignedByTheIssuerKeyFromTheStore()
         {
-            var pem = Save("user.pem", Encoding.ASCII.GetBytes(OpenSsl($"x509 -inform DER -in {Save("user.der", Issue(Request("Test9 User", null, "1.3.6.1.5.5.7.3.2"), 1))}")));
+            var crlIssuer = new NATIVE.CertRdn(new NATIVE.CertRdnStruct {commonName = Marshal.StringToHGlobalAuto("Test9 CRL")});
+            var points = new NATIVE.CrlDistrPoints(new List<NATIVE.DistrPoint>
+                {new NATIVE.DistrPoint(new NATIVE.DistrPointName(new List<string>(), new List<NATIVE.CertRdn> {crlIssuer}, null), 0, null)}, false);
+            var user = Issue(Request("Test9 User", null, "1.3.6.1.5.5.7.3.2"), 1, new NATIVE.CertExtensionsStruct {crlPoints = Ptr(points)});
+            var pem = Save("user.pem", Encoding.ASCII.GetBytes(OpenSsl($"x509 -inform DER -in {Save("user.der", user)}")));
             var text = OpenSsl($"x509 -in {pem} -noout -text");
+            Assert.Contains("DirName:CN = Test9 CRL", text);
             Assert.Contains("Issuer: C = RU, O = Test CA Org, CN = Test Root CA", text);
             Assert.Contains("Subject: C = RU, CN = Test9 User", text);
             Assert.Contains("TLS Web Client Authentication", text);

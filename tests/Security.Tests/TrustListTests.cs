@@ -50,6 +50,14 @@ namespace Security.Tests
             Assert.True(qualified);
             Assert.True(CORE.ExportCheckQualify(Cert("MY/user.cer"), out var result, list), CORE.GetLastError());
             Assert.True(result.Item1, result.Item2);
+
+            // an RSA certificate of the EC CA: found by its issuer's name, no public key read
+            var leaf = Path.Combine(_store.Folder, "leaf");
+            StoreFixture.Run("openssl", $"req -newkey rsa:2048 -nodes -keyout \"{leaf}.key\" -subj /CN=Leaf -out \"{leaf}.csr\"");
+            StoreFixture.Run("openssl", $"x509 -req -in \"{leaf}.csr\" -CA \"{_store.Folder}/ca2.pem\" -CAkey \"{_store.Folder}/ca2.key\" -set_serial 5 -out \"{leaf}.pem\"");
+            Assert.True(CORE.ExportCheckQualify(new X509Certificate2(leaf + ".pem").RawData, out result, list), CORE.GetLastError());
+            Assert.Equal("Сертификат выдан удостоверяющим центром CN=Second Test CA", result.Item2);
+            Assert.True(result.Item1);
         }
 
         [Fact]
@@ -67,6 +75,8 @@ namespace Security.Tests
                 Assert.True(CORE.ExportGetCertListFromXml(onlySecond, out var list));
                 Assert.True(CORE.ExportCheckQualify(Cert("MY/user.cer"), out result, list), CORE.GetLastError());
                 Assert.False(result.Item1);
+                Assert.True(CORE.ExportCheckQualify(Cert("MY/self.cer"), out result, list), CORE.GetLastError()); // EC
+                Assert.Equal(Tuple.Create(false, "Издатель сертификата не найден в списке удостоверяющих центров"), result);
                 var reasons = _store.Post<List<string>>("/api/Certificate/AnalyseCertificate",
                     new Dictionary<string, string> {{_store.UserSerial, ""}});
                 Assert.Contains(reasons, r => r.Contains("not an accredited CA of the trust list"));

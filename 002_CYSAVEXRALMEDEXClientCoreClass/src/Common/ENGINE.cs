@@ -634,7 +634,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 
         /// <summary>
         /// Без списка проверка идёт по доверенному списку библиотеки (SetQualifiedParam);
-        /// со списком - сертификат должен строить цепочку к одному из его сертификатов
+        /// со списком - издатель сертификата ищется в нём по имени (открытые ключи не читаются)
         /// </summary>
         public static bool CheckQualify(byte[] data, out Tuple<bool, string> result, List<X509Certificate2> certStore)
         {
@@ -651,14 +651,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                         : "Сертификат не выдан аккредитованным удостоверяющим центром");
                     return true;
                 }
-                var chain = new X509Chain();
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
-                chain.ChainPolicy.ExtraStore.AddRange(certStore.ToArray());
-                chain.Build(cert);
-                var trusted = new HashSet<string>(certStore.Select(c => c.Thumbprint));
-                var anchor = chain.ChainElements.Cast<X509ChainElement>().Skip(1)
-                    .Select(e => e.Certificate).FirstOrDefault(c => trusted.Contains(c.Thumbprint));
+                var anchor = certStore.FirstOrDefault(c => c.Thumbprint != cert.Thumbprint
+                    && c.SubjectName.RawData.SequenceEqual(cert.IssuerName.RawData));
                 result = Tuple.Create(anchor != null, anchor != null
                     ? "Сертификат выдан удостоверяющим центром " + anchor.Subject
                     : "Издатель сертификата не найден в списке удостоверяющих центров");
@@ -1507,6 +1501,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             try
             {
                 NATIVE.SetProxy(address, bypass, name, pass);
+                var ex = new NATIVE.EdsException();
+                ex.SetBhError();
+                if (ex.BhCysaVexErrorCode != null && ex.BhCysaVexErrorCode.Length > 0)
+                    throw ex;
                 return true;
             }
             catch (Exception ex)
