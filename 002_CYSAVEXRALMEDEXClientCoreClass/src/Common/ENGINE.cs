@@ -47,6 +47,17 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             throw ex;
         }
 
+        /// <summary>
+        /// После void-вызова NATIVE: исключение, если библиотека записала ошибку
+        /// </summary>
+        private static void CheckNoError()
+        {
+            var ex = new NATIVE.EdsException();
+            ex.SetBhError();
+            if (ex.BhCysaVexErrorCode != null && ex.BhCysaVexErrorCode.Length > 0)
+                throw ex;
+        }
+
         private static byte[] TakeArray(IntPtr ptr, uint size)
         {
             var array = CORE_Static.GetArray(ptr, size);
@@ -806,10 +817,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             {
                 Marshal.Copy(names, 0, list, names.Length);
                 NATIVE.SetTrustedCSP(list, (uint) names.Length);
-                var ex = new NATIVE.EdsException();
-                ex.SetBhError();
-                if (ex.BhCysaVexErrorCode != null && ex.BhCysaVexErrorCode.Length > 0)
-                    throw ex;
+                CheckNoError();
                 return true;
             }
             catch (Exception ex)
@@ -1501,10 +1509,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             try
             {
                 NATIVE.SetProxy(address, bypass, name, pass);
-                var ex = new NATIVE.EdsException();
-                ex.SetBhError();
-                if (ex.BhCysaVexErrorCode != null && ex.BhCysaVexErrorCode.Length > 0)
-                    throw ex;
+                CheckNoError();
                 return true;
             }
             catch (Exception ex)
