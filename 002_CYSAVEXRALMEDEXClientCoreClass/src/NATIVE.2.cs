@@ -161,7 +161,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     case RevReason.CrlReasonCessationOfOperation: RevokeReason = "Прекращение операций"; break;
                     case RevReason.CrlReasonCertificateHold: RevokeReason = "Сертификат на удержании"; break;
                     case RevReason.CrlReasonRemoveFromCrl: RevokeReason = "Сертификат был в списке отзывов, но сейчас действителен"; break;
-                    case RevReason.CrlReasonPrivilegeWithdrawn: RevokeReason = "Изъяты привлегии"; break;
+                    case RevReason.CrlReasonPrivilegeWithdrawn: RevokeReason = "Изъяты привилегии"; break;
                     case RevReason.CrlReasonAaCompromise: RevokeReason = "Компрометация центра атрибутов"; break;
                     default: RevokeReason = "Не определено"; break;
                 }

@@ -297,14 +297,12 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     // Параметры, необходимые для генерации ключей в зависимости от типа КП                          
                     if (algInfo.algType == (int)CpAlgInfo.enumCP_ALG_INFO_TYPE.cpAlgInfoTypeKeyWithParams)
                     {
-                        // The first key-with-parameters entry replaces the placeholder from
-                        // InitValues.
+                        // A key-with-parameters entry replaces the placeholder from InitValues.
                         OpenKeyAlgApi = new CpAlgInfoClass(algInfo);
                         CORE_Static.Logger(algInfo.dwMaxLen + " After" + algInfo.dwMaxLen, "C:\\\\UcLog.txt");
-                        // The loop ends here. This entry and every entry after it are not added to
-                        // CryptoProvPar or OpenKeyAlListPkcs, so the order the provider reports
-                        // entries in decides what the lists contain.
-                        break;
+                        // This entry is not added to CryptoProvPar or OpenKeyAlListPkcs; the entries
+                        // after it are.
+                        continue;
                     }
 
                    

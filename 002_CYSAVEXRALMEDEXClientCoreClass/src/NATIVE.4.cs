@@ -242,6 +242,18 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     Marshal.FreeHGlobal(this.sOAIdentifier);
                 }
+                if (IntPtr.Zero != this.basicConstraints)
+                {
+                    Marshal.FreeHGlobal(this.basicConstraints);
+                }
+                if (IntPtr.Zero != this.inhibitAnyPolicy)
+                {
+                    Marshal.FreeHGlobal(this.inhibitAnyPolicy);
+                }
+                if (IntPtr.Zero != this.nameConstraints)
+                {
+                    Marshal.FreeHGlobal(this.nameConstraints);
+                }
                 if (IntPtr.Zero != this.notInterpretedCertExts)
                 {
                     Marshal.FreeHGlobal(this.notInterpretedCertExts);
@@ -428,13 +440,17 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 			}
 
 			/// <summary>
-			/// Only the pointer array is freed here. The per-entry blocks and the strings they
-			/// point to are not released.
+			/// Frees the per-entry blocks and the pointer array. The strings the entries point to
+			/// are not released.
 			/// </summary>
 			public void Dispose()
 			{
                 if (IntPtr.Zero != this.accessDestr)
                 {
+                    IntPtr[] ptBlob = new IntPtr[this.destrCount];
+                    Marshal.Copy(this.accessDestr, ptBlob, 0, (int)this.destrCount);
+                    foreach (var ptr in ptBlob)
+                        Marshal.FreeHGlobal(ptr);
                     Marshal.FreeHGlobal(this.accessDestr);
                 }
 			}

@@ -498,6 +498,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             {
                 if (IntPtr.Zero != this.fullName)
                 {
+                    ((DistrPointFullName)Marshal.PtrToStructure(this.fullName, typeof(DistrPointFullName))).Dispose();
                     Marshal.FreeHGlobal(this.fullName);
                 }
                 if (IntPtr.Zero != this.nameRelativeToCRLIssuer)

@@ -706,6 +706,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     Marshal.FreeHGlobal(locality);
                 }
+                if (IntPtr.Zero != OGRN)
+                {
+                    Marshal.FreeHGlobal(OGRN);
+                }
+                if (IntPtr.Zero != organization)
+                {
+                    Marshal.FreeHGlobal(organization);
+                }
                 if (IntPtr.Zero != INN)
                 {
                     Marshal.FreeHGlobal(INN);

@@ -352,7 +352,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
         }
         /// <summary>
         /// Each value is a bit mask for the key-usage bits; DigitalSignature is the highest bit of
-        /// the first byte, 0x80.
+        /// the first byte, 0x80, and DecipherOnly the highest bit of the second byte, 0x8000.
         /// </summary>
         public enum KeyUsageValue
         {
@@ -363,8 +363,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             KeyAgreement = 0x8,
             KeyCertSign = 0x4,
             CRlSign = 0x2,
-            EncipherOnly = 0x9,
-            DecipherOnly = 0x880
+            EncipherOnly = 0x1,
+            DecipherOnly = 0x8000
         }
         #endregion 
         #region Structures

@@ -25,13 +25,19 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             public bool fCritical;
 
             /// <summary>
-            /// Frees only the outer pointer array. The per-policy blocks and their contents are not
-            /// freed here.
+            /// Frees the per-policy blocks and the outer pointer array. The contents of the
+            /// policies are not freed here.
             /// </summary>
             public void Dispose()
             {
                 if (IntPtr.Zero != certificatePolicies)
+                {
+                    var blocks = new IntPtr[policiesCount];
+                    Marshal.Copy(certificatePolicies, blocks, 0, policiesCount);
+                    foreach (var block in blocks)
+                        Marshal.FreeHGlobal(block);
                     Marshal.FreeHGlobal(certificatePolicies);
+                }
             }
 
             /// <summary>

@@ -18,15 +18,21 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             public int qualifiersCount;
 
             /// <summary>
-            /// Frees the identifier and the pointer array only. Each qualifier block that the array
-            /// points to is left allocated.
+            /// Frees the identifier, each qualifier block that the array points to, and the pointer
+            /// array.
             /// </summary>
             public void Dispose()
             {
                 if (IntPtr.Zero != policyIdentifier)
                     Marshal.FreeHGlobal(policyIdentifier);
                 if (IntPtr.Zero != policyQualifiers)
+                {
+                    var blocks = new IntPtr[qualifiersCount];
+                    Marshal.Copy(policyQualifiers, blocks, 0, qualifiersCount);
+                    foreach (var block in blocks)
+                        Marshal.FreeHGlobal(block);
                     Marshal.FreeHGlobal(policyQualifiers);
+                }
             }
 
             /// <summary>

@@ -52,7 +52,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                         RevokeReason = "Сертификат был в списке отзывов, но сейчас действителен";
                         break;
                     case RevReason.CrlReasonPrivilegeWithdrawn:
-                        RevokeReason = "Изъяты привлегии";
+                        RevokeReason = "Изъяты привилегии";
                         break;
                     case RevReason.CrlReasonAaCompromise:
                         RevokeReason = "Компрометация центра атрибутов";

@@ -1,7 +1,7 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
 // Entry points GetCryptoProvParam / FreeCryptoProvParam: a provider's key containers (the keys in
 // the store whose certificate has the provider's key algorithm, named "STORE/NAME") and its
-// algorithms (hash, signature, and last the key algorithm "with params"); a zero name means the token
+// algorithms (the key algorithm "with params", hash and signature); a zero name means the token
 // of the open PKCS#11 session (Exports.Pkcs11.cs). SetTrustedCSP: afterwards only the named providers
 // are offered (GetCryptoProvNames) and used (Providers.ByName).
 using System;
@@ -44,10 +44,9 @@ namespace BHCysaVexCryptography
                 {
                     var provider = Providers.ByName(NativeBlock.ReadUtf8(cryptoProvName));
                     containers = StoreContainers(provider);
+                    algs.Add(AlgInfo(block, provider.KeyAlgOid, AlgKeyWithParams, KeyBits(provider), provider.Name));
                     algs.Add(HashAlg(block, provider));
                     algs.Add(SignAlg(block, provider, AlgSign));
-                    // Last: the managed reader stops at the first "key with params" entry.
-                    algs.Add(AlgInfo(block, provider.KeyAlgOid, AlgKeyWithParams, KeyBits(provider), provider.Name));
                 }
                 *(CryptoProvParam*)root = new CryptoProvParam
                 {

@@ -48,6 +48,8 @@ namespace Security.Tests
         {
             var qualified = _store.Get<List<LtCertificate>>("/api/Certificate/GetAllQualifyCertificates");
             Assert.Equal(new[] {_store.UserSerial}, qualified.Select(c => c.SerialNumber));
+            // its Id is its place in the whole list, as GetAllCertificates/{id} takes it
+            Assert.Equal(_store.UserSerial, _store.Get<LtCertificate>("/api/Certificate/GetAllCertificates/" + qualified[0].Id).SerialNumber);
         }
 
         [Fact]

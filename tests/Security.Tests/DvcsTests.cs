@@ -98,6 +98,7 @@ namespace Security.Tests
                     Assert.Equal(hash, BitConverter.ToString(receipt.GetOkResult.MessageImprint.HashedMessage).Replace("-", ""));
 
                     Assert.True(CORE.ExportParseBaseResponseToHtml(receipt, out var html), CORE.GetLastError());
+                    html = WebUtility.HtmlDecode(html); // the texts are HTML-encoded
                     Assert.Contains("<img src='data:image/jpeg;base64,", html);
                     Assert.DoesNotContain("НЕ ", html);
                     if (service == NATIVE.DvcServiceType.Vsd)
@@ -216,14 +217,18 @@ namespace Security.Tests
         {
             var signer = File.ReadAllBytes(Path.Combine(_store.Store, "DVCS", "renewed.cer"));
             var notice = SlDvcs.CreateDvcsErorrResponse(NATIVE.EdsFormat.Cades, NATIVE.PkiFailureInfo.PkiFailureInfoBadRequest,
-                "Запрос не принят", "tr-17", signer);
+                "Поле <ИНН> не заполнено", "tr-17", signer);
             var error = Assert.IsType<ErrorResp>(Parse(notice, null));
+            Assert.True(error.IsErrorResponse());
+            Assert.False(error.IsAnonim());
             Assert.Equal("CN=Test DVCS renewed, O=Test DVCS", error.GetCert().Subject);
             Assert.Equal("tr-17", error.GetErrorResult.TransactionId);
             Assert.Equal(NATIVE.PkiFailureInfo.PkiFailureInfoBadRequest, error.GetErrorResult.ErrorInfo.FailInfo);
-            Assert.Equal("Клиент: Запрос не принят", Assert.Single(error.GetErrorResult.ErrorInfo.StatusString));
+            Assert.Equal("Клиент: Поле <ИНН> не заполнено", Assert.Single(error.GetErrorResult.ErrorInfo.StatusString));
             Assert.True(CORE.ExportParseBaseResponseToHtml(error, out var html), CORE.GetLastError());
             Assert.Contains("Ошибка!", html);
+            Assert.DoesNotContain("<ИНН>", html);
+            Assert.Contains("Клиент: Поле <ИНН> не заполнено", WebUtility.HtmlDecode(html));
 
             using (var server = Server()) // the server's notice on what is no request
                 error = Assert.IsType<ErrorResp>(Parse(Send(server, Data), null));

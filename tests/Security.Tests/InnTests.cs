@@ -14,6 +14,7 @@ namespace Security.Tests
             Assert.False(Inn.CheckInn("500100732250"));
             Assert.False(Inn.CheckInn("77070838"));
             Assert.False(Inn.CheckInn("77070838ab"));
+            Assert.False(Inn.CheckInn("770708389 "));
         }
 
         [Fact]
@@ -24,6 +25,7 @@ namespace Security.Tests
             Assert.True(Inn.CheckOgrn("304500116000157"));
             Assert.False(Inn.CheckOgrn("304500116000158"));
             Assert.False(Inn.CheckOgrn("10277001321"));
+            Assert.False(Inn.CheckOgrn("102770013219 "));
         }
 
         [Fact]
@@ -32,6 +34,7 @@ namespace Security.Tests
             Assert.True(Inn.CheckKpp("773601001"));
             Assert.True(Inn.CheckKpp("7736AB001"));
             Assert.False(Inn.CheckKpp("7736-1001"));
+            Assert.False(Inn.CheckKpp("7736010015"));
         }
     }
 }

@@ -60,10 +60,10 @@ namespace Security.Tests
         }
 
         /// <summary>A PKCS#10 request (PEM) with a new ECDSA key, critical key usage and, if given, a critical EKU.</summary>
-        private static byte[] Request(string cn, string pin, string eku = null)
+        private static byte[] Request(string cn, string pin, string eku = null, uint ku = 0x80)
         {
             var rdn = new NATIVE.CertRdnStruct {commonName = Marshal.StringToHGlobalAuto(cn), country = Marshal.StringToHGlobalAuto("RU")};
-            var param = new NATIVE.CertExtensionParam {LbItemKuList = new List<NATIVE.LbItemKu> {new NATIVE.LbItemKu {Value = 0x80}}, KuCrit = true};
+            var param = new NATIVE.CertExtensionParam {LbItemKuList = new List<NATIVE.LbItemKu> {new NATIVE.LbItemKu {Value = ku}}, KuCrit = true};
             if (eku != null)
             {
                 param.LbItemEkuList = new List<NATIVE.LbItemEku> {new NATIVE.LbItemEku {Value = eku}};
@@ -135,6 +135,14 @@ namespace Security.Tests
             Assert.True(extensions.Eku.Critical);
             Assert.Equal(0x80, extensions.Ku.KeyValue);
             Assert.Null(extensions.BscConstraints);
+        }
+
+        [Fact]
+        public void KeyUsageValuesGiveTheirOwnBits()
+        {
+            var ku = NATIVE.KeyUsageValue.DigitalSignature | NATIVE.KeyUsageValue.EncipherOnly | NATIVE.KeyUsageValue.DecipherOnly;
+            var text = OpenSsl($"req -in {Save("ku.pem", Request("Test9 Ku", null, null, (uint) ku))} -noout -text");
+            Assert.Contains("Digital Signature, Encipher Only, Decipher Only", text);
         }
 
         [Fact]

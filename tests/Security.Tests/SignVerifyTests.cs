@@ -52,6 +52,19 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ADocumentWithOneFailingSignatureOfTwoFails()
+        {
+            // MY/self (root not trusted), then MY/user (chain to ROOT) signs it again
+            var self = Path.Combine(_store.Folder, "two-signers.p7s");
+            File.WriteAllBytes(self, Convert.FromBase64String(Sign(_store.SelfSerial, 0).SignedFile));
+            StoreFixture.Run("openssl", $"cms -resign -inform DER -in \"{self}\" -signer \"{Path.Combine(_store.Store, "MY", "user.cer")}\" " +
+                                        $"-inkey \"{Path.Combine(_store.Store, "MY", "user.key")}\" -passin pass:1234 -outform DER -out \"{self}.2\"");
+            var both = Verify(File.ReadAllBytes(self + ".2"));
+            Assert.Contains("<span class='ok'>", both.VerifyResult);
+            Assert.False(both.VerifyStatus);
+        }
+
+        [Fact]
         public void AChangedByteFailsTheSignature()
         {
             var attached = Convert.FromBase64String(Sign(_store.SelfSerial, 0).SignedFile);

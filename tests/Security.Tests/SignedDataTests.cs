@@ -63,6 +63,11 @@ namespace Security.Tests
             Assert.True(CORE.ExportDecodeFile(file, out var outName));
             Assert.Equal(Path.Combine(_store.Folder, "data.txt"), outName);
             Assert.Equal(Data, File.ReadAllBytes(outName));
+            var sig = TempFile("data.sig", signed); // no ".p7s": the signature stays, the data goes beside it
+            Assert.True(CORE.ExportDecodeFile(sig, out outName));
+            Assert.Equal(sig + ".data", outName);
+            Assert.Equal(signed, File.ReadAllBytes(sig));
+            Assert.Equal(Data, File.ReadAllBytes(outName));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
     public class CertificateController : ApiController
     {
         [HttpGet, HttpPost]
-        [Route("GetAllCertificates/{int:id}")]
+        [Route("GetAllCertificates/{id:int}")]
         public async System.Threading.Tasks.Task<LtCertificate> GetAllCertificates(int id)
         {
             return
@@ -25,7 +25,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
         }
 
         [HttpGet, HttpPost]
-        [Route("GetCertBySerial/{id:string}")]
+        [Route("GetCertBySerial/{id}")]
         public async System.Threading.Tasks.Task<LtCertificate> GetCertBySerial(string id)
         {
             return

@@ -25,7 +25,11 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
 				var oLtCert = new LtCertificate();
 
-				var certDataList = request.CertList.Select(sn => oLtCert.GetCertificateExById(sn).X509CertificateNet.GetRawCertData()).ToList();
+				var certDataList = request.CertList.Select(sn => oLtCert.GetCertificateExById(sn)?.X509CertificateNet.GetRawCertData()).ToList();
+				if (certDataList.Contains(null))
+				{
+					return null;
+				}
 
 				byte[] p7m;
 				if(!CORE.ExportEncryptData(request.FileData, certDataList, out p7m))

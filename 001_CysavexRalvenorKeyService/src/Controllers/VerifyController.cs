@@ -27,13 +27,14 @@ namespace Cysavex.RalvenorKeyService.Controllers
             uint certCount;
             var stringPtr = CORE_Static.GetPtr("ROOT");
             //Получаем инфо о сертификате из стора
-            if (!NATIVE.GetCertInfosFromStore(true, stringPtr, ref hCerStore, out certCount))
+            var isStoreRead = NATIVE.GetCertInfosFromStore(true, stringPtr, ref hCerStore, out certCount);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(stringPtr);
+            if (!isStoreRead)
             {
                 EdsException ex = new EdsException();
                 ex.SetBhError();
                 throw ex;
             }
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(stringPtr);
 
             List<CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser.SignInfo> s;
 
@@ -44,18 +45,18 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
             var sb = new System.Text.StringBuilder();
 
-            bool status = false;
+            bool status = s.Count > 0;
             s.ForEach(p =>
             {
                 if (p.GetSIgnatureInfo.VerifyResult == false ||
                     p.GetSIgnatureInfo.VerifyCertificateResult == false)
                 {
                     sb.Append("<div><span class='error'>");
+                    status = false;
                 }
                 else
                 {
                     sb.Append("<div><span class='ok'>");
-                    status = true;
                 }
 
                 p.SigninfoView.ForEach(z =>

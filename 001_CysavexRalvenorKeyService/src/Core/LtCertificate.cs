@@ -181,7 +181,7 @@ namespace Cysavex.RalvenorKeyService.Core
                         if (string.IsNullOrEmpty(info.CertExtensionsInfo.IsSignTool?.SignTool)) continue;
                         if (DateTime.Now < res.X509CertificateNet.NotBefore || DateTime.Now > res.X509CertificateNet.NotAfter) continue;
                         if (res.SubjectInfo.Equals(res.IssuerInfo)) continue;
-                        list.Add(new LtCertificate(res));
+                        list.Add(new LtCertificate(res) { Id = arr.IndexOf(res) });
                     }
                     return list;
                 }

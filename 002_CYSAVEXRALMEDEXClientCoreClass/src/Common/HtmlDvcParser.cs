@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
 using System.Text;
 using CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser;
 
@@ -71,6 +72,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             catch (Exception ex)
             {
                 CORE_Static.Logger(ex);
+                throw;
             }
         }
 
@@ -101,7 +103,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                     {
                         if (p.Header != null)
                         {
-                            sb.Append(string.Format("<td>{0}</td>", p.Header));
+                            sb.Append(string.Format("<td>{0}</td>", WebUtility.HtmlEncode(p.Header)));
                         }
                         if (p.Body != null)
                         {
@@ -110,7 +112,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                                 const int res = 1000;
 
                                 sb.Append(string.Format("<td><font color='#009933'>{0}</font>",
-                                                        CORE_Static.TruncateString(p.Body, res)));
+                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, res))));
 
                                 if (p.HasImage)
                                 {
@@ -124,7 +126,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                                 const int res = 1000;
 
                                 sb.Append(string.Format("<td><font color='#ff0000'>{0}</font>",
-                                                        CORE_Static.TruncateString(p.Body, res)));
+                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, res))));
 
                                 if (p.HasImage)
                                 {
@@ -137,7 +139,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                             {
                                 const int res = 1000;
                                 sb.Append(string.Format("<td>{0}</td>",
-                                                        CORE_Static.TruncateString(p.Body, res)));
+                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, res))));
                             }
                         }
                     }

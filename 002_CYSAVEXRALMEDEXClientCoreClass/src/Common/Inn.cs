@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
@@ -22,7 +23,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
              */
 
             long testInn;
-            if (!long.TryParse(inNstring, out testInn))
+            if (!long.TryParse(inNstring, NumberStyles.None, CultureInfo.InvariantCulture, out testInn))
             {
                 return false;
             }
@@ -107,7 +108,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
         /// <returns></returns>
         public static bool CheckKpp(string kpPstring)
         {
-            var reg = new Regex(@"\d{4}[\dA-Z][\dA-Z]\d{3}");
+            var reg = new Regex(@"^\d{4}[\dA-Z][\dA-Z]\d{3}$");
 
             return reg.IsMatch(kpPstring);
         }
@@ -124,7 +125,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
              */
 
             long testOgrn;
-            if (!long.TryParse(ogrNstring, out testOgrn))
+            if (!long.TryParse(ogrNstring, NumberStyles.None, CultureInfo.InvariantCulture, out testOgrn))
             {
                 return false;
             }

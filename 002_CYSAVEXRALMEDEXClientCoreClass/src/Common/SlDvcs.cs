@@ -349,7 +349,12 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             IntPtr pbNotice = IntPtr.Zero;
             CORE_Static.Logger("CreateDVCSErrorNotice");
             uint len;
-            NATIVE.CreateDVCSErrorNotice((int) pkiFailureInfo, pkiFreeText, "Клиент:", trId, ref pbNotice, out len);
+            if (!NATIVE.CreateDVCSErrorNotice((int) pkiFailureInfo, pkiFreeText, "Клиент:", trId, ref pbNotice, out len))
+            {
+                var myEdsException = new NATIVE.EdsException();
+                myEdsException.SetBhError();
+                throw myEdsException;
+            }
             var byNotice = new byte[len];
             Marshal.Copy(pbNotice, byNotice, 0, (int) len);
             NATIVE.FreePtrMemory(pbNotice);

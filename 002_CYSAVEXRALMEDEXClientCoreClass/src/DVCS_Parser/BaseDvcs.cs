@@ -115,21 +115,20 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
     #endregion
 
     /// <summary>
-    /// True when the service type is 0, which the field comment above marks as an anonymous
-    /// request. Reading OkResult throws if it is null.
+    /// True when the service type is 0, or, as the field comment above says, when there is no
+    /// OkResult and no error.
     /// </summary>
     public bool IsAnonim()
     {
-      return DvcsResponse.OkResult.RequestInfo.ServiceType == 0;
+      return DvcsResponse.OkResult == null ? DvcsResponse.ErrorResult == null : DvcsResponse.OkResult.RequestInfo.ServiceType == 0;
     }
 
     /// <summary>
-    /// Service type -1 marks an error reply; this still reads through OkResult, so OkResult must
-    /// not be null.
+    /// True for a reply that carries an ErrorResult instead of an OkResult, or whose service type is -1.
     /// </summary>
     public bool IsErrorResponse()
     {
-      return DvcsResponse.OkResult.RequestInfo.ServiceType == -1;
+      return DvcsResponse.OkResult == null ? DvcsResponse.ErrorResult != null : DvcsResponse.OkResult.RequestInfo.ServiceType == -1;
     }
 
     public int GetServiceType()

@@ -182,11 +182,12 @@ namespace CYSAVEX.RALMEDEX.ClientCore
         /// <returns></returns> 
         public static Boolean ExportDecodeFile(string fileNameIn, out String fileNameOut)
         {
-            // Replace removes every occurrence of ".p7s" anywhere in the path, not only a trailing
-            // extension. If the name contains no ".p7s", fileNameOut equals fileNameIn and the
-            // extracted data targets the input file's own name. A null fileNameIn throws here,
+            // Only a trailing ".p7s" is removed; a name without it gets ".data" added, so the
+            // extracted data never takes the signed file's own name. A null fileNameIn throws here,
             // before the native call is reached.
-            fileNameOut = fileNameIn.Replace(".p7s", String.Empty);
+            fileNameOut = fileNameIn.EndsWith(".p7s", StringComparison.Ordinal)
+                ? fileNameIn.Substring(0, fileNameIn.Length - ".p7s".Length)
+                : fileNameIn + ".data";
             // This call goes to NATIVE directly rather than through ENGINE, unlike the other
             // members of this class.
             return CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE.GetDataFromSignFile(fileNameIn, fileNameOut);
