@@ -14,13 +14,13 @@ namespace Cysavex.RalvenorKeyService
         public ContextMenuStrip Create()
         {
             var menu = new ContextMenuStrip();
-            var ex = new ToolStripMenuItem
+            var exit = new ToolStripMenuItem
             {
                 Text = @"Выход",
                 Font = new Font(FontFamily.GenericSansSerif, 9, FontStyle.Bold),
                 Image = Resource.exit
             };
-            ex.Click += (sender, args) => Application.Exit();
+            exit.Click += (sender, args) => Application.Exit();
 
             var info = new ToolStripMenuItem
             {
@@ -31,7 +31,7 @@ namespace Cysavex.RalvenorKeyService
             info.Click += (sender, args) => MessageBox.Show("Ralvenor Key Service 2016\nООО \"Компания\"\n000000, г. Город, ул. Примерная, д.1\nт.(000) 000-00-00 E-mail: support@company.example", @"Ralvenor Key Service");
 
             menu.Items.Add(info);
-            menu.Items.Add(ex);
+            menu.Items.Add(exit);
             return menu;
         }
     }

@@ -75,11 +75,11 @@ namespace Cysavex.RalvenorKeyService
             try
             {
                 var config = new StartOptions();
-                var c1 = ConfigurationManager.AppSettings["Path"];
-                config.Urls.Add(string.IsNullOrEmpty(c1) ? DefaultPath : c1);
+                var path = ConfigurationManager.AppSettings["Path"];
+                config.Urls.Add(string.IsNullOrEmpty(path) ? DefaultPath : path);
 
-                var c2 = ConfigurationManager.AppSettings["SslPath"];
-                config.Urls.Add(string.IsNullOrEmpty(c2) ? DefaultSslPath : c2);
+                var sslPath = ConfigurationManager.AppSettings["SslPath"];
+                config.Urls.Add(string.IsNullOrEmpty(sslPath) ? DefaultSslPath : sslPath);
 
                 return config;
             }

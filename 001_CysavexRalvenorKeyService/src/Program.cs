@@ -50,7 +50,7 @@ namespace Cysavex.RalvenorKeyService
         {
             try
             {
-                return Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1 ? true : false;
+                return Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1;
             }
             catch (InvalidOperationException)
             {

@@ -19,8 +19,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 await System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     var cert = new LtCertificate();
-                    var serial = cert.GetCertificateById(id);
-                    return serial;
+                    return cert.GetCertificateById(id);
                 });
         }
 
@@ -32,8 +31,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 await System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     var cert = new LtCertificate();
-                    var serial = cert.GetCertificateById(id);
-                    return serial;
+                    return cert.GetCertificateById(id);
                 });
         }
 
@@ -44,8 +42,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 await System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     var cert = new LtCertificate();
-                    var aslist = cert.GetAllCerts(false);
-                    return aslist;
+                    return cert.GetAllCerts(false);
                 });
         }
 
@@ -56,8 +53,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 await System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     var cert = new LtCertificate();
-                    var aslist = cert.GetAllCerts(true);
-                    return aslist;
+                    return cert.GetAllCerts(true);
                 });
         }
 
@@ -100,8 +96,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
                     var request =
                         JsonConvert.DeserializeObject<PfxRequest>(System.Text.Encoding.UTF8.GetString(req));
-                    var serial = new LtCertificate().GetPfx(request);
-                    return serial;
+                    return new LtCertificate().GetPfx(request);
                 });
         }
     }

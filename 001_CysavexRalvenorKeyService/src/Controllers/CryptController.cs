@@ -14,7 +14,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
 		[HttpGet, HttpPost]
 		public async System.Threading.Tasks.Task<CryptResponse> Encrypt()
 		{
-			var response =  await System.Threading.Tasks.Task.Factory.StartNew(() =>
+			return await System.Threading.Tasks.Task.Factory.StartNew(() =>
 			{
 				var request = Common.GetData<CryptRequest>(Request);
 
@@ -40,14 +40,12 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
 				return new CryptResponse { FileData = p7m, FileName = string.Format("{0}.p7m", request.FileName) };
 			});
-
-			return response;
 		}
 
 		[HttpGet, HttpPost]
 		public async System.Threading.Tasks.Task<CryptResponse> Decrypt()
 		{
-			var response = await System.Threading.Tasks.Task.Factory.StartNew(() =>
+			return await System.Threading.Tasks.Task.Factory.StartNew(() =>
 			{
 				var request = Common.GetData<CryptRequest>(Request);
 
@@ -60,8 +58,6 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
 				return new CryptResponse { FileData = data, FileName = string.Format("{0}", request.FileName).Replace(".p7m", "") };
 			});
-
-			return response;
 		}
     }
 }

@@ -65,25 +65,25 @@ namespace Cysavex.RalvenorKeyService.Controllers
                         {
                             Id = 0,
                             Name = "Цифровая подпись",
-                            Value =  /* Цифровая подпись     */ (0x1u << 7)
+                            Value = (uint)KeyUsageValue.DigitalSignature
                         },
                         new LbItemKu()
                         {
                             Id = 0,
                             Name = "Неотрекаемость",
-                            Value = /* Неотрекаемость       */ (0x1u << 6)
+                            Value = (uint)KeyUsageValue.NonRepudiation
                         },
                         new LbItemKu()
                         {
                             Id = 0,
                             Name = "Шифрование ключа",
-                            Value = /* Шифрование ключей    */ (0x1u << 5)
+                            Value = (uint)KeyUsageValue.KeyEncipherment
                         },
                         new LbItemKu()
                         {
                             Id = 0,
                             Name = "Шифрование данных",
-                            Value = /* Шифрование данных    */ (0x1u << 4)
+                            Value = (uint)KeyUsageValue.DataEncipherment
                         }
                     },
                 };

@@ -30,7 +30,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 if (string.IsNullOrEmpty(request.Serial)) throw new Exception("Серийный номер не может быть пустым!");
                 if (request.FileData == null) throw new Exception("Необходимо выбрать документ для подписи!");
 
-                var file = System.Convert.FromBase64String(request.FileData).ToArray();
+                var file = System.Convert.FromBase64String(request.FileData);
 
                 if (file.Length == 0) throw new Exception("Файл не может быть пустым!");
 
@@ -84,10 +84,10 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
                 byte[] signData;
 
-                bool obj = CORE.ExportSignData(file, cert.X509CertificateNet.GetRawCertData(), null,
+                bool isSigned = CORE.ExportSignData(file, cert.X509CertificateNet.GetRawCertData(), null,
                     comment, flags, out signData, tspUri, isDetached);
 
-                if (!obj)
+                if (!isSigned)
                 {
                     throw new System.Exception("Ошибка при подписи данных!");
                 }

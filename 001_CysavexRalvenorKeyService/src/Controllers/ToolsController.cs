@@ -25,7 +25,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                         CYSAVEX.RALMEDEX.ClientCore.Class.NATIVE.ParseTspResponseInfo info;
                         if (!CORE.ExportTestTspEx(key.Key, out info, "1.2.643.2.2.9", null, true,null))
                         {
-                            return $"Ошибка получения штампа времени!";
+                            return "Ошибка получения штампа времени!";
                         }
                         var cert = info?.TspRespSignInfo?.TspCert;
                         if (cert != null)
@@ -34,11 +34,11 @@ namespace Cysavex.RalvenorKeyService.Controllers
                             return $"Служба работоспособна с {xc.NotBefore}  до {xc.NotAfter}!";
                         }
                         
-                        return $"Ошибка получения штампа времени!";
+                        return "Ошибка получения штампа времени!";
 
                     }
 
-                    return $"Ошибка получения штампа времени!";
+                    return "Ошибка получения штампа времени!";
                 });
         }
 

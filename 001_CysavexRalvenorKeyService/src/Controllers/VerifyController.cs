@@ -23,12 +23,12 @@ namespace Cysavex.RalvenorKeyService.Controllers
 
         public static VerifyResponse GetVerifyResult(byte[] fileData, byte[] dfileData, bool isDetached)
         {
-            var hCerStore = IntPtr.Zero;
+            var hCertStore = IntPtr.Zero;
             uint certCount;
-            var stringPtr = CORE_Static.GetPtr("ROOT");
+            var storeNamePtr = CORE_Static.GetPtr("ROOT");
             //Получаем инфо о сертификате из стора
-            var isStoreRead = NATIVE.GetCertInfosFromStore(true, stringPtr, ref hCerStore, out certCount);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(stringPtr);
+            var isStoreRead = NATIVE.GetCertInfosFromStore(true, storeNamePtr, ref hCertStore, out certCount);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(storeNamePtr);
             if (!isStoreRead)
             {
                 EdsException ex = new EdsException();
@@ -36,17 +36,17 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 throw ex;
             }
 
-            List<CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser.SignInfo> s;
+            List<CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser.SignInfo> signInfos;
 
-            if (!CORE.ExportVerifyEds(fileData, out s, isDetached, dfileData))
+            if (!CORE.ExportVerifyEds(fileData, out signInfos, isDetached, dfileData))
             {
                 throw new Exception("Ошибка при проверке данных!");
             }
 
             var sb = new System.Text.StringBuilder();
 
-            bool status = s.Count > 0;
-            s.ForEach(p =>
+            bool status = signInfos.Count > 0;
+            signInfos.ForEach(p =>
             {
                 if (p.GetSIgnatureInfo.VerifyResult == false ||
                     p.GetSIgnatureInfo.VerifyCertificateResult == false)

@@ -28,7 +28,7 @@ namespace Cysavex.RalvenorKeyService.Controllers
                 byte[] file;
                 try
                 {
-                    file = System.Convert.FromBase64String(request.FileData).ToArray();
+                    file = System.Convert.FromBase64String(request.FileData);
                 }
                 catch
                 {

@@ -129,8 +129,8 @@ namespace Cysavex.RalvenorKeyService.Core
 
             if (!string.IsNullOrEmpty(cert.SubjectInfoCert.UnstructuredName))
             {
-                var a = cert.SubjectInfoCert.UnstructuredName.Split('/');
-                foreach (var item in a)
+                var parts = cert.SubjectInfoCert.UnstructuredName.Split('/');
+                foreach (var item in parts)
                 {
                     if (item.IndexOf("KPP", StringComparison.Ordinal) >= 0 || item.IndexOf("КПП", StringComparison.Ordinal) >= 0)
                     {
@@ -168,12 +168,12 @@ namespace Cysavex.RalvenorKeyService.Core
         {
             try
             {
-                if (!CORE.ExportGetAllCertFromStore(out var arr, "MY")) throw CORE.GetLastErrorEx();
+                if (!CORE.ExportGetAllCertFromStore(out var certs, "MY")) throw CORE.GetLastErrorEx();
                 if (isOnlyQualify)
                 {
                     var list = new List<LtCertificate>();
-                    var a = arr.Where(p => !string.IsNullOrEmpty(p.SubjectInfoCert.Inn)).ToList();
-                    foreach (var res in a)
+                    var withInn = certs.Where(p => !string.IsNullOrEmpty(p.SubjectInfoCert.Inn)).ToList();
+                    foreach (var res in withInn)
                     {
                         if (!ENGINE.CertAnalyse(res.X509CertificateNet.GetRawCertData(), null, CertAnalyseFlags.CheckByQualify, out var info)) continue;
                         if (info == null) continue;
@@ -181,11 +181,11 @@ namespace Cysavex.RalvenorKeyService.Core
                         if (string.IsNullOrEmpty(info.CertExtensionsInfo.IsSignTool?.SignTool)) continue;
                         if (DateTime.Now < res.X509CertificateNet.NotBefore || DateTime.Now > res.X509CertificateNet.NotAfter) continue;
                         if (res.SubjectInfo.Equals(res.IssuerInfo)) continue;
-                        list.Add(new LtCertificate(res) { Id = arr.IndexOf(res) });
+                        list.Add(new LtCertificate(res) { Id = certs.IndexOf(res) });
                     }
                     return list;
                 }
-                return arr.Select((t, i) => new LtCertificate(t) { Id = i }).ToList();
+                return certs.Select((t, i) => new LtCertificate(t) { Id = i }).ToList();
             }
             catch (Exception exception)
             {
@@ -265,16 +265,16 @@ namespace Cysavex.RalvenorKeyService.Core
 
 
         /// <summary>
-        /// Аналогзация сертификата 
+        /// Анализ сертификата 
         /// </summary>
         /// <param name="serialNum">Серийный номер сертификата </param>
         public List<string> AnalyseCert(string serialNum)
         {
             var cert = GetCertificateExById(serialNum);
             if (cert == null) return null;
-            var certInfo = cert.X509CertificateNet.GetRawCertData();
+            var certData = cert.X509CertificateNet.GetRawCertData();
 
-            return ENGINE.AnalyseCert(certInfo,
+            return ENGINE.AnalyseCert(certData,
                 CertAnalyseFlags.CheckByQualify |
                 CertAnalyseFlags.QualifyGreen |
                 CertAnalyseFlags.QualifyYellow, out var reasons)
