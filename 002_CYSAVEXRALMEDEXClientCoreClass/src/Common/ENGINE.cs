@@ -982,14 +982,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             }
         }
 
-        public static bool CreateAtCert(byte[] issuerCert, byte[] holderCert, byte[] serialNum, string role, DateTime fеIssuer,
-            DateTime fеExp, out byte[] userCert)
+        public static bool CreateAtCert(byte[] issuerCert, byte[] holderCert, byte[] serialNum, string role, DateTime notBefore,
+            DateTime notAfter, out byte[] userCert)
         {
             userCert = null;
             var issuer = new NATIVE.IssuerCertInfo(issuerCert, null);
             var roleAttr = new NATIVE.RoleAttr(role);
             var attributes = new NATIVE.AttrCertAttributesInfo(roleAttr);
-            var attrCert = new NATIVE.AttributeCertInfo(holderCert, serialNum, fеIssuer, fеExp, attributes,
+            var attrCert = new NATIVE.AttributeCertInfo(holderCert, serialNum, notBefore, notAfter, attributes,
                 new NATIVE.AttrCertExtensions(0));
             try
             {

@@ -656,16 +656,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore
         /// <param name="holderCert">Сертификат владельца</param> 
         /// <param name="serialNum">Серийный номер атрибутного сертификата</param> 
         /// <param name="role">Роль владельца атрибутного сертификата в виде OID</param> 
-        /// <param name="fеIssuer">Дата выпуска сертификата</param> 
-        /// <param name="fеExp">Срок действия сертификата. Не должен превышать срок действия сертификата издателя</param> 
+        /// <param name="notBefore">Дата выпуска сертификата</param> 
+        /// <param name="notAfter">Срок действия сертификата. Не должен превышать срок действия сертификата издателя</param> 
         /// <param name="userCert">Атрибутный сертификат пользователя</param> 
         /// <returns></returns> 
-        public static Boolean ExportCreateAtCert(byte[] issuerCert, byte[] holderCert, byte[] serialNum, String role, DateTime fеIssuer,
-            DateTime fеExp, out byte[] userCert)
+        public static Boolean ExportCreateAtCert(byte[] issuerCert, byte[] holderCert, byte[] serialNum, String role, DateTime notBefore,
+            DateTime notAfter, out byte[] userCert)
         {
-            // Per the parameter doc, fеExp should not exceed the issuer certificate's validity.
+            // Per the parameter doc, notAfter should not exceed the issuer certificate's validity.
             // This wrapper does not check it.
-            return CYSAVEX.RALMEDEX.ClientCore.Class.Common.ENGINE.CreateAtCert(issuerCert, holderCert, serialNum, role, fеIssuer, fеExp, out userCert);
+            return CYSAVEX.RALMEDEX.ClientCore.Class.Common.ENGINE.CreateAtCert(issuerCert, holderCert, serialNum, role, notBefore, notAfter, out userCert);
         }
 
         /// <summary>
@@ -864,11 +864,11 @@ namespace CYSAVEX.RALMEDEX.ClientCore
         }
 
 
-        public static bool ExportCheckQualify(byte[] data, out Tuple<bool,string> result, List<X509Certificate2> сertStore = null)
+        public static bool ExportCheckQualify(byte[] data, out Tuple<bool,string> result, List<X509Certificate2> certStore = null)
         {
-            // The Tuple pairs the verdict with a text message. A null сertStore is forwarded as
+            // The Tuple pairs the verdict with a text message. A null certStore is forwarded as
             // is.
-            return CYSAVEX.RALMEDEX.ClientCore.Class.Common.ENGINE.CheckQualify(data,out result, сertStore);
+            return CYSAVEX.RALMEDEX.ClientCore.Class.Common.ENGINE.CheckQualify(data,out result, certStore);
         }
 
 
