@@ -5,9 +5,6 @@ using CYSAVEX.RALMEDEX.ClientCore.Class.Common;
 using System.Security.Cryptography.X509Certificates;
 using CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser;
 using System.Net;
-using Microsoft.JScript;
-using System.Numerics;
-using System.Security.Cryptography;
 
 
 namespace CYSAVEX.RALMEDEX.ClientCore
