@@ -42,10 +42,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // Joins the two 32-bit FILETIME halves into 100-ns ticks since 1601 UTC; High 1,
                 // Low 0 gives 4294967296. A value out of the FILETIME range makes FromFileTimeUtc
                 // throw.
-                var dateTimeUInt = ((long)certificateExtendedInfoStruct.effectiveDate.HighDateTime << 32) + certificateExtendedInfoStruct.effectiveDate.LowDateTime;
-                EffectiveDate = DateTime.FromFileTimeUtc(dateTimeUInt);
-                dateTimeUInt = ((long)certificateExtendedInfoStruct.expiryDate.HighDateTime << 32) + certificateExtendedInfoStruct.expiryDate.LowDateTime;
-                ExpiryDate = DateTime.FromFileTimeUtc(dateTimeUInt);
+                var fileTimeTicks = ((long)certificateExtendedInfoStruct.effectiveDate.HighDateTime << 32) + certificateExtendedInfoStruct.effectiveDate.LowDateTime;
+                EffectiveDate = DateTime.FromFileTimeUtc(fileTimeTicks);
+                fileTimeTicks = ((long)certificateExtendedInfoStruct.expiryDate.HighDateTime << 32) + certificateExtendedInfoStruct.expiryDate.LowDateTime;
+                ExpiryDate = DateTime.FromFileTimeUtc(fileTimeTicks);
                 if (certificateExtendedInfoStruct.keyAlgOid != IntPtr.Zero)
                 {
                     KeyAlgOid = Marshal.PtrToStringAnsi(certificateExtendedInfoStruct.keyAlgOid);

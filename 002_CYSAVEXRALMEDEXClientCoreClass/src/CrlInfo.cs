@@ -21,10 +21,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     IsuerInfo = new CertRdn(certRdnStruct);
                 }
                 // Both CRL dates are UTC, built from FILETIME halves.
-                var dateTimeUInt = ((long)crlInfoStruct.effectiveDate.HighDateTime << 32) + crlInfoStruct.effectiveDate.LowDateTime;
-                EffectiveDate = DateTime.FromFileTimeUtc(dateTimeUInt);
-                dateTimeUInt = ((long)crlInfoStruct.expiryDate.HighDateTime << 32) + crlInfoStruct.expiryDate.LowDateTime;
-                ExpiryDate = DateTime.FromFileTimeUtc(dateTimeUInt);
+                var fileTimeTicks = ((long)crlInfoStruct.effectiveDate.HighDateTime << 32) + crlInfoStruct.effectiveDate.LowDateTime;
+                EffectiveDate = DateTime.FromFileTimeUtc(fileTimeTicks);
+                fileTimeTicks = ((long)crlInfoStruct.expiryDate.HighDateTime << 32) + crlInfoStruct.expiryDate.LowDateTime;
+                ExpiryDate = DateTime.FromFileTimeUtc(fileTimeTicks);
                 if (crlInfoStruct.revokedCertificateCount != 0 && crlInfoStruct.revokedCertificate != IntPtr.Zero)
                 {
                     RevokedCertificateList = new List<RevokedCertificate>();

@@ -144,10 +144,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // into bits 32..63 and the low word is added unsigned, so a low word above
                 // 0x7FFFFFFF never turns the total negative. Example: High=0x01D00000,
                 // Low=0x80000000 gives 0x01D0000080000000 ticks of 100 ns since 1601-01-01 UTC.
-                Int64 temp1 = ((Int64)certRevInfoStruct.ftRevokationDate.HighDateTime << 32) + certRevInfoStruct.ftRevokationDate.LowDateTime;
+                Int64 revokationFileTime = ((Int64)certRevInfoStruct.ftRevokationDate.HighDateTime << 32) + certRevInfoStruct.ftRevokationDate.LowDateTime;
                 // The value is read as UTC, so RevokationDate has DateTimeKind.Utc; convert to
                 // local time only for display.
-                RevokationDate = DateTime.FromFileTimeUtc(temp1);
+                RevokationDate = DateTime.FromFileTimeUtc(revokationFileTime);
 
                 // The native reason is cast to int first and then to RevReason, so any number
                 // outside the listed members falls to the default text instead of throwing.

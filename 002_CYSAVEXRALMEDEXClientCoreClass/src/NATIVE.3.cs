@@ -276,16 +276,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
                 // When no algorithms are reported, the method returns after filling Containers,
                 // and the algorithm lists keep their initial state.
-                int cMasAlgInfo = (int)provParam.algCount;
-                if (cMasAlgInfo == 0)
+                int algInfoCount = (int)provParam.algCount;
+                if (algInfoCount == 0)
                 {
                     return;
                 }
 
-                IntPtr[] algInfoPtrList = new IntPtr[cMasAlgInfo];
-                Marshal.Copy(provParam.algInfo, algInfoPtrList, 0, cMasAlgInfo);
+                IntPtr[] algInfoPtrList = new IntPtr[algInfoCount];
+                Marshal.Copy(provParam.algInfo, algInfoPtrList, 0, algInfoCount);
 
-                for (int i = 0; i < cMasAlgInfo; i++)
+                for (int i = 0; i < algInfoCount; i++)
                 {
                     // Each slot in algInfo points to a separate CpAlgInfo structure, so every
                     // entry needs its own PtrToStructure call.
@@ -549,16 +549,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
                 if (IntPtr.Zero != certExStruct.subjectSignTool)
                 {
-                    SubjectSignTool ssTool =
+                    SubjectSignTool subjectSignToolStruct =
                         (SubjectSignTool)Marshal.PtrToStructure(certExStruct.subjectSignTool, typeof(SubjectSignTool));
-                    SubSignTool = new SubjectSignToolClass(ssTool);
+                    SubSignTool = new SubjectSignToolClass(subjectSignToolStruct);
                 }
 
                 if (IntPtr.Zero != certExStruct.issuerSignTool)
                 {
-                    IssuerSignTool isTool =
+                    IssuerSignTool issuerSignToolStruct =
                         (IssuerSignTool)Marshal.PtrToStructure(certExStruct.issuerSignTool, typeof(IssuerSignTool));
-                    IsSignTool = new IssuerSignToolClass(isTool);
+                    IsSignTool = new IssuerSignToolClass(issuerSignToolStruct);
                 }
 
                 if (IntPtr.Zero != certExStruct.subjectAltName)
@@ -669,15 +669,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // count of 0, it is an empty list.
                 if (IntPtr.Zero != ekuStruct.enhancedValue)
                 {
-                    var enhencedPtr = new IntPtr[ekuStruct.enhancedCount];
-                    Marshal.Copy(ekuStruct.enhancedValue, enhencedPtr, 0, (int)ekuStruct.enhancedCount);
+                    var enhancedPtrs = new IntPtr[ekuStruct.enhancedCount];
+                    Marshal.Copy(ekuStruct.enhancedValue, enhancedPtrs, 0, (int)ekuStruct.enhancedCount);
 
                     EnhancedValue = new List<string>();
                     for (int i = 0; i < ekuStruct.enhancedCount; i++)
                     {
                         // Values are read as ANSI strings, while most other strings here go
                         // through CORE_Static.PtrToStringAuto.
-                        EnhancedValue.Add(Marshal.PtrToStringAnsi(enhencedPtr[i]));
+                        EnhancedValue.Add(Marshal.PtrToStringAnsi(enhancedPtrs[i]));
                     }
                 }
 
@@ -750,7 +750,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 RevokationDate = DateTime.FromFileTimeUtc(fileTime);
 
                 // The reason code is kept as a raw integer.
-                RevokeReason = ((int)certRevokeInfo.revokeReason);
+                RevokeReason = (int)certRevokeInfo.revokeReason;
 
                 // PassPhrase and Comment are null when their pointers are zero.
                 if (certRevokeInfo.passPhrase != IntPtr.Zero)

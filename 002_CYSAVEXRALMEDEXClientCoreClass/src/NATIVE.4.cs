@@ -24,16 +24,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 				// A null list leaves statusStringCount at zero and statusString at IntPtr.Zero, so
 				// the native side sees an empty status text list.
 				this.statusStringCount = statusString.Count;
-				IntPtr[] ptBlob = new IntPtr[this.statusStringCount];
+				IntPtr[] statusStringPtrs = new IntPtr[this.statusStringCount];
 				for (int i = 0; i < this.statusStringCount; i++)
 				{
-					ptBlob[i] = CORE_Static.GetPtr(statusString[i]);
+					statusStringPtrs[i] = CORE_Static.GetPtr(statusString[i]);
 				}
 				// Allocates one pointer-sized slot per string (8 bytes each in a 64-bit process),
 				// so the block is a packed array of pointers that the native side walks using
 				// statusStringCount.
-				this.statusString = Marshal.AllocHGlobal(Marshal.SizeOf(this.statusString) * ptBlob.Length);
-				Marshal.Copy(ptBlob, 0, this.statusString, ptBlob.Length);
+				this.statusString = Marshal.AllocHGlobal(Marshal.SizeOf(this.statusString) * statusStringPtrs.Length);
+				Marshal.Copy(statusStringPtrs, 0, this.statusString, statusStringPtrs.Length);
 			}
 
 		}
@@ -84,37 +84,37 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
 			    // ToFileTime converts local time to UTC ticks counted from 1601; a date before
 			    // 1601 throws ArgumentOutOfRangeException.
-			    long effDt = effectiveDate.ToFileTime();
+			    long effectiveFileTime = effectiveDate.ToFileTime();
 				this.effectiveDate = new Filetime();
 				// A FILETIME is split into two unsigned 32-bit halves. For example,
 				// 0x01D5_2A3B_4C5D_6E7F gives LowDateTime 0x4C5D6E7F and HighDateTime 0x01D52A3B.
-				this.effectiveDate.LowDateTime = (uint)(effDt & 0x0ffffffff);
-				this.effectiveDate.HighDateTime = (uint)(effDt >> 32);
+				this.effectiveDate.LowDateTime = (uint)(effectiveFileTime & 0x0ffffffff);
+				this.effectiveDate.HighDateTime = (uint)(effectiveFileTime >> 32);
 
-				long expDt = expiryDate.ToFileTime();
+				long expiryFileTime = expiryDate.ToFileTime();
 				this.expiryDate = new Filetime();
-				this.expiryDate.LowDateTime = (uint)(expDt & 0x0ffffffff);
-				this.expiryDate.HighDateTime = (uint)(expDt >> 32);
+				this.expiryDate.LowDateTime = (uint)(expiryFileTime & 0x0ffffffff);
+				this.expiryDate.HighDateTime = (uint)(expiryFileTime >> 32);
 
 				// An empty list leaves the count at zero and the pointer at IntPtr.Zero. A null
 				// list throws NullReferenceException here, before any allocation.
 				if (revokedCertInfo.Count != 0)
 				{
 					this.revokedCertificateCount = revokedCertInfo.Count;
-					IntPtr[] ptBlob = new IntPtr[revokedCertInfo.Count];
+					IntPtr[] revokedCertPtrs = new IntPtr[revokedCertInfo.Count];
 					for (int i = 0; i < revokedCertInfo.Count; i++)
 					{
-						ptBlob[i] = Marshal.AllocHGlobal(Marshal.SizeOf(revokedCertInfo[i]));
+						revokedCertPtrs[i] = Marshal.AllocHGlobal(Marshal.SizeOf(revokedCertInfo[i]));
 						// fDeleteOld is false because the target block is fresh memory with no
 						// earlier structure to release.
-						Marshal.StructureToPtr(revokedCertInfo[i], ptBlob[i], false);
+						Marshal.StructureToPtr(revokedCertInfo[i], revokedCertPtrs[i], false);
 					}
 
 					// Two levels of allocation: each revoked entry gets its own block, and this
 					// block holds the array of those pointers. Dispose frees both levels, inner
 					// blocks first.
-					this.revokedCertificate = Marshal.AllocHGlobal(Marshal.SizeOf(this.revokedCertificate) * ptBlob.Length);
-					Marshal.Copy(ptBlob, 0, this.revokedCertificate, ptBlob.Length);
+					this.revokedCertificate = Marshal.AllocHGlobal(Marshal.SizeOf(this.revokedCertificate) * revokedCertPtrs.Length);
+					Marshal.Copy(revokedCertPtrs, 0, this.revokedCertificate, revokedCertPtrs.Length);
 				}
                 if (crlExtensions.HasValue)
                 {
@@ -158,7 +158,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 			public IntPtr sOAIdentifier;
 			public IntPtr notInterpretedCertExts;
 			/// <summary>
-			/// This is the byte length of the notInterpretedCertExts block.
+			/// This is the number of pointers in the notInterpretedCertExts block.
 			/// </summary>
 			public uint notIntExtSize;
 
@@ -426,15 +426,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 				if (authAccessDestription.Count != 0)
 				{
 					this.destrCount = (uint)authAccessDestription.Count;
-					IntPtr[] ptBlob = new IntPtr[this.destrCount];
+					IntPtr[] descriptionPtrs = new IntPtr[this.destrCount];
 					for (int i = 0; i < this.destrCount; i++)
 					{
-						ptBlob[i] = Marshal.AllocHGlobal(Marshal.SizeOf(authAccessDestription[i]));
-						Marshal.StructureToPtr(authAccessDestription[i], ptBlob[i], false);
+						descriptionPtrs[i] = Marshal.AllocHGlobal(Marshal.SizeOf(authAccessDestription[i]));
+						Marshal.StructureToPtr(authAccessDestription[i], descriptionPtrs[i], false);
 					}
 
-					this.accessDestr = Marshal.AllocHGlobal(Marshal.SizeOf(this.accessDestr) * ptBlob.Length);
-					Marshal.Copy(ptBlob, 0, this.accessDestr, ptBlob.Length);
+					this.accessDestr = Marshal.AllocHGlobal(Marshal.SizeOf(this.accessDestr) * descriptionPtrs.Length);
+					Marshal.Copy(descriptionPtrs, 0, this.accessDestr, descriptionPtrs.Length);
 					this.fCritical = fCritical;
 				}
 			}
@@ -447,9 +447,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 			{
                 if (IntPtr.Zero != this.accessDestr)
                 {
-                    IntPtr[] ptBlob = new IntPtr[this.destrCount];
-                    Marshal.Copy(this.accessDestr, ptBlob, 0, (int)this.destrCount);
-                    foreach (var ptr in ptBlob)
+                    IntPtr[] descriptionPtrs = new IntPtr[this.destrCount];
+                    Marshal.Copy(this.accessDestr, descriptionPtrs, 0, (int)this.destrCount);
+                    foreach (var ptr in descriptionPtrs)
                         Marshal.FreeHGlobal(ptr);
                     Marshal.FreeHGlobal(this.accessDestr);
                 }
@@ -507,15 +507,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 				if (crlPoints.Count != 0)
 				{
 					this.pointsCount = (uint)crlPoints.Count;
-					IntPtr[] ptBlob = new IntPtr[this.pointsCount];
+					IntPtr[] distrPointPtrs = new IntPtr[this.pointsCount];
 					for (int i = 0; i < this.pointsCount; i++)
 					{
-						ptBlob[i] = Marshal.AllocHGlobal(Marshal.SizeOf(crlPoints[i]));
-						Marshal.StructureToPtr(crlPoints[i], ptBlob[i], false);
+						distrPointPtrs[i] = Marshal.AllocHGlobal(Marshal.SizeOf(crlPoints[i]));
+						Marshal.StructureToPtr(crlPoints[i], distrPointPtrs[i], false);
 					}
 
-					this.distrPoint = Marshal.AllocHGlobal(Marshal.SizeOf(this.distrPoint) * ptBlob.Length);
-					Marshal.Copy(ptBlob, 0, this.distrPoint, ptBlob.Length);
+					this.distrPoint = Marshal.AllocHGlobal(Marshal.SizeOf(this.distrPoint) * distrPointPtrs.Length);
+					Marshal.Copy(distrPointPtrs, 0, this.distrPoint, distrPointPtrs.Length);
 				}
 				// The critical flag is set even when there are no points, unlike AuthInfoAccess.
 				this.fCritical = fCritical;
@@ -745,15 +745,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 					this.serialNumber = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(byte)) * serialNumber.Length);
 					Marshal.Copy(serialNumber, 0, this.serialNumber, serialNumber.Length);
 				}
-				long num = notBefore.ToFileTime();
+				long notBeforeFileTime = notBefore.ToFileTime();
 				this.notBefore = new Filetime();
-				this.notBefore.LowDateTime = (uint)(num & 0x0ffffffff);
-				this.notBefore.HighDateTime = (uint)(num >> 32);
+				this.notBefore.LowDateTime = (uint)(notBeforeFileTime & 0x0ffffffff);
+				this.notBefore.HighDateTime = (uint)(notBeforeFileTime >> 32);
 
-				long num2 = notAfter.ToFileTime();
+				long notAfterFileTime = notAfter.ToFileTime();
 				this.notAfter = new Filetime();
-				this.notAfter.LowDateTime = (uint)(num2 & 0x0ffffffff);
-				this.notAfter.HighDateTime = (uint)(num2 >> 32);
+				this.notAfter.LowDateTime = (uint)(notAfterFileTime & 0x0ffffffff);
+				this.notAfter.HighDateTime = (uint)(notAfterFileTime >> 32);
 
 				this.attrCertAtributes = attrCertAtributes;
 				this.attrCertExtensions = attrCertExtensions;
@@ -812,9 +812,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 				// Unlike the other date fields in this file, this uses ToFileTimeUtc. A DateTime
 				// of kind Unspecified is therefore treated as already being UTC rather than local
 				// time.
-				long num = revokationDate.ToFileTimeUtc();
-				this.revokationDate.LowDateTime = (uint)(num & 0x0ffffffff);
-				this.revokationDate.HighDateTime = (uint)(num >> 32);
+				long revokationFileTime = revokationDate.ToFileTimeUtc();
+				this.revokationDate.LowDateTime = (uint)(revokationFileTime & 0x0ffffffff);
+				this.revokationDate.HighDateTime = (uint)(revokationFileTime >> 32);
 
 				// The cast reinterprets the bits, so a negative reason becomes a large unsigned
 				// value. For example, -1 becomes 0xFFFFFFFF.

@@ -25,50 +25,50 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     this.emailsCount = (uint)emails.Count;
                     // The pointers are gathered in a managed array first and then copied in one
                     // step into a single unmanaged block of count pointer-sized slots.
-                    IntPtr[] tmp = new IntPtr[this.emailsCount];
+                    IntPtr[] emailPtrs = new IntPtr[this.emailsCount];
                     for (int i = 0; i < this.emailsCount; i++)
                     {
-                        tmp[i] = emails[i].GetPtr();
+                        emailPtrs[i] = emails[i].GetPtr();
                     }
                     // Marshal.SizeOf on an IntPtr field gives the pointer size, 4 or 8 bytes, so
                     // three emails take 12 or 24 bytes.
-                    this.emails = Marshal.AllocHGlobal(Marshal.SizeOf(this.emails) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.emails, tmp.Length);
+                    this.emails = Marshal.AllocHGlobal(Marshal.SizeOf(this.emails) * emailPtrs.Length);
+                    Marshal.Copy(emailPtrs, 0, this.emails, emailPtrs.Length);
                 }
                 if (iPAddresses != null && iPAddresses.Count > 0)
                 {
                     this.iPAddressesCount = (uint)iPAddresses.Count;
-                    IntPtr[] tmp = new IntPtr[this.iPAddressesCount];
+                    IntPtr[] ipAddressPtrs = new IntPtr[this.iPAddressesCount];
                     for (int i = 0; i < this.iPAddressesCount; i++)
                     {
-                        tmp[i] = iPAddresses[i].GetPtr();
+                        ipAddressPtrs[i] = iPAddresses[i].GetPtr();
                     }
-                    this.iPAddresses = Marshal.AllocHGlobal(Marshal.SizeOf(this.iPAddresses) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.iPAddresses, tmp.Length);
+                    this.iPAddresses = Marshal.AllocHGlobal(Marshal.SizeOf(this.iPAddresses) * ipAddressPtrs.Length);
+                    Marshal.Copy(ipAddressPtrs, 0, this.iPAddresses, ipAddressPtrs.Length);
                 }
 
                 if (dNsNames != null && dNsNames.Count > 0)
                 {
                     this.dNSNamesCount = (uint)dNsNames.Count;
-                    IntPtr[] tmp = new IntPtr[this.dNSNamesCount];
+                    IntPtr[] dnsNamePtrs = new IntPtr[this.dNSNamesCount];
                     for (int i = 0; i < this.dNSNamesCount; i++)
                     {
-                        tmp[i] = dNsNames[i].GetPtr();
+                        dnsNamePtrs[i] = dNsNames[i].GetPtr();
                     }
-                    this.dNSNames = Marshal.AllocHGlobal(Marshal.SizeOf(this.dNSNames) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.dNSNames, tmp.Length);
+                    this.dNSNames = Marshal.AllocHGlobal(Marshal.SizeOf(this.dNSNames) * dnsNamePtrs.Length);
+                    Marshal.Copy(dnsNamePtrs, 0, this.dNSNames, dnsNamePtrs.Length);
                 }
                 if (urIs != null && urIs.Count > 0)
                 {
                     this.URIsCount = (uint)urIs.Count;
-                    IntPtr[] tmp = new IntPtr[this.URIsCount];
+                    IntPtr[] uriPtrs = new IntPtr[this.URIsCount];
                     for (int i = 0; i < this.URIsCount; i++)
                     {
-                        tmp[i] = urIs[i].GetPtr();
+                        uriPtrs[i] = urIs[i].GetPtr();
                     }
 
-                    this.URIs = Marshal.AllocHGlobal(Marshal.SizeOf(this.URIs) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.URIs, tmp.Length);
+                    this.URIs = Marshal.AllocHGlobal(Marshal.SizeOf(this.URIs) * uriPtrs.Length);
+                    Marshal.Copy(uriPtrs, 0, this.URIs, uriPtrs.Length);
                 }
                 // The RDN structure is marshaled by value into its own block; only that block is
                 // released in Dispose.
@@ -90,14 +90,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     // The counts written by the constructor are used to read back the pointer
                     // lists, so they must stay in step with the blocks.
-                    var arr = new IntPtr[emailsCount];
-                    Marshal.Copy(this.emails, arr, 0, (int)emailsCount);
+                    var emailPtrs = new IntPtr[emailsCount];
+                    Marshal.Copy(this.emails, emailPtrs, 0, (int)emailsCount);
                     for (int i = 0; i < emailsCount; i++)
                     {
                         // Zero entries are skipped, so a list may hold unset slots.
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != emailPtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(emailPtrs[i]);
                         }
                     }
 
@@ -105,26 +105,26 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 }
                 if (IntPtr.Zero != this.iPAddresses)
                 {
-                    var arr = new IntPtr[iPAddressesCount];
-                    Marshal.Copy(this.iPAddresses, arr, 0, (int)iPAddressesCount);
+                    var ipAddressPtrs = new IntPtr[iPAddressesCount];
+                    Marshal.Copy(this.iPAddresses, ipAddressPtrs, 0, (int)iPAddressesCount);
                     for (int i = 0; i < iPAddressesCount; i++)
                     {
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != ipAddressPtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(ipAddressPtrs[i]);
                         }
                     }
                     Marshal.FreeHGlobal(this.iPAddresses);
                 }
                 if (IntPtr.Zero != this.dNSNames)
                 {
-                    var arr = new IntPtr[dNSNamesCount];
-                    Marshal.Copy(this.dNSNames, arr, 0, (int)dNSNamesCount);
+                    var dnsNamePtrs = new IntPtr[dNSNamesCount];
+                    Marshal.Copy(this.dNSNames, dnsNamePtrs, 0, (int)dNSNamesCount);
                     for (int i = 0; i < dNSNamesCount; i++)
                     {
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != dnsNamePtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(dnsNamePtrs[i]);
                         }
                     }
 
@@ -132,13 +132,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 }
                 if (IntPtr.Zero != this.URIs)
                 {
-                    var arr = new IntPtr[URIsCount];
-                    Marshal.Copy(this.URIs, arr, 0, (int)URIsCount);
+                    var uriPtrs = new IntPtr[URIsCount];
+                    Marshal.Copy(this.URIs, uriPtrs, 0, (int)URIsCount);
                     for (int i = 0; i < URIsCount; i++)
                     {
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != uriPtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(uriPtrs[i]);
                         }
                     }
 
@@ -232,13 +232,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             {
                 if (IntPtr.Zero != this.mappingComponents)
                 {
-                    var arr = new IntPtr[count];
-                    Marshal.Copy(this.mappingComponents, arr, 0, (int)count);
+                    var componentPtrs = new IntPtr[count];
+                    Marshal.Copy(this.mappingComponents, componentPtrs, 0, (int)count);
                     for (int i = 0; i < count; i++)
                     {
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != componentPtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(componentPtrs[i]);
                         }
                     }
                     Marshal.FreeHGlobal(this.mappingComponents);
@@ -483,9 +483,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     // The full name owns its own unmanaged lists; the copy placed in the block
                     // below holds the same pointers.
-                    var tmp = new DistrPointFullName(urls, crlNames);
-                    this.fullName = Marshal.AllocHGlobal(Marshal.SizeOf(tmp));
-                    Marshal.StructureToPtr(tmp, this.fullName, false);
+                    var fullNameStruct = new DistrPointFullName(urls, crlNames);
+                    this.fullName = Marshal.AllocHGlobal(Marshal.SizeOf(fullNameStruct));
+                    Marshal.StructureToPtr(fullNameStruct, this.fullName, false);
                 }
                 if (nameRelative != null)
                 {
@@ -526,28 +526,28 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 if (urls.Count != 0)
                 {
                     this.urlsCount = (uint)urls.Count;
-                    IntPtr[] tmp = new IntPtr[this.urlsCount];
+                    IntPtr[] urlPtrs = new IntPtr[this.urlsCount];
                     for (int i = 0; i < this.urlsCount; i++)
                     {
-                        tmp[i] = urls[i].GetPtr();
+                        urlPtrs[i] = urls[i].GetPtr();
                     }
-                    this.urls = Marshal.AllocHGlobal(Marshal.SizeOf(this.urls) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.urls, tmp.Length);
+                    this.urls = Marshal.AllocHGlobal(Marshal.SizeOf(this.urls) * urlPtrs.Length);
+                    Marshal.Copy(urlPtrs, 0, this.urls, urlPtrs.Length);
                 }
                 if (crlNames.Count != 0)
                 {
                     this.nameCount = (uint)crlNames.Count;
-                    IntPtr[] tmp = new IntPtr[this.nameCount];
+                    IntPtr[] namePtrs = new IntPtr[this.nameCount];
                     for (int i = 0; i < this.nameCount; i++)
                     {
                         // Each RDN is marshaled by value into its own block; the pointer array
                         // collects those blocks.
                         var name = new CertRdnStruct(crlNames[i]);
-                        tmp[i] = Marshal.AllocHGlobal(Marshal.SizeOf(name));
-                        Marshal.StructureToPtr(name,tmp[i], false);
+                        namePtrs[i] = Marshal.AllocHGlobal(Marshal.SizeOf(name));
+                        Marshal.StructureToPtr(name,namePtrs[i], false);
                     }
-                    this.crlNames = Marshal.AllocHGlobal(Marshal.SizeOf(this.crlNames) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.crlNames, tmp.Length);
+                    this.crlNames = Marshal.AllocHGlobal(Marshal.SizeOf(this.crlNames) * namePtrs.Length);
+                    Marshal.Copy(namePtrs, 0, this.crlNames, namePtrs.Length);
                 }
             }
 
@@ -559,26 +559,26 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             {
                 if (IntPtr.Zero != this.urls)
                 {
-                    var arr = new IntPtr[urlsCount];
-                    Marshal.Copy(this.urls, arr, 0, (int)urlsCount);
+                    var urlPtrs = new IntPtr[urlsCount];
+                    Marshal.Copy(this.urls, urlPtrs, 0, (int)urlsCount);
                     for (int i = 0; i < urlsCount; i++)
                     {
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != urlPtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(urlPtrs[i]);
                         }
                     }
                     Marshal.FreeHGlobal(this.urls);
                 }
                 if (IntPtr.Zero != this.crlNames)
                 {
-                    var arr = new IntPtr[nameCount];
-                    Marshal.Copy(this.crlNames, arr, 0, (int)nameCount);
+                    var namePtrs = new IntPtr[nameCount];
+                    Marshal.Copy(this.crlNames, namePtrs, 0, (int)nameCount);
                     for (int i = 0; i < nameCount; i++)
                     {
-                        if (IntPtr.Zero != arr[i])
+                        if (IntPtr.Zero != namePtrs[i])
                         {
-                            Marshal.FreeHGlobal(arr[i]);
+                            Marshal.FreeHGlobal(namePtrs[i]);
                         }
                     }
                     Marshal.FreeHGlobal(this.crlNames);
@@ -766,51 +766,51 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // The native block is copied into a managed CertificateExtendedInfo before
                 // FreeCertExtInfo is called, so it must not be read through ptr after the next
                 // line.
-                CertificateExtendedInfo formatSignerCertInfo = new CertificateExtendedInfo((CertificateExtendedInfoStruct)Marshal.PtrToStructure(ptr, typeof(CertificateExtendedInfoStruct)));
+                CertificateExtendedInfo certInfo = new CertificateExtendedInfo((CertificateExtendedInfoStruct)Marshal.PtrToStructure(ptr, typeof(CertificateExtendedInfoStruct)));
 
                 // After this call ptr no longer refers to a live native block; passing it by ref
                 // lets the native side update the caller's handle.
                 NATIVE.FreeCertExtInfo(ref ptr);
 
-                this.X509CertificateNet = new X509Certificate2(formatSignerCertInfo.CertEncode);
+                this.X509CertificateNet = new X509Certificate2(certInfo.CertEncode);
 
-                this.ParseCertificate(formatSignerCertInfo);
+                this.ParseCertificate(certInfo);
             }
 
-            private void ParseCertificate(CertificateExtendedInfo formatSignerCertInfo)
+            private void ParseCertificate(CertificateExtendedInfo certInfo)
             {
-                IssuerInfoCert = formatSignerCertInfo.IssuerInfo;
-                SubjectInfoCert = formatSignerCertInfo.SubjectInfo;
+                IssuerInfoCert = certInfo.IssuerInfo;
+                SubjectInfoCert = certInfo.SubjectInfo;
                 this.SubjectInfo = string.Format("{0}",
-                                                 GetCertRdNoStr(formatSignerCertInfo.SubjectInfo, " "));
+                                                 GetCertRdNoStr(certInfo.SubjectInfo, " "));
                 this.IssuerInfo = string.Format("{0}",
-                                                GetCertRdNoStr(formatSignerCertInfo.IssuerInfo, " "));
+                                                GetCertRdNoStr(certInfo.IssuerInfo, " "));
                 // The period line ends with a newline and uses long date and time formats of the
                 // current culture.
-                this.Time = string.Format("Время действия: с {0} по {1}\n", CreateTimeStr(formatSignerCertInfo.EffectiveDate), CreateTimeStr(formatSignerCertInfo.ExpiryDate));
+                this.Time = string.Format("Время действия: с {0} по {1}\n", CreateTimeStr(certInfo.EffectiveDate), CreateTimeStr(certInfo.ExpiryDate));
 
-                this.SerialNumber = formatSignerCertInfo.SerialNumber;
+                this.SerialNumber = certInfo.SerialNumber;
 
-                this.CertSignAlgOidName = formatSignerCertInfo.CertSignAlgOid.GetNameByOid();
-                this.KeyAlgOidName = formatSignerCertInfo.KeyAlgOid.GetNameByOid();
+                this.CertSignAlgOidName = certInfo.CertSignAlgOid.GetNameByOid();
+                this.KeyAlgOidName = certInfo.KeyAlgOid.GetNameByOid();
                 // BitConverter gives "0A-1B-2C"; removing the dashes leaves "0A1B2C", two
                 // upper-case hex digits per byte.
-                this.PublicKey = BitConverter.ToString(formatSignerCertInfo.PublicKey).Replace("-", string.Empty);
+                this.PublicKey = BitConverter.ToString(certInfo.PublicKey).Replace("-", string.Empty);
 
-                this.SuCommonName = formatSignerCertInfo.SubjectInfo.CommonName;
-                this.SuCountry = formatSignerCertInfo.SubjectInfo.Country;
-                this.SuDevision = formatSignerCertInfo.SubjectInfo.OrgUnit;
-                this.SuMail = formatSignerCertInfo.SubjectInfo.Email;
-                this.SuOrganization = formatSignerCertInfo.SubjectInfo.Organization;
-                this.SuRegion = formatSignerCertInfo.SubjectInfo.State;
-                this.SuTitlee = formatSignerCertInfo.SubjectInfo.Title;
-                this.IsCommonName = formatSignerCertInfo.IssuerInfo.CommonName;
-                this.IsCountry = formatSignerCertInfo.IssuerInfo.Country;
-                this.IsDevision = formatSignerCertInfo.IssuerInfo.OrgUnit;
-                this.IsMail = formatSignerCertInfo.IssuerInfo.Email;
-                this.IsOrganization = formatSignerCertInfo.IssuerInfo.Organization;
-                this.IsRegion = formatSignerCertInfo.IssuerInfo.State;
-                this.IsTitlee = formatSignerCertInfo.IssuerInfo.Title;
+                this.SuCommonName = certInfo.SubjectInfo.CommonName;
+                this.SuCountry = certInfo.SubjectInfo.Country;
+                this.SuDevision = certInfo.SubjectInfo.OrgUnit;
+                this.SuMail = certInfo.SubjectInfo.Email;
+                this.SuOrganization = certInfo.SubjectInfo.Organization;
+                this.SuRegion = certInfo.SubjectInfo.State;
+                this.SuTitlee = certInfo.SubjectInfo.Title;
+                this.IsCommonName = certInfo.IssuerInfo.CommonName;
+                this.IsCountry = certInfo.IssuerInfo.Country;
+                this.IsDevision = certInfo.IssuerInfo.OrgUnit;
+                this.IsMail = certInfo.IssuerInfo.Email;
+                this.IsOrganization = certInfo.IssuerInfo.Organization;
+                this.IsRegion = certInfo.IssuerInfo.State;
+                this.IsTitlee = certInfo.IssuerInfo.Title;
             }
 
             /// <summary>
@@ -844,29 +844,29 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // otherwise CertsForVerify stays null, not empty.
                 if (IntPtr.Zero != ocspReqInfo.certsInfo && ocspReqInfo.certsCount != 0)
                 {
-                    int sizeInfo = ocspReqInfo.certsCount;
-                    IntPtr[] tmp = new IntPtr[sizeInfo];
+                    int certsCount = ocspReqInfo.certsCount;
+                    IntPtr[] certInfoPtrs = new IntPtr[certsCount];
                     // certsInfo holds certsCount pointers, each to a separate
                     // CertForOcspVerifyInfo structure.
-                    Marshal.Copy(ocspReqInfo.certsInfo, tmp, 0, sizeInfo);
+                    Marshal.Copy(ocspReqInfo.certsInfo, certInfoPtrs, 0, certsCount);
                     this.CertsForVerify = new List<CertForOcspVerifyInfoClass>();
-                    for (int i = 0; i < sizeInfo; i++)
+                    for (int i = 0; i < certsCount; i++)
                     {
                         // Every entry is copied into managed memory, so the list stays valid after
                         // the native request block is released.
-                        var tmpInfo =
-                            (CertForOcspVerifyInfo) Marshal.PtrToStructure(tmp[i], typeof(CertForOcspVerifyInfo));
-                        this.CertsForVerify.Add(new CertForOcspVerifyInfoClass(tmpInfo));
+                        var certInfo =
+                            (CertForOcspVerifyInfo) Marshal.PtrToStructure(certInfoPtrs[i], typeof(CertForOcspVerifyInfo));
+                        this.CertsForVerify.Add(new CertForOcspVerifyInfoClass(certInfo));
                     }
                 }
                 // A zero pointer leaves OcspVerifyInfo null, which is the case for an unsigned
                 // request.
                 if (IntPtr.Zero != ocspReqInfo.verifyInfo)
                 {
-                    var tmp =
+                    var verifyInfo =
                             (VerifySignedOcspRequestInfo)
                             Marshal.PtrToStructure(ocspReqInfo.verifyInfo, typeof(VerifySignedOcspRequestInfo));
-                    this.OcspVerifyInfo = new VerifySignedOcspRequestInfoClass(tmp);
+                    this.OcspVerifyInfo = new VerifySignedOcspRequestInfoClass(verifyInfo);
                 }
             }
 

@@ -32,13 +32,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // the X509Certificate never refers to released memory.
                 if (info.rawSignerCertSize != 0 && IntPtr.Zero != info.rawSignerCert)
                 {
-                    var rowData = new byte[(int)info.rawSignerCertSize];
-                    Marshal.Copy(info.rawSignerCert, rowData, 0, (int)info.rawSignerCertSize);
+                    var signerCertData = new byte[(int)info.rawSignerCertSize];
+                    Marshal.Copy(info.rawSignerCert, signerCertData, 0, (int)info.rawSignerCertSize);
                     // The native buffer is released right after the copy, so this constructor
                     // takes ownership of rawSignerCert. Building a second SignatureInfo from the
                     // same SignInfo would free the same pointer twice.
                     NATIVE.FreePtrMemory(info.rawSignerCert);
-                    Certificate = new X509Certificate(rowData);
+                    Certificate = new X509Certificate(signerCertData);
                 }
 
                 Comment = CORE_Static.PtrToStringAuto(info.comment);
@@ -47,10 +47,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // shifted up 32 bits and the low half added, e.g. High=0x01D0, Low=0x00000001
                 // gives 0x01D000000001 ticks of 100 ns since 1601 UTC. A zero value means no time
                 // was supplied, so SignatureDate is left at its default.
-                var stTime = ((long)info.signatureTime.HighDateTime << 32) + info.signatureTime.LowDateTime;
-                if (stTime != 0)
+                var signatureFileTime = ((long)info.signatureTime.HighDateTime << 32) + info.signatureTime.LowDateTime;
+                if (signatureFileTime != 0)
                 {
-                    SignatureDate = DateTime.FromFileTimeUtc(stTime);
+                    SignatureDate = DateTime.FromFileTimeUtc(signatureFileTime);
                 }
 
                 if (info.rawSignatureValueSize != 0 && IntPtr.Zero != info.rawSignatureValue)
@@ -209,14 +209,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                if (IntPtr.Zero != bhDvcsRequestInfo.objects && bhDvcsRequestInfo.objectsCount != 0)
                {
                    int objectsCount = bhDvcsRequestInfo.objectsCount;
-                   var pArray = new IntPtr[objectsCount];
-                   Marshal.Copy(bhDvcsRequestInfo.objects, pArray, 0, objectsCount);
+                   var objectPtrs = new IntPtr[objectsCount];
+                   Marshal.Copy(bhDvcsRequestInfo.objects, objectPtrs, 0, objectsCount);
                    Objects = new List<DvcsReqObjectInfoClass>();
                    for (int i = 0; i < objectsCount; i++)
                    {
-                       var vdrObjectsInfo =
-                           (DvcsReqObjectInfo)Marshal.PtrToStructure(pArray[i], typeof(DvcsReqObjectInfo));
-                       Objects.Add(new DvcsReqObjectInfoClass(vdrObjectsInfo));
+                       var objectInfo =
+                           (DvcsReqObjectInfo)Marshal.PtrToStructure(objectPtrs[i], typeof(DvcsReqObjectInfo));
+                       Objects.Add(new DvcsReqObjectInfoClass(objectInfo));
                    }
                }
 
@@ -263,9 +263,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
                 if (IntPtr.Zero != vdsSignInfo.signerCert && vdsSignInfo.signerCertSize != 0)
                 {
-                    byte[] buf = new byte[vdsSignInfo.signerCertSize];
-                    Marshal.Copy(vdsSignInfo.signerCert, buf, 0, vdsSignInfo.signerCertSize);
-                    SignerCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(buf);
+                    byte[] signerCertData = new byte[vdsSignInfo.signerCertSize];
+                    Marshal.Copy(vdsSignInfo.signerCert, signerCertData, 0, vdsSignInfo.signerCertSize);
+                    SignerCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(signerCertData);
                 }
             }
 
@@ -290,18 +290,18 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 if (IntPtr.Zero != dvcRespData)
                 {
 
-                    var pArray = new IntPtr[responseCount];
-                    Marshal.Copy(dvcRespData, pArray, 0, (int)responseCount);
-                    foreach (var item in pArray)
+                    var responsePtrs = new IntPtr[responseCount];
+                    Marshal.Copy(dvcRespData, responsePtrs, 0, (int)responseCount);
+                    foreach (var responsePtr in responsePtrs)
                     {
-                        if (IntPtr.Zero == item)
+                        if (IntPtr.Zero == responsePtr)
                             continue;
-                        var pResp = (DvcsResponseData) Marshal.PtrToStructure(item, typeof (DvcsResponseData));
-                        if (IntPtr.Zero != pResp.pbDVCResp)
+                        var responseData = (DvcsResponseData) Marshal.PtrToStructure(responsePtr, typeof (DvcsResponseData));
+                        if (IntPtr.Zero != responseData.pbDVCResp)
                         {
-                            Marshal.FreeHGlobal(pResp.pbDVCResp);
+                            Marshal.FreeHGlobal(responseData.pbDVCResp);
                         }
-                        Marshal.FreeHGlobal(item);
+                        Marshal.FreeHGlobal(responsePtr);
                     }
                     Marshal.FreeHGlobal(dvcRespData);
                 }

@@ -20,24 +20,23 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             /// </summary>
             public string[] ArrayGetErrors(int[] errorCode)
             {
-                List<string> list = new List<string>();
+                List<string> errorLines = new List<string>();
                 if (SystemErrorCode > 0)
                 {
-                    list.Add($"Системный код ошибки: {SystemErrorCode}\n Описание: {SystemErrorText.Replace("\r\n", string.Empty)}\n");
+                    errorLines.Add($"Системный код ошибки: {SystemErrorCode}\n Описание: {SystemErrorText.Replace("\r\n", string.Empty)}\n");
                 }
-                foreach (int num in errorCode)
+                foreach (int code in errorCode)
                 {
                     try
                     {
-                        string item = $"{Common.CORE_Static.PtrToStringAuto(GetBHCysaVexErrorString((uint) num))}\n";
-                        list.Add(item);
+                        errorLines.Add($"{Common.CORE_Static.PtrToStringAuto(GetBHCysaVexErrorString((uint) code))}\n");
                     }
                     catch
                     {
-                        list.Add($"{num} Код ошибки не имеет расшифровки");
+                        errorLines.Add($"{code} Код ошибки не имеет расшифровки");
                     }
                 }
-                return list.ToArray();
+                return errorLines.ToArray();
             }
 
             public void SetBhError()
@@ -115,11 +114,11 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             /// </summary>
             public override int GetHashCode()
             {
-                int num = Label?.GetHashCode() ?? 0;
-                int num2 = ManufacturerId?.GetHashCode() ?? 0;
-                int num3 = Model?.GetHashCode() ?? 0;
-                int num4 = SerialNumber?.GetHashCode() ?? 0;
-                return num ^ num2 ^ num3 ^ num4;
+                int labelHash = Label?.GetHashCode() ?? 0;
+                int manufacturerIdHash = ManufacturerId?.GetHashCode() ?? 0;
+                int modelHash = Model?.GetHashCode() ?? 0;
+                int serialNumberHash = SerialNumber?.GetHashCode() ?? 0;
+                return labelHash ^ manufacturerIdHash ^ modelHash ^ serialNumberHash;
             }
 
             public string Label { get; }
@@ -208,7 +207,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // a zeroed structure would reset baud rate, parity and every other setting.
                 Dcb lpDcb = default(Dcb);
                 GetCommStateNative(ref lpDcb);
-                // Clears the two-bit field at mask 0x4000 (bit 14, the DCB abort-on-error position
+                // Clears the bit at mask 0x4000 (bit 14, the DCB abort-on-error position
                 // named by DcbFlagAbortOnError); 4294950911 is 0xFFFFBFFF. Every other flag read
                 // back from the port is written back unchanged.
                 lpDcb.Flags &= 4294950911u;
@@ -217,14 +216,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
             private static string GetMessage(int errorCode)
             {
-                StringBuilder stringBuilder = new StringBuilder(512);
+                StringBuilder messageBuffer = new StringBuilder(512);
                 // 12800 is FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS (0x1000 |
                 // 0x200). A return of 0 means no text was found.
-                if (FormatMessage(12800, new HandleRef(null, IntPtr.Zero), errorCode, 0, stringBuilder, stringBuilder.Capacity, IntPtr.Zero) == 0)
+                if (FormatMessage(12800, new HandleRef(null, IntPtr.Zero), errorCode, 0, messageBuffer, messageBuffer.Capacity, IntPtr.Zero) == 0)
                 {
                     return "Unknown Error";
                 }
-                return stringBuilder.ToString();
+                return messageBuffer.ToString();
             }
 
             private static int MakeHrFromErrorCode(int errorCode)
@@ -250,7 +249,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // one. A port in an error state can refuse GetCommState until its errors are
                 // cleared. After the tenth failure the last Win32 error is thrown as an
                 // IOException.
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < CommStateRetries; i++)
                 {
                     if (!ClearCommError(_mHandle, ref lpErrors, ref lpStat))
                     {
@@ -262,7 +261,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     }
                     // Only the final attempt throws; earlier failures fall through to the next
                     // clear-and-retry.
-                    if (i == 9)
+                    if (i == CommStateRetries - 1)
                     {
                         WinIoError();
                     }
@@ -275,7 +274,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 Comstat lpStat = default(Comstat);
                 // Same ten-attempt clear-and-retry pattern as GetCommStateNative, applied to
                 // writing the modified DCB back.
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < CommStateRetries; i++)
                 {
                     if (!ClearCommError(_mHandle, ref lpErrors, ref lpStat))
                     {
@@ -285,7 +284,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     {
                         break;
                     }
-                    if (i == 9)
+                    if (i == CommStateRetries - 1)
                     {
                         WinIoError();
                     }
@@ -301,14 +300,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // Opens for read and write (0xC0000000), with no sharing and OPEN_EXISTING (3),
                 // and sets the overlapped flag (0x40000000). The "\\.\" prefix lets names such as
                 // COM10 and above be opened.
-                SafeFileHandle safeFileHandle = CreateFile("\\\\.\\" + portName, -1073741824, 0, IntPtr.Zero, 3, 1073741824, IntPtr.Zero);
-                if (safeFileHandle.IsInvalid)
+                SafeFileHandle portHandle = CreateFile("\\\\.\\" + portName, -1073741824, 0, IntPtr.Zero, 3, 1073741824, IntPtr.Zero);
+                if (portHandle.IsInvalid)
                 {
                     WinIoError();
                 }
                 try
                 {
-                    int fileType = GetFileType(safeFileHandle);
+                    int fileType = GetFileType(portHandle);
                     // Accepts only FILE_TYPE_CHAR (2) or FILE_TYPE_UNKNOWN (0), which some serial
                     // drivers report. Disk files and pipes that happen to be named COM* are
                     // rejected.
@@ -316,12 +315,12 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     {
                         throw new ArgumentException("Invalid Serial Port", "portName");
                     }
-                    _mHandle = safeFileHandle;
+                    _mHandle = portHandle;
                     InitializeDcb();
                 }
                 catch
                 {
-                    safeFileHandle.Close();
+                    portHandle.Close();
                     _mHandle = null;
                     throw;
                 }
@@ -337,14 +336,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // StatusString stays null, not an empty list.
                 if (tspStatusInfoStruct.statusStringCount != 0 && tspStatusInfoStruct.statusString != IntPtr.Zero)
                 {
-                    IntPtr[] array = new IntPtr[tspStatusInfoStruct.statusStringCount];
-                    Marshal.Copy(tspStatusInfoStruct.statusString, array, 0, tspStatusInfoStruct.statusStringCount);
+                    IntPtr[] statusStringPtrs = new IntPtr[tspStatusInfoStruct.statusStringCount];
+                    Marshal.Copy(tspStatusInfoStruct.statusString, statusStringPtrs, 0, tspStatusInfoStruct.statusStringCount);
                     StatusString = new List<string>();
-                    IntPtr[] array2 = array;
-                    for (int i = 0; i < array2.Length; i++)
+                    for (int i = 0; i < statusStringPtrs.Length; i++)
                     {
-                        IntPtr source = array2[i];
-                        StatusString.Add(Common.CORE_Static.PtrToStringAuto(source));
+                        IntPtr statusStringPtr = statusStringPtrs[i];
+                        StatusString.Add(Common.CORE_Static.PtrToStringAuto(statusStringPtr));
                     }
                 }
                 FailInfo = tspStatusInfoStruct.failInfo;
@@ -424,11 +422,11 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 }
                 if (tspInfoStruct.pbSerialNumber != IntPtr.Zero && tspInfoStruct.cbSerialNumber != 0)
                 {
-                    byte[] array = new byte[tspInfoStruct.cbSerialNumber];
-                    Marshal.Copy(tspInfoStruct.pbSerialNumber, array, 0, (int) tspInfoStruct.cbSerialNumber);
+                    byte[] serialNumberBytes = new byte[tspInfoStruct.cbSerialNumber];
+                    Marshal.Copy(tspInfoStruct.pbSerialNumber, serialNumberBytes, 0, (int) tspInfoStruct.cbSerialNumber);
                     // The serial number becomes uppercase hex in the native byte order, for
                     // example {0x01,0xAB} gives "01AB".
-                    SerialNumber = BitConverter.ToString(array).Replace("-", string.Empty);
+                    SerialNumber = BitConverter.ToString(serialNumberBytes).Replace("-", string.Empty);
                 }
                 // Joins the two 32-bit FILETIME halves into 100-ns ticks since 1601 UTC. For
                 // example, High=1 and Low=0 gives 4294967296 ticks. The cast to long happens
@@ -484,17 +482,17 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             private static CertificateExtendedInfo FormatTspCertInfo(byte[] pbCert, uint cbCert)
             {
                 CertificateExtendedInfo result = null;
-                IntPtr intPtr = IntPtr.Zero;
+                IntPtr certExtInfoPtr = IntPtr.Zero;
                 // Returns null when the native call fails or returns no structure. The native
                 // structure is copied before FreeCertExtInfo releases it.
-                if (!GetCertificateExtendedInfo(pbCert, cbCert, ref intPtr))
+                if (!GetCertificateExtendedInfo(pbCert, cbCert, ref certExtInfoPtr))
                 {
                     return null;
                 }
-                if (intPtr != IntPtr.Zero)
+                if (certExtInfoPtr != IntPtr.Zero)
                 {
-                    result = new CertificateExtendedInfo((CertificateExtendedInfoStruct) Marshal.PtrToStructure(intPtr, typeof(CertificateExtendedInfoStruct)));
-                    FreeCertExtInfo(ref intPtr);
+                    result = new CertificateExtendedInfo((CertificateExtendedInfoStruct) Marshal.PtrToStructure(certExtInfoPtr, typeof(CertificateExtendedInfoStruct)));
+                    FreeCertExtInfo(ref certExtInfoPtr);
                 }
                 return result;
             }
@@ -508,9 +506,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 }
                 if (tspInfoStruct.pbSerialNumber != IntPtr.Zero && tspInfoStruct.cbSerialNumber != 0)
                 {
-                    byte[] array = new byte[tspInfoStruct.cbSerialNumber];
-                    Marshal.Copy(tspInfoStruct.pbSerialNumber, array, 0, tspInfoStruct.cbSerialNumber);
-                    SerialNumber = BitConverter.ToString(array).Replace("-", string.Empty);
+                    byte[] serialNumberBytes = new byte[tspInfoStruct.cbSerialNumber];
+                    Marshal.Copy(tspInfoStruct.pbSerialNumber, serialNumberBytes, 0, tspInfoStruct.cbSerialNumber);
+                    SerialNumber = BitConverter.ToString(serialNumberBytes).Replace("-", string.Empty);
                 }
                 long fileTime = ((long) tspInfoStruct.stampTime.HighDateTime << 32) + tspInfoStruct.stampTime.LowDateTime;
                 StampTime = DateTime.FromFileTimeUtc(fileTime);
@@ -518,9 +516,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 IsSignCorrect = tspInfoStruct.isSignCorrect;
                 if (tspInfoStruct.pbCert != IntPtr.Zero && tspInfoStruct.cbCert != 0)
                 {
-                    byte[] array2 = new byte[tspInfoStruct.cbCert];
-                    Marshal.Copy(tspInfoStruct.pbCert, array2, 0, tspInfoStruct.cbCert);
-                    TspCertInfo = FormatTspCertInfo(array2, (uint) tspInfoStruct.cbCert);
+                    byte[] certBytes = new byte[tspInfoStruct.cbCert];
+                    Marshal.Copy(tspInfoStruct.pbCert, certBytes, 0, tspInfoStruct.cbCert);
+                    TspCertInfo = FormatTspCertInfo(certBytes, (uint) tspInfoStruct.cbCert);
                 }
             }
 
@@ -640,13 +638,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     // Each algorithm name was allocated separately, so the pointer array is read
                     // back to free every string before freeing the array itself.
-                    IntPtr[] array = new IntPtr[supportHashAlgsCount];
-                    Marshal.Copy(supportHashAlgs, array, 0, supportHashAlgsCount);
+                    IntPtr[] hashAlgPtrs = new IntPtr[supportHashAlgsCount];
+                    Marshal.Copy(supportHashAlgs, hashAlgPtrs, 0, supportHashAlgsCount);
                     for (int i = 0; i < supportHashAlgsCount; i++)
                     {
-                        if (IntPtr.Zero != array[i])
+                        if (IntPtr.Zero != hashAlgPtrs[i])
                         {
-                            Marshal.FreeHGlobal(array[i]);
+                            Marshal.FreeHGlobal(hashAlgPtrs[i]);
                         }
                     }
                     Marshal.FreeHGlobal(supportHashAlgs);
@@ -686,15 +684,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 if (hashAlgs.Count > 0)
                 {
                     supportHashAlgsCount = hashAlgs.Count;
-                    IntPtr[] array = new IntPtr[supportHashAlgsCount];
+                    IntPtr[] hashAlgPtrs = new IntPtr[supportHashAlgsCount];
                     for (int i = 0; i < hashAlgs.Count; i++)
                     {
-                        array[i] = Common.CORE_Static.GetPtrAnsi(hashAlgs[i] + "\0");
+                        hashAlgPtrs[i] = Common.CORE_Static.GetPtrAnsi(hashAlgs[i] + "\0");
                     }
                     // The array size is pointer size times count, so 8 bytes per name in a 64-bit
                     // process and 4 in a 32-bit one.
-                    this.supportHashAlgs = Marshal.AllocHGlobal(Marshal.SizeOf(this.supportHashAlgs) * array.Length);
-                    Marshal.Copy(array, 0, this.supportHashAlgs, array.Length);
+                    this.supportHashAlgs = Marshal.AllocHGlobal(Marshal.SizeOf(this.supportHashAlgs) * hashAlgPtrs.Length);
+                    Marshal.Copy(hashAlgPtrs, 0, this.supportHashAlgs, hashAlgPtrs.Length);
                 }
                 if (tspCert != null)
                 {

@@ -51,14 +51,14 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 if (null != certificatePolicies)
                 {
                     this.policiesCount = certificatePolicies.Count;
-                    var tmpPoijners = new IntPtr[this.policiesCount];
+                    var policyPtrs = new IntPtr[this.policiesCount];
                     for (int i = 0; i < this.policiesCount; ++i)
                     {
-                        tmpPoijners[i] = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(certificatePolicies[i]));
-                        System.Runtime.InteropServices.Marshal.StructureToPtr(certificatePolicies[i], tmpPoijners[i], false);
+                        policyPtrs[i] = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(certificatePolicies[i]));
+                        System.Runtime.InteropServices.Marshal.StructureToPtr(certificatePolicies[i], policyPtrs[i], false);
                     }
-                    this.certificatePolicies = System.Runtime.InteropServices.Marshal.AllocHGlobal(Marshal.SizeOf(this.certificatePolicies)*tmpPoijners.Length);
-                    System.Runtime.InteropServices.Marshal.Copy(tmpPoijners, 0, this.certificatePolicies, tmpPoijners.Length);
+                    this.certificatePolicies = System.Runtime.InteropServices.Marshal.AllocHGlobal(Marshal.SizeOf(this.certificatePolicies)*policyPtrs.Length);
+                    System.Runtime.InteropServices.Marshal.Copy(policyPtrs, 0, this.certificatePolicies, policyPtrs.Length);
                 }
             }
         }

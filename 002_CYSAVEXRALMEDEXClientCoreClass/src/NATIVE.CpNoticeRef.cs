@@ -44,11 +44,11 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 if (null != noticeNumbers)
                 {
                     this.numbersCount = (uint)noticeNumbers.Count;
-                    var tmp = new int[numbersCount];
+                    var numbers = new int[numbersCount];
                     for (int i = 0; i < this.numbersCount; ++i)
-                        tmp[i] = noticeNumbers[i];
-                    this.noticeNumbers = Marshal.AllocHGlobal(Marshal.SizeOf(this.noticeNumbers) * tmp.Length);
-                    Marshal.Copy(tmp, 0, this.noticeNumbers, tmp.Length);
+                        numbers[i] = noticeNumbers[i];
+                    this.noticeNumbers = Marshal.AllocHGlobal(Marshal.SizeOf(this.noticeNumbers) * numbers.Length);
+                    Marshal.Copy(numbers, 0, this.noticeNumbers, numbers.Length);
 
                 }
             }

@@ -48,15 +48,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     // For example, 2 qualifiers give 2 structure blocks plus one array of 2 IntPtr
                     // elements.
                     this.qualifiersCount = policyQualifiers.Count;
-                    var tmpPoijners = new IntPtr[this.qualifiersCount];
+                    var qualifierPtrs = new IntPtr[this.qualifiersCount];
                     for(int i = 0; i < this.qualifiersCount; ++i)
                     {
-                        tmpPoijners[i] = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(policyQualifiers[i]));
-                        System.Runtime.InteropServices.Marshal.StructureToPtr(policyQualifiers[i], tmpPoijners[i], false);
+                        qualifierPtrs[i] = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(policyQualifiers[i]));
+                        System.Runtime.InteropServices.Marshal.StructureToPtr(policyQualifiers[i], qualifierPtrs[i], false);
                     }
                     // The array size is the pointer size times the element count.
-                    this.policyQualifiers = System.Runtime.InteropServices.Marshal.AllocHGlobal(Marshal.SizeOf(this.policyQualifiers) * tmpPoijners.Length);
-                    System.Runtime.InteropServices.Marshal.Copy(tmpPoijners, 0, this.policyQualifiers, tmpPoijners.Length);
+                    this.policyQualifiers = System.Runtime.InteropServices.Marshal.AllocHGlobal(Marshal.SizeOf(this.policyQualifiers) * qualifierPtrs.Length);
+                    System.Runtime.InteropServices.Marshal.Copy(qualifierPtrs, 0, this.policyQualifiers, qualifierPtrs.Length);
                 }
             }
         }

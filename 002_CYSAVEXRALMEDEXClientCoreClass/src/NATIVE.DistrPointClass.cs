@@ -33,8 +33,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             {
                 if (IntPtr.Zero != distrPoint.pointName)
                 {
-                    var disrt = (NATIVE.DistrPointName)Marshal.PtrToStructure(distrPoint.pointName, typeof(NATIVE.DistrPointName));
-                    this.PointName = new NATIVE.DistrPointNameClass(disrt);
+                    var distrPointName = (NATIVE.DistrPointName)Marshal.PtrToStructure(distrPoint.pointName, typeof(NATIVE.DistrPointName));
+                    this.PointName = new NATIVE.DistrPointNameClass(distrPointName);
                 }
 
                 // Reasons is copied as a raw bit mask and is not interpreted here.

@@ -43,8 +43,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // pointer is non-zero.
                 if (IntPtr.Zero != policyQualifierInfoStr.userNotice)
                 {
-                    var CpUserNotice = (NATIVE.CpUserNotice)Marshal.PtrToStructure(policyQualifierInfoStr.userNotice, typeof(NATIVE.CpUserNotice));
-                    this.UserNotice = new UserNoticeClass(CpUserNotice);
+                    var cpUserNotice = (NATIVE.CpUserNotice)Marshal.PtrToStructure(policyQualifierInfoStr.userNotice, typeof(NATIVE.CpUserNotice));
+                    this.UserNotice = new UserNoticeClass(cpUserNotice);
                 }
             }
         }

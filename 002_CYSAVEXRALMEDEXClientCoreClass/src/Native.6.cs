@@ -331,20 +331,20 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 // Both the count and the pointer must be set before the pointer array is read.
                 if (receipInfo.sizeOfReports != 0 && receipInfo.reports != IntPtr.Zero)
                 {
-                    var reportsPtr = new IntPtr[receipInfo.sizeOfReports];
+                    var reportPtrs = new IntPtr[receipInfo.sizeOfReports];
 
                     // reports is an array of pointers to Report structures, not an array of Report
                     // values.
-                    Marshal.Copy(receipInfo.reports, reportsPtr, 0, (int)receipInfo.sizeOfReports);
+                    Marshal.Copy(receipInfo.reports, reportPtrs, 0, (int)receipInfo.sizeOfReports);
 
                     Reports = new List<ReportClass>();
 
-                    foreach (var report in reportsPtr)
+                    foreach (var reportPtr in reportPtrs)
                     {
                         // Each entry is copied by value. Strings are read out immediately by
                         // ReportClass, so the native memory is not referenced afterwards.
-                        var verifyReport = (Report)Marshal.PtrToStructure(report, typeof(Report));
-                        Reports.Add(new ReportClass(verifyReport));
+                        var report = (Report)Marshal.PtrToStructure(reportPtr, typeof(Report));
+                        Reports.Add(new ReportClass(report));
                     }
                 }
             }
@@ -548,28 +548,28 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     Certs = new List<X509Certificate2>();
 
-                    var certPtr = new IntPtr[count];
+                    var certPtrs = new IntPtr[count];
 
                     // certs is an array of count pointers, each pointing to a CertificateInfo.
-                    Marshal.Copy(certs, certPtr, 0, (int)count);
+                    Marshal.Copy(certs, certPtrs, 0, (int)count);
 
                     for (var i = 0; i < count; ++i)
                     {
-                        var certInfo = (CertificateInfo)Marshal.PtrToStructure(certPtr[i], typeof(CertificateInfo));
+                        var certInfo = (CertificateInfo)Marshal.PtrToStructure(certPtrs[i], typeof(CertificateInfo));
 
                         // Entries without data are skipped, so Certs may hold fewer items than
                         // count.
                         if (IntPtr.Zero != certInfo.certEncode && certInfo.certSize != 0)
                         {
-                            var tbsCert = new byte[certInfo.certSize];
+                            var certData = new byte[certInfo.certSize];
 
-                            Marshal.Copy(certInfo.certEncode, tbsCert, 0, (int)certInfo.certSize);
+                            Marshal.Copy(certInfo.certEncode, certData, 0, (int)certInfo.certSize);
 
                             try
                             {
                                 // A blob the X509Certificate2 constructor cannot parse throws. The
                                 // empty catch drops that entry and keeps the rest.
-                                Certs.Add(new X509Certificate2(tbsCert));
+                                Certs.Add(new X509Certificate2(certData));
                             }
                             catch
                             {
@@ -761,8 +761,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     // The halves are recombined as High << 32 + Low. For example, High = 1 and Low
                     // = 2 give 4294967298 ticks, read as UTC.
-                    var m = (((long)dvcsTimeStruct.fileTime.HighDateTime) << 32) + dvcsTimeStruct.fileTime.LowDateTime;
-                    FileTime = DateTime.FromFileTimeUtc(m);
+                    var fileTimeTicks = (((long)dvcsTimeStruct.fileTime.HighDateTime) << 32) + dvcsTimeStruct.fileTime.LowDateTime;
+                    FileTime = DateTime.FromFileTimeUtc(fileTimeTicks);
                 }
                 else if (dvcsTimeStruct.timeStampToken != IntPtr.Zero)
                 {
@@ -793,10 +793,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
                     if (!string.IsNullOrEmpty(HashAlgorithm))
                     {
-                        var hashAlgOid = NATIVE.GetNameByOID(HashAlgorithm);
+                        var hashAlgNamePtr = NATIVE.GetNameByOID(HashAlgorithm);
                         // GetNameByOID returns a pointer to a readable name. When it is zero, the
                         // raw OID string is shown instead.
-                        HashAlgorithmName = IntPtr.Zero != hashAlgOid ? hashAlgOid.PtrToStringAuto() : HashAlgorithm;
+                        HashAlgorithmName = IntPtr.Zero != hashAlgNamePtr ? hashAlgNamePtr.PtrToStringAuto() : HashAlgorithm;
                     }
                 }
 
@@ -826,19 +826,16 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 {
                     // The string pointers are read into an IntPtr array, one pointer-sized value
                     // each.
-                    var statusStringPtr = new IntPtr[dvcsPkiStatusInfoStruct.statusStringCount];
+                    var statusStringPtrs = new IntPtr[dvcsPkiStatusInfoStruct.statusStringCount];
 
                     if (IntPtr.Zero != dvcsPkiStatusInfoStruct.statusString)
                     {
-                        Marshal.Copy(dvcsPkiStatusInfoStruct.statusString, statusStringPtr, 0, dvcsPkiStatusInfoStruct.statusStringCount);
+                        Marshal.Copy(dvcsPkiStatusInfoStruct.statusString, statusStringPtrs, 0, dvcsPkiStatusInfoStruct.statusStringCount);
                     }
 
-                    var convValues = statusStringPtr.ToList();
-
-
-                    foreach (var value in convValues)
+                    foreach (var stringPtr in statusStringPtrs)
                     {
-                        StatusString.Add(value.PtrToStringAuto());
+                        StatusString.Add(stringPtr.PtrToStringAuto());
                     }
                 }
 

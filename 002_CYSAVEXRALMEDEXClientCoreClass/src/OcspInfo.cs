@@ -14,8 +14,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             public OcspInfo(OCSPInfoStruct ocspInfoStruct)
             {
                 Version = ocspInfoStruct.version;
-                var dateTimeUInt = ((long)ocspInfoStruct.ocspTime.HighDateTime << 32) + ocspInfoStruct.ocspTime.LowDateTime;
-                OcspTime = DateTime.FromFileTimeUtc(dateTimeUInt);
+                var fileTimeTicks = ((long)ocspInfoStruct.ocspTime.HighDateTime << 32) + ocspInfoStruct.ocspTime.LowDateTime;
+                OcspTime = DateTime.FromFileTimeUtc(fileTimeTicks);
                 if (ocspInfoStruct.responderInfo != IntPtr.Zero)
                 {
                     var certRdnStruct = (CertRdnStruct)Marshal.PtrToStructure(ocspInfoStruct.responderInfo, typeof(CertRdnStruct));

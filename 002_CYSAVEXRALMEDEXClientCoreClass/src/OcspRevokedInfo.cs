@@ -13,8 +13,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             public OcspRevokedInfo(OCSPRevokedInfoStruct ocspRevokedInfoStruct)
             {
                 // FILETIME halves combined as in the other native wrappers; the result is UTC.
-                var dateTimeUInt = ((long)ocspRevokedInfoStruct.revokationDate.HighDateTime << 32) + ocspRevokedInfoStruct.revokationDate.LowDateTime;
-                RevokationDate = DateTime.FromFileTimeUtc(dateTimeUInt);
+                var fileTimeTicks = ((long)ocspRevokedInfoStruct.revokationDate.HighDateTime << 32) + ocspRevokedInfoStruct.revokationDate.LowDateTime;
+                RevokationDate = DateTime.FromFileTimeUtc(fileTimeTicks);
                 // The native integer is cast without a range check, so values outside RevReason
                 // fall to the default text.
                 var revokeReason = (RevReason)ocspRevokedInfoStruct.revokeReason;

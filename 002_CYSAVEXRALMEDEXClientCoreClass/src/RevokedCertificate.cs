@@ -20,8 +20,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                     CertSeriaNumber = BitConverter.ToString(serial).Replace("-", string.Empty);
                 }
                 // Revocation time is UTC, built from the two FILETIME halves.
-                var dateTimeUInt = ((long)revokedCertStruct.revokationDate.HighDateTime << 32) + revokedCertStruct.revokationDate.LowDateTime;
-                RevokationDate = DateTime.FromFileTimeUtc(dateTimeUInt);
+                var fileTimeTicks = ((long)revokedCertStruct.revokationDate.HighDateTime << 32) + revokedCertStruct.revokationDate.LowDateTime;
+                RevokationDate = DateTime.FromFileTimeUtc(fileTimeTicks);
                 // Same reason mapping as OcspRevokedInfo; unmapped values fall to the default
                 // text. Keep the two switches in step when editing a text.
                 var revokeReason = (RevReason)revokedCertStruct.revokeReason;

@@ -40,8 +40,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 if (targetEtcChainStruct.signTime != IntPtr.Zero)
                 {
                     var filetime = (Filetime)Marshal.PtrToStructure(targetEtcChainStruct.signTime, typeof(Filetime));
-                    var dateTimeUInt = ((long) filetime.HighDateTime << 32) + filetime.LowDateTime;
-                    SignTime = DateTime.FromFileTimeUtc(dateTimeUInt);
+                    var fileTimeTicks = ((long) filetime.HighDateTime << 32) + filetime.LowDateTime;
+                    SignTime = DateTime.FromFileTimeUtc(fileTimeTicks);
                 }
                 if (targetEtcChainStruct.signComment != IntPtr.Zero)
                 {

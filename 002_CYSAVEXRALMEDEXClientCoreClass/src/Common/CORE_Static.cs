@@ -65,10 +65,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
         /// </summary>
         public static byte[] GetArray(IntPtr ptr, uint size)
         {
-            var array = new byte[size];
+            var copy = new byte[size];
             if (size > 0)
-                Marshal.Copy(ptr, array, 0, (int) size);
-            return array;
+                Marshal.Copy(ptr, copy, 0, (int) size);
+            return copy;
         }
 
         /// <summary>

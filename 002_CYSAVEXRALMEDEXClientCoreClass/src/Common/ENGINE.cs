@@ -60,9 +60,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 
         private static byte[] TakeArray(IntPtr ptr, uint size)
         {
-            var array = CORE_Static.GetArray(ptr, size);
+            var data = CORE_Static.GetArray(ptr, size);
             NATIVE.FreePtrMemory(ptr);
-            return array;
+            return data;
         }
 
         private static T PtrToStructure<T>(IntPtr ptr)
@@ -631,9 +631,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             result = false;
             try
             {
-                int res;
-                Check(NATIVE.CheckQualifiedCertificate(cert, (uint) cert.Length, out res));
-                result = res != 0;
+                int qualifiedFlag;
+                Check(NATIVE.CheckQualifiedCertificate(cert, (uint) cert.Length, out qualifiedFlag));
+                result = qualifiedFlag != 0;
                 return true;
             }
             catch (Exception ex)

@@ -58,7 +58,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
 
                 if (baseDvcResp is ErrorResp)
                 {
-                    sb.Append(ShowInfo(baseDvcResp.HeaderView, true, (int) ErrorResponse));
+                    sb.Append(ShowInfo(baseDvcResp.HeaderView, true, ErrorResponse));
                     sb.Append(ShowInfo(baseDvcResp.SigninfoView, true));
                 }
                 else
@@ -76,7 +76,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             }
         }
 
-        private static string ShowInfo(List<BaseDvcs.DvcObject> list, bool isErrorResp, int serviceType = (int)AnonymousResponse)
+        private static string ShowInfo(List<BaseDvcs.DvcObject> list, bool isErrorResp, int serviceType = AnonymousResponse)
         {
             var sb = new StringBuilder("<p>");
             var styleColor = isErrorResp ? " bgcolor='#ffebe6'" : " bgcolor='#eeffe6'";
@@ -109,10 +109,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                         {
                             if (p is BaseDvcs.DvcObjectOk)
                             {
-                                const int res = 1000;
+                                const int maxBodyLength = 1000;
 
                                 sb.Append(string.Format("<td><font color='#009933'>{0}</font>",
-                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, res))));
+                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, maxBodyLength))));
 
                                 if (p.HasImage)
                                 {
@@ -123,10 +123,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                             }
                             else if (p is BaseDvcs.DvcObjectError)
                             {
-                                const int res = 1000;
+                                const int maxBodyLength = 1000;
 
                                 sb.Append(string.Format("<td><font color='#ff0000'>{0}</font>",
-                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, res))));
+                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, maxBodyLength))));
 
                                 if (p.HasImage)
                                 {
@@ -137,9 +137,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                             }
                             else
                             {
-                                const int res = 1000;
+                                const int maxBodyLength = 1000;
                                 sb.Append(string.Format("<td>{0}</td>",
-                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, res))));
+                                                        WebUtility.HtmlEncode(CORE_Static.TruncateString(p.Body, maxBodyLength))));
                             }
                         }
                     }
@@ -150,20 +150,20 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
         }
 
 
-        private static string GetHeader(int type, ImgEnum eType)
+        private static string GetHeader(int serviceType, ImgEnum eType)
         {
-            if (type == AnonymousResponse)
+            if (serviceType == AnonymousResponse)
             {
                 return
                     "<font color='#ff0000' size='5'>Внимание, анонимный режим, результаты проверки юридически незначимы!</font>";
             }
             
-            if (ErrorResponse == type)
+            if (ErrorResponse == serviceType)
             {
                 return "<font color='#ff0000' size='5'>Ошибка!</font>";
             }
 
-            if (CheckSignatureInfo == type)
+            if (CheckSignatureInfo == serviceType)
             {
                 if (eType != ImgEnum.Ok)
                     return "<font color='#ff0000' size='5'>Ошибка при проверке подписи!</font>";
@@ -172,7 +172,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                         "<font color='#009933' size='5'>Проверка подпси Успешна!</font>";
             }
 
-            switch (type)
+            switch (serviceType)
             {
                 case (int)NATIVE.DvcServiceType.Cpd:
                     return eType == ImgEnum.Ok

@@ -77,13 +77,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 throw myEdsException;
             }
 
-            var dvcSignedRequest = CORE_Static.GetArray(pbDVCSRequest,
+            var dvcsRequest = CORE_Static.GetArray(pbDVCSRequest,
                                                         cbDVCSRequest);
             dvcsRequestInfo.Dispose();
             dvcReqData.Dispose();
 
-            IntPtr dvcSignedResponse = IntPtr.Zero;
-            byte[] baSigned;
+            IntPtr signedRequestPtr = IntPtr.Zero;
+            byte[] requestData;
 
             //Создаем данные для песылки в ДТС
             if (isUseCert)
@@ -92,21 +92,21 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 var dvcsSignInfo = new NATIVE.DvcsSignInfo("1.2.840.113549.1.9.16.1.7", pinCode, edsFormat, false, null);
 
                 var rawCert = dvcCert.GetRawCertData();
-                uint numBytes;
+                uint signedRequestLength;
                 if (!NATIVE.SignDVCSData(rawCert, (uint) rawCert.Length, ref dvcsSignInfo,
-                                         dvcSignedRequest, (uint) dvcSignedRequest.Length,
-                                         ref dvcSignedResponse, out numBytes))
+                                         dvcsRequest, (uint) dvcsRequest.Length,
+                                         ref signedRequestPtr, out signedRequestLength))
                 {
                     var myEdsException = new NATIVE.EdsException();
                     myEdsException.SetBhError();
                     throw myEdsException;
                 }
-                baSigned = CORE_Static.GetArray(dvcSignedResponse, numBytes);
+                requestData = CORE_Static.GetArray(signedRequestPtr, signedRequestLength);
             }
             else
-                baSigned = dvcSignedRequest;
+                requestData = dvcsRequest;
 
-            return baSigned;
+            return requestData;
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 Marshal.Copy(dvcResponse, 0, pDvcResp, dvcResponse.Length);
 
                 attrOidPtr = CORE_Static.GetPtr("1.2.840.113549.1.9.16.2.29" + (char)0);
-                Marshal.Copy((Convert.ToString("1.2.840.113549.1.9.16.2.29") + Convert.ToString((char)0)).ToCharArray(), 0, 
+                Marshal.Copy(("1.2.840.113549.1.9.16.2.29" + (char)0).ToCharArray(), 0, 
                         attrOidPtr, "1.2.840.113549.1.9.16.2.29".Length + 1);
 
                 outerAttribute.attrBuf = pDvcResp;
@@ -179,7 +179,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
         {
             var attrOidPtr = IntPtr.Zero;
             var pDvcResp = IntPtr.Zero;
-            var outFile = IntPtr.Zero;
+            var outFileIntPtr = IntPtr.Zero;
 
             try
             {
@@ -189,7 +189,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 Marshal.Copy(dvcResponse, 0, pDvcResp, dvcResponse.Length);
 
                 attrOidPtr = CORE_Static.GetPtr("1.2.840.113549.1.9.16.2.29" + (char)0);
-                Marshal.Copy((Convert.ToString("1.2.840.113549.1.9.16.2.29") + Convert.ToString((char)0)).ToCharArray(), 0,
+                Marshal.Copy(("1.2.840.113549.1.9.16.2.29" + (char)0).ToCharArray(), 0,
                         attrOidPtr, "1.2.840.113549.1.9.16.2.29".Length + 1);
 
                 outerAttribute.attrBuf = pDvcResp;
@@ -206,7 +206,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 }
                 
                 if (!NATIVE.AddAttrToSign(sourceBuffer, (uint)sourceBuffer.Length, 0,
-                                          outerAttribute, true, ref outFile, out outFileLen))
+                                          outerAttribute, true, ref outFileIntPtr, out outFileLen))
                 {
                                       
                     var myEdsException = new NATIVE.EdsException();
@@ -214,12 +214,12 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                     throw myEdsException;
                 }
 
-                var array = new byte[outFileLen];
-                Marshal.Copy(outFile, array, 0, (int)outFileLen);
+                var outFileData = new byte[outFileLen];
+                Marshal.Copy(outFileIntPtr, outFileData, 0, (int)outFileLen);
                 
                 using (var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Write))
                 {
-                    fs.Write(array, 0, (int)outFileLen);
+                    fs.Write(outFileData, 0, (int)outFileLen);
                 }			
 
             }
@@ -232,7 +232,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             {
                 NATIVE.LocalFree(pDvcResp);
                 NATIVE.LocalFree(attrOidPtr);
-                NATIVE.FreePtrMemory(outFile); //В конце функции AddAttrToSign выполняется LocalAlloc
+                NATIVE.FreePtrMemory(outFileIntPtr); //В конце функции AddAttrToSign выполняется LocalAlloc
             }
             return true;
         }
@@ -250,10 +250,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
         {
             CORE_Static.Logger("CLIENT_VerifyParseDVCSResponse");
             CORE_Static.WriteAllBytes(dvcResponse, @"c:\ParsedDvcsResp.bin");
-            var unverdResponse = IntPtr.Zero;
+            var unverifiedResponsePtr = IntPtr.Zero;
             CORE_Static.Logger("result.Length" + dvcResponse.Length);
 
-            uint unverdRespLength;
+            uint unverifiedResponseLength;
             byte[] unverifiedResponse;
 
             var isDataSigned = NATIVE.IsDataSigned(dvcResponse, (uint)dvcResponse.Length);
@@ -262,9 +262,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             if (isDataSigned > 0)
             {
                 CORE_Static.Logger("VerifyDVCSSignature ");
-                NATIVE.SignInfo pDVCSInternalData;
+                NATIVE.SignInfo dvcsSignInfo;
                 if (!NATIVE.VerifyDVCSSignature(dvcResponse, (uint) dvcResponse.Length,
-                                                ref unverdResponse, out unverdRespLength, out pDVCSInternalData))
+                                                ref unverifiedResponsePtr, out unverifiedResponseLength, out dvcsSignInfo))
                 {
                     var myEdsException = new NATIVE.EdsException();
                     myEdsException.SetBhError();
@@ -272,19 +272,19 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 }
 
                 CORE_Static.Logger("GetArray");
-                unverifiedResponse = CORE_Static.GetArray(unverdResponse, unverdRespLength);
+                unverifiedResponse = CORE_Static.GetArray(unverifiedResponsePtr, unverifiedResponseLength);
 
                 CORE_Static.Logger("SignatureInfo");
-                signatureInfo = new NATIVE.SignatureInfo(pDVCSInternalData);
+                signatureInfo = new NATIVE.SignatureInfo(dvcsSignInfo);
 
 
                 if (signatureInfo.Certificate != null)
                 {
                     CORE_Static.Logger("GetRawCertData");
-                    var datCertificateBuffer = signatureInfo.Certificate.GetRawCertData();
+                    var serverCertRawData = signatureInfo.Certificate.GetRawCertData();
 
                     CORE_Static.Logger("IsCertIncludeOid ");
-                    if (!NATIVE.IsCertIncludeOid(datCertificateBuffer, (uint) datCertificateBuffer.Length,
+                    if (!NATIVE.IsCertIncludeOid(serverCertRawData, (uint) serverCertRawData.Length,
                                                  "1.3.6.1.5.5.7.3.10"))
                         throw new Exception("Сертификат сервера не содержит данных о принадлежности к службе ДТС!");
                 }
@@ -292,13 +292,13 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             else
             {
                 unverifiedResponse = dvcResponse;
-                unverdRespLength = (uint) dvcResponse.Length;
+                unverifiedResponseLength = (uint) dvcResponse.Length;
                 signatureInfo = null;
             }
 
             CORE_Static.Logger("ParseDVCResponse");
             var dvcResponseInfo = IntPtr.Zero;
-            if (!NATIVE.ParseDVCResponse(unverifiedResponse, unverdRespLength, ref dvcResponseInfo))
+            if (!NATIVE.ParseDVCResponse(unverifiedResponse, unverifiedResponseLength, ref dvcResponseInfo))
             {
                 var myEdsException = new NATIVE.EdsException();
                 myEdsException.SetBhError();
@@ -312,18 +312,18 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
             }
 
             CORE_Static.Logger("dvcResponseInfo");
-            var dvcResponseStrunct =
+            var dvcResponseStruct =
                 (NATIVE.DvcsResponseInfoStruct)
                 Marshal.PtrToStructure(dvcResponseInfo, typeof(NATIVE.DvcsResponseInfoStruct));
 
             CORE_Static.Logger("DVCSResponse");
-            var dvcResponse2 = new NATIVE.DvcsResponse(dvcResponseStrunct);
+            var parsedResponse = new NATIVE.DvcsResponse(dvcResponseStruct);
 
             CORE_Static.Logger("FreeDVCSResponseInfoStruct");
             NATIVE.FreeDVCSResponseInfoStruct(ref dvcResponseInfo);
 
-            if (request != null && dvcResponse2.ResponseStatus == 1 &&
-                !NATIVE.CheckDVCIntegrity(request, (uint) request.Length, unverifiedResponse, unverdRespLength))
+            if (request != null && parsedResponse.ResponseStatus == 1 &&
+                !NATIVE.CheckDVCIntegrity(request, (uint) request.Length, unverifiedResponse, unverifiedResponseLength))
             {
                 
                 var myEdsException = new NATIVE.EdsException();
@@ -331,7 +331,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
                 throw myEdsException; 
             }
 
-            return dvcResponse2;
+            return parsedResponse;
         }
 
         /// <summary>
@@ -348,15 +348,15 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.Common
         {
             IntPtr pbNotice = IntPtr.Zero;
             CORE_Static.Logger("CreateDVCSErrorNotice");
-            uint len;
-            if (!NATIVE.CreateDVCSErrorNotice((int) pkiFailureInfo, pkiFreeText, "Клиент:", trId, ref pbNotice, out len))
+            uint noticeLength;
+            if (!NATIVE.CreateDVCSErrorNotice((int) pkiFailureInfo, pkiFreeText, "Клиент:", trId, ref pbNotice, out noticeLength))
             {
                 var myEdsException = new NATIVE.EdsException();
                 myEdsException.SetBhError();
                 throw myEdsException;
             }
-            var byNotice = new byte[len];
-            Marshal.Copy(pbNotice, byNotice, 0, (int) len);
+            var byNotice = new byte[noticeLength];
+            Marshal.Copy(pbNotice, byNotice, 0, (int) noticeLength);
             NATIVE.FreePtrMemory(pbNotice);
 
             IntPtr pSignedDVCResponse = IntPtr.Zero;

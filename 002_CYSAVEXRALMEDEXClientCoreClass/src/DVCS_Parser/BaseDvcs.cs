@@ -353,7 +353,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
 
       // Only status 1 counts as valid; every other value is shown as not valid.
       var result = string.Format(tab + "Cтатус проверки сертификата: {0}\n",
-        (item.CertStatus == 1) ? "Действителен" : "Не действителен");
+        (item.CertStatus == (int) NATIVE.OcspCertStatus.Good) ? "Действителен" : "Не действителен");
 
       if (item.RevokedInfo != null)
       {
@@ -430,7 +430,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
 
       var result = string.Empty;
 
-      if (item.TagNo == 5)
+      if (item.TagNo == NATIVE.CertEtcToken.Crl)
       {
         // Direct cast: the object under tag 5 is taken to be a CrlInfo, and anything else throws
         // InvalidCastException.

@@ -31,7 +31,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       {
         // With a signature result, a success needs both a server status of 0 and a valid server
         // certificate. Without one, only the server status counts.
-        if ((GetOkResult.VerifyStatus.Status == 0) && SIgnatureInfo.VerifyCertificateResult)
+        if ((GetOkResult.VerifyStatus.Status == NATIVE.PkiStatus.PkiStatusType.Valid) && SIgnatureInfo.VerifyCertificateResult)
         {
           dvcObject = new DvcObjectOk {IsHeader = true};
           SmallViewObjectList.Add(dvcObject);
@@ -59,7 +59,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       }
       else
       {
-        if (GetOkResult.VerifyStatus.Status == 0)
+        if (GetOkResult.VerifyStatus.Status == NATIVE.PkiStatus.PkiStatusType.Valid)
         {
           dvcObject = new DvcObjectOk { IsHeader = true };
           SmallViewObjectList.Add(dvcObject);
@@ -106,7 +106,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
             .OfType<NATIVE.PkiStatusInfo>()
             .FirstOrDefault();
 
-        if ((statusInfo != null) && (statusInfo.Status == 0))
+        if ((statusInfo != null) && (statusInfo.Status == NATIVE.PkiStatus.PkiStatusType.Valid))
         {
           dvcObject = new DvcObjectOk
           {
@@ -163,7 +163,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
             .OfType<NATIVE.PkiStatusInfo>()
             .FirstOrDefault();
 
-        if ((statusInfo != null) && (statusInfo.Status == 0))
+        if ((statusInfo != null) && (statusInfo.Status == NATIVE.PkiStatus.PkiStatusType.Valid))
         {
           dvcObject = new DvcObjectOk
           {
@@ -202,36 +202,36 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
         DvcObject crl = null;
         DvcObject ocsp = null;
 
-        foreach (var core in GetOkResult.Certs[i].Chain)
+        foreach (var chainToken in GetOkResult.Certs[i].Chain)
         {
           var status = string.Empty;
 
-          if (core.Object is NATIVE.PkiStatusInfo)
+          if (chainToken.Object is NATIVE.PkiStatusInfo)
           {
-            var chainStatusInfo = (NATIVE.PkiStatusInfo) core.Object;
+            var chainStatusInfo = (NATIVE.PkiStatusInfo) chainToken.Object;
 
             // Any status other than 0 counts as failure. Values outside 0–4 leave the label empty
             // but still take the error branch.
             switch (chainStatusInfo.Status)
             {
-              case 0:
+              case NATIVE.PkiStatus.PkiStatusType.Valid:
                 status = "УСПЕШЕН";
                 break;
-              case 1:
+              case (int) NATIVE.PkiStatusFlags.PkiStatusGrantedWithMods:
                 status = "НЕ УСПЕШЕН";
                 break;
-              case 2:
+              case (int) NATIVE.PkiStatusFlags.PkiStatusRejection:
                 status = "НЕ УСПЕШЕН";
                 break;
-              case 3:
+              case (int) NATIVE.PkiStatusFlags.PkiStatusWaiting:
                 status = "НЕ УСПЕШЕН";
                 break;
-              case 4:
+              case (int) NATIVE.PkiStatusFlags.PkiStatusRevocationWarning:
                 status = "НЕ УСПЕШЕН";
                 break;
             }
 
-            if (chainStatusInfo.Status == 0)
+            if (chainStatusInfo.Status == NATIVE.PkiStatus.PkiStatusType.Valid)
             {
               dvcObject = new DvcObjectOk
               {
@@ -266,9 +266,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
               BigViewObjectList.Add(dvcObject);
             }
           }
-          else if (core.Object is NATIVE.CertificateExtendedInfo)
+          else if (chainToken.Object is NATIVE.CertificateExtendedInfo)
           {
-            var info = (NATIVE.CertificateExtendedInfo) core.Object;
+            var info = (NATIVE.CertificateExtendedInfo) chainToken.Object;
             dvcObject = new DvcObject
             {
               Header = string.Format("\t\t Сертификат {0}:\n", ++count),
@@ -278,9 +278,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
             // loop, so they are shown together. The counter numbers them 1, 2, and so on.
             listCert.Add(dvcObject);
           }
-          else if (core.Object is NATIVE.CrlInfo)
+          else if (chainToken.Object is NATIVE.CrlInfo)
           {
-            var info = (NATIVE.CrlInfo) core.Object;
+            var info = (NATIVE.CrlInfo) chainToken.Object;
 
             // If the chain has several CRL entries, only the last one is kept; the OCSP entry
             // works the same way.
@@ -290,9 +290,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
                 Body = GetCrlInfoStr(info, "\t\t\t\t")
               };
           }
-          else if (core.Object is NATIVE.OcspInfo)
+          else if (chainToken.Object is NATIVE.OcspInfo)
           {
-            var info = (NATIVE.OcspInfo) core.Object;
+            var info = (NATIVE.OcspInfo) chainToken.Object;
             ocsp = new DvcObject
               {
                 Header = "\t\t\t Определена по ocsp-ответу:\n",

@@ -392,56 +392,56 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
                                 Header = "\t\t Дополнительная информация:\n",
                             };
                             BigViewObjectList.Add(result);
-                            foreach (var res in GetPkiStatusInfoList(pkiStatusInfo, "\t\t\t"))
+                            foreach (var statusLine in GetPkiStatusInfoList(pkiStatusInfo, "\t\t\t"))
                             {
                                 result = new DvcObject
                                 {
                                     Header = string.Empty,
-                                    Body = res,
+                                    Body = statusLine,
                                 };
                                 BigViewObjectList.Add(result);
                             }
                         }
                         else if (cet.Object is NATIVE.CertificateExtendedInfo)
                         {
-                            var cs = (NATIVE.CertificateExtendedInfo)cet.Object;
+                            var certificateExtendedInfo = (NATIVE.CertificateExtendedInfo)cet.Object;
                             result = new DvcObject
                             {
                                 Header = $"\t\t Сертификат {++numberCer} в цепочке:\n",
-                                Body = GetCertificateExtendedInfoStr(cs, "\t\t\t"),
+                                Body = GetCertificateExtendedInfoStr(certificateExtendedInfo, "\t\t\t"),
                             };
                             BigViewObjectList.Add(result);
                         }
                         else if (cet.Object is NATIVE.TspInfo)
                         {
-                            var ti = (NATIVE.TspInfo)cet.Object;
+                            var tspInfo = (NATIVE.TspInfo)cet.Object;
                             result = new DvcObject
                             {
                                 Header = $"\t\t Информация о штампе времени {++numberTsp}:\n",
-                                Body = GetTspInfoStr(ti, "\t\t\t"),
+                                Body = GetTspInfoStr(tspInfo, "\t\t\t"),
                             };
                             BigViewObjectList.Add(result);
 
                         }
                         else if (cet.Object is NATIVE.CrlInfo)
                         {
-                            var ti = (NATIVE.CrlInfo)cet.Object;
+                            var crlInfo = (NATIVE.CrlInfo)cet.Object;
                             result = new DvcObject
                             {
                                 Header =
                                     $"\t\t Список отозванных сертификатов ключей проверки электронной подписи {++numberCrl}:\n",
-                                Body = GetCrlInfoStr(ti, "\t\t\t"),
+                                Body = GetCrlInfoStr(crlInfo, "\t\t\t"),
                             };
                             BigViewObjectList.Add(result);
                         }
                         else if (cet.Object is NATIVE.OcspInfo)
                         {
-                            var ti = (NATIVE.OcspInfo)cet.Object;
+                            var ocspInfo = (NATIVE.OcspInfo)cet.Object;
                             result = new DvcObject
                             {
                                 Header =
                                     $"\t\t Информация о службе онлайн проверки статуса сертификата {++numberOcsp}:\n",
-                                Body = GetOcspInfoStr(ti, "\t\t\t"),
+                                Body = GetOcspInfoStr(ocspInfo, "\t\t\t"),
                             };
                             BigViewObjectList.Add(result);
                         }
