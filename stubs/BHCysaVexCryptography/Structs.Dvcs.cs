@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Mirrors of the DVCS structs NATIVE declares (NATIVE.7.cs / NATIVE.8.cs): same field order and sizes;
+// Mirrors of the DVCS structs NATIVE declares (NATIVE.DvcsRequests.cs / NATIVE.TspClasses.cs): same field order and sizes;
 // a plain bool field is a 4-byte int, an [MarshalAs(I1)] bool a byte. Strings the managed side writes with
 // GetPtr / GetPtrAnsi and reads with PtrToStringAuto / PtrToStringAnsi are UTF-8.
 using System.Runtime.InteropServices;

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace BHCysaVexCryptography
 {
-    // ---- certificates (NATIVE.4.cs) ----
+    // ---- certificates (NATIVE.IssuingStructs.cs) ----
 
     /// <summary>pbCertRequest: a PKCS#10 request (DER or PEM); pinCode, algorithm UTF-8.</summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -43,7 +43,7 @@ namespace BHCysaVexCryptography
         public nint pinCode;
     }
 
-    // ---- CRLs (NATIVE.4.cs, NATIVE.7.cs, NATIVE.CrlNumberStruct.cs, NATIVE.DeltaCrlIndicatorStruct.cs) ----
+    // ---- CRLs (NATIVE.IssuingStructs.cs, NATIVE.DvcsRequests.cs, NATIVE.CrlNumberStruct.cs, NATIVE.DeltaCrlIndicatorStruct.cs) ----
 
     /// <summary>revokedCertificate: block of revokedCertificateCount pointers to RevokedCertificateStruct.</summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -88,7 +88,7 @@ namespace BHCysaVexCryptography
         public byte fCritical;
     }
 
-    // ---- attribute certificates (NATIVE.4.cs) ----
+    // ---- attribute certificates (NATIVE.IssuingStructs.cs) ----
 
     /// <summary>roleSyntax is AttrCertAttributesInfo (one pointer to a RoleAttr) held by value;
     /// attrCertExtensions is AttrCertExtensions (one int).</summary>
@@ -112,7 +112,7 @@ namespace BHCysaVexCryptography
         public nint roleName;
     }
 
-    // ---- key card (NATIVE.4.cs, NATIVE.StbKeyParamInfoStruct.cs) ----
+    // ---- key card (NATIVE.IssuingStructs.cs, NATIVE.StbKeyParamInfoStruct.cs) ----
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct CertReqInfoForCardStruct
@@ -140,7 +140,7 @@ namespace BHCysaVexCryptography
         public nint oids;
     }
 
-    // ---- time stamps (NATIVE.8.cs) ----
+    // ---- time stamps (NATIVE.TspClasses.cs) ----
 
     /// <summary>policyOid and supportHashAlgs (block of OID strings) Ansi, pinCode UTF-8.</summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -158,7 +158,7 @@ namespace BHCysaVexCryptography
         public nint pinCode;
     }
 
-    // ---- OCSP (Native.6.cs, NATIVE.5.cs, NATIVE.7.cs, NATIVE.8.cs, NATIVE.9.cs) ----
+    // ---- OCSP (NATIVE.OcspDvcsResults.cs, NATIVE.CertExtensionStructs.cs, NATIVE.DvcsRequests.cs, NATIVE.TspClasses.cs, NATIVE.Structures.cs) ----
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct OcspCertInfo

@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Mirrors of the key-token structs NATIVE declares (NATIVE.9.cs, NATIVE.8.cs): TokenInfo and DeviceInfo.
+// Mirrors of the key-token structs NATIVE declares (NATIVE.Structures.cs, NATIVE.TspClasses.cs): TokenInfo and DeviceInfo.
 using System.Runtime.InteropServices;
 
 namespace BHCysaVexCryptography

@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Mirrors of the provider structs NATIVE declares (NATIVE.8.cs): CryptoProvParam and CpAlgInfo.
+// Mirrors of the provider structs NATIVE declares (NATIVE.TspClasses.cs): CryptoProvParam and CpAlgInfo.
 using System.Runtime.InteropServices;
 
 namespace BHCysaVexCryptography

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace BHCysaVexCryptography
 {
-    /// <summary>NATIVE.CertRevokeInfo (NATIVE.4.cs): certIssuerInfo a CertRdnStruct; passPhrase, comment UTF-8;
+    /// <summary>NATIVE.CertRevokeInfo (NATIVE.IssuingStructs.cs): certIssuerInfo a CertRdnStruct; passPhrase, comment UTF-8;
     /// signReq an I1 bool; signInfo a SignInfo.</summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct CertRevokeInfo
@@ -52,7 +52,7 @@ namespace BHCysaVexCryptography
         public uint cbCertSerialNumber;
     }
 
-    /// <summary>NATIVE.CrlInfoStruct (NATIVE.8.cs): issuerInfo CertRdnStruct; revokedCertificate a block of pointers to
+    /// <summary>NATIVE.CrlInfoStruct (NATIVE.TspClasses.cs): issuerInfo CertRdnStruct; revokedCertificate a block of pointers to
     /// RevokedCertificateStruct.</summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct CrlInfoStruct
@@ -67,7 +67,7 @@ namespace BHCysaVexCryptography
         public uint crlEncodedSize;
     }
 
-    /// <summary>NATIVE.OCSPInfoStruct (NATIVE.9.cs): responderInfo CertRdnStruct; certStatus OcspVerifyCertStatusStruct.</summary>
+    /// <summary>NATIVE.OCSPInfoStruct (NATIVE.Structures.cs): responderInfo CertRdnStruct; certStatus OcspVerifyCertStatusStruct.</summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct OcspInfoStruct
     {

@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Mirrors of the structs NATIVE declares for signature checks and time stamps (NATIVE.8.cs / NATIVE.9.cs):
+// Mirrors of the structs NATIVE declares for signature checks and time stamps (NATIVE.TspClasses.cs / NATIVE.Structures.cs):
 // same field order and sizes; [MarshalAs(I1)] bools are bytes.
 using System.Runtime.InteropServices;
 

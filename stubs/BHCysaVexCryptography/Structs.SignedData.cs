@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Mirrors of the signed-attribute structs NATIVE declares (NATIVE.8.cs / NATIVE.9.cs): SingAttributes and BhAttribute.
+// Mirrors of the signed-attribute structs NATIVE declares (NATIVE.TspClasses.cs / NATIVE.Structures.cs): SingAttributes and BhAttribute.
 using System.Runtime.InteropServices;
 
 namespace BHCysaVexCryptography

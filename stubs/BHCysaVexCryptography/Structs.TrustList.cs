@@ -1,5 +1,5 @@
 // Stand-in for the native crypto library BHCysaVexCryptography.dll.
-// Mirrors of the trust-list structs NATIVE declares (NATIVE.7.cs): QualifiedTlsInfo and CertificateInfo.
+// Mirrors of the trust-list structs NATIVE declares (NATIVE.DvcsRequests.cs): QualifiedTlsInfo and CertificateInfo.
 using System.Runtime.InteropServices;
 
 namespace BHCysaVexCryptography

@@ -65,7 +65,7 @@ namespace BHCysaVexCryptography
         public int cbCertEncode;
     }
 
-    // ---- extensions (NATIVE.4.cs / NATIVE.5.cs / NATIVE.9.cs) ----
+    // ---- extensions (NATIVE.IssuingStructs.cs / NATIVE.CertExtensionStructs.cs / NATIVE.Structures.cs) ----
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct CertExtensionsStruct
@@ -253,7 +253,7 @@ namespace BHCysaVexCryptography
         public nint userNotice;
     }
 
-    // ---- certificate analysis (NATIVE.2.cs / NATIVE.8.cs / NATIVE.9.cs) ----
+    // ---- certificate analysis (NATIVE.CertAnalysis.cs / NATIVE.TspClasses.cs / NATIVE.Structures.cs) ----
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct AnalyseCertificateInfoStruct
@@ -316,7 +316,7 @@ namespace BHCysaVexCryptography
         public nint statusString;
     }
 
-    // ---- certificate requests (NATIVE.4.cs) ----
+    // ---- certificate requests (NATIVE.IssuingStructs.cs) ----
 
     /// <summary>Strings UTF-8 (GetPtr); createNewKeys is one byte.</summary>
     [StructLayout(LayoutKind.Sequential)]
