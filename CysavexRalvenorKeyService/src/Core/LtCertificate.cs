@@ -220,9 +220,9 @@ namespace Cysavex.RalvenorKeyService.Core
         {
             try
             {
-                if (!CORE.ExportGetAllCertFromStore(out var arr, "MY")) throw CORE.GetLastErrorEx();
+                if (!CORE.ExportGetAllCertFromStore(out var certs, "MY")) throw CORE.GetLastErrorEx();
 
-                return arr.Select((t, i) => new LtCertificate(t) { Id = i }).First(z => z.Id == id);
+                return certs.Select((t, i) => new LtCertificate(t) { Id = i }).First(z => z.Id == id);
             }
             catch (Exception exception)
             {
@@ -235,9 +235,9 @@ namespace Cysavex.RalvenorKeyService.Core
         {
             try
             {
-                if (!CORE.ExportGetAllCertFromStore(out var arr, "MY")) throw CORE.GetLastErrorEx();
+                if (!CORE.ExportGetAllCertFromStore(out var certs, "MY")) throw CORE.GetLastErrorEx();
 
-                return arr.Select((t, i) => new LtCertificate(t) { Id = i }).First(z => z.SerialNumber == serialNum);
+                return certs.Select((t, i) => new LtCertificate(t) { Id = i }).First(z => z.SerialNumber == serialNum);
             }
             catch (Exception exception)
             {
@@ -250,9 +250,9 @@ namespace Cysavex.RalvenorKeyService.Core
         {
             try
             {
-                if (!CORE.ExportGetAllCertFromStore(out var arr, "MY")) throw CORE.GetLastErrorEx();
+                if (!CORE.ExportGetAllCertFromStore(out var certs, "MY")) throw CORE.GetLastErrorEx();
 
-                return arr.First(p => p.SerialNumber == serialNum);
+                return certs.First(p => p.SerialNumber == serialNum);
             }
             catch (Exception exception)
             {
