@@ -681,10 +681,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 FCritical = crlNumStr.fCritical;
             }
 
-            public CrlNumberClass(UInt32 number, Boolean flag)
+            public CrlNumberClass(UInt32 number, Boolean critical)
             {
                 CrlNumber = number;
-                FCritical = flag;
+                FCritical = critical;
             }
 
             public UInt32 CrlNumber { get; private set; }
@@ -699,10 +699,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 FCritical = deltaIndStr.fCritical;
             }
 
-            public DeltaCrlIndicatorClass(UInt32 number, Boolean flag)
+            public DeltaCrlIndicatorClass(UInt32 number, Boolean critical)
             {
                 FullCrlNumber = number;
-                FCritical = flag;
+                FCritical = critical;
             }
 
             public UInt32 FullCrlNumber { get; private set; }

@@ -782,9 +782,9 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
                 IssuerInfoCert = certInfo.IssuerInfo;
                 SubjectInfoCert = certInfo.SubjectInfo;
                 this.SubjectInfo = string.Format("{0}",
-                                                 GetCertRdNoStr(certInfo.SubjectInfo, " "));
+                                                 GetCertRdnStr(certInfo.SubjectInfo, " "));
                 this.IssuerInfo = string.Format("{0}",
-                                                GetCertRdNoStr(certInfo.IssuerInfo, " "));
+                                                GetCertRdnStr(certInfo.IssuerInfo, " "));
                 // The period line ends with a newline and uses long date and time formats of the
                 // current culture.
                 this.Time = string.Format("Время действия: с {0} по {1}\n", CreateTimeStr(certInfo.EffectiveDate), CreateTimeStr(certInfo.ExpiryDate));
@@ -816,7 +816,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             /// <summary>
             /// A null name gives an empty string rather than null.
             /// </summary>
-            private static string GetCertRdNoStr(CertRdn item, string tab)
+            private static string GetCertRdnStr(CertRdn item, string tab)
             {
                 if (item != null)
                 {

@@ -23,10 +23,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             /// <summary>
             /// Plain value holder with no native memory involved, so it has no Dispose method.
             /// </summary>
-            public CrlNumberStruct(uint number, bool flag) : this()
+            public CrlNumberStruct(uint number, bool critical) : this()
             {
                 this.crlNumber = number;
-                this.fCritical = flag;
+                this.fCritical = critical;
             }
         }
     }

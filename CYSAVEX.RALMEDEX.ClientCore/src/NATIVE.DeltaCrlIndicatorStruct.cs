@@ -24,10 +24,10 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
             /// Plain value holder, like CrlNumberStruct. It owns no native memory and has nothing
             /// to release.
             /// </summary>
-            public DeltaCrlIndicatorStruct(uint number, bool flag) : this()
+            public DeltaCrlIndicatorStruct(uint number, bool critical) : this()
             {
                 this.fullCrlNumber = number;
-                this.fCritical = flag;
+                this.fCritical = critical;
             }
         }
     }

@@ -252,19 +252,19 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class
 
         public class DvcsReqObjectInfoClass
         {
-            public DvcsReqObjectInfoClass(DvcsReqObjectInfo vdsSignInfo)
+            public DvcsReqObjectInfoClass(DvcsReqObjectInfo objectInfo)
             {
-                if (vdsSignInfo.signatureOid != IntPtr.Zero)
+                if (objectInfo.signatureOid != IntPtr.Zero)
                 {
                     // The signature OID is read as an ANSI string, unlike the other text fields,
                     // which go through PtrToStringAuto.
-                    SignatureAlg = Marshal.PtrToStringAnsi(vdsSignInfo.signatureOid);
+                    SignatureAlg = Marshal.PtrToStringAnsi(objectInfo.signatureOid);
                 }
 
-                if (IntPtr.Zero != vdsSignInfo.signerCert && vdsSignInfo.signerCertSize != 0)
+                if (IntPtr.Zero != objectInfo.signerCert && objectInfo.signerCertSize != 0)
                 {
-                    byte[] signerCertData = new byte[vdsSignInfo.signerCertSize];
-                    Marshal.Copy(vdsSignInfo.signerCert, signerCertData, 0, vdsSignInfo.signerCertSize);
+                    byte[] signerCertData = new byte[objectInfo.signerCertSize];
+                    Marshal.Copy(objectInfo.signerCert, signerCertData, 0, objectInfo.signerCertSize);
                     SignerCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(signerCertData);
                 }
             }

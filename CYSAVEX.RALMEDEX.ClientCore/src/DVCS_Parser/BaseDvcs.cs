@@ -315,8 +315,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       if (item == null)
         return string.Empty;
 
-      // The issuer line needs no newline here, because GetCertRdNoStr already ends with one.
-      return string.Format(tab + "Сертификат издателя: {0}", GetCertRdNoStr(item.IsuerInfo, string.Empty))
+      // The issuer line needs no newline here, because GetCertRdnStr already ends with one.
+      return string.Format(tab + "Сертификат издателя: {0}", GetCertRdnStr(item.IsuerInfo, string.Empty))
              + string.Format(tab + "Дата выпуска: {0}\n", CreateTimeStr(item.EffectiveDate))
              + string.Format(tab + "Дата следующего перевыпуска: {0}\n", CreateTimeStr(item.ExpiryDate));
     }
@@ -338,7 +338,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
 
       return string.Format(tab + "Время формирования OCSP ответа: {0}\n", CreateTimeStr(item.OcspTime))
              + string.Format(tab + "Информация о сертификате: {0}",
-               GetCertRdNoStr(item.ResponderInfo, tab + "\t"))
+               GetCertRdnStr(item.ResponderInfo, tab + "\t"))
              + string.Format(tab + "Серийный номер: {0}\n", item.VerifyCertSerialNumber)
              + string.Format(tab + "Информация о проверке: \n{0}",
                GetOcspVerifyCertStatusStr(item.CertStatus, tab + "\t"))
@@ -382,8 +382,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       if (item == null)
         return string.Empty;
 
-      return string.Format(tab + "Субъект: {0}", GetCertRdNoStr(item.SubjectInfo, " "))
-             + string.Format(tab + "Издатель: {0}", GetCertRdNoStr(item.IssuerInfo, " "))
+      return string.Format(tab + "Субъект: {0}", GetCertRdnStr(item.SubjectInfo, " "))
+             + string.Format(tab + "Издатель: {0}", GetCertRdnStr(item.IssuerInfo, " "))
              + string.Format(tab + "Время действия: с {0} по {1}\n",
                CreateTimeStr(item.EffectiveDate), CreateTimeStr(item.ExpiryDate))
              + string.Format(tab + "Серийный номер: {0}\n", item.SerialNumber)
@@ -400,7 +400,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       if (item == null)
         return string.Empty;
 
-      return string.Format(tab + "Субъект: {0}", GetCertRdNoStr(item.SubjectInfo, " "))
+      return string.Format(tab + "Субъект: {0}", GetCertRdnStr(item.SubjectInfo, " "))
              + string.Format(tab + "Время действия: с {0} по {1}\n",
                CreateTimeStr(item.EffectiveDate), CreateTimeStr(item.ExpiryDate))
              + string.Format(tab + "Серийный номер: {0}\n", item.SerialNumber)
@@ -417,7 +417,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       if (item == null)
         return string.Empty;
 
-      return string.Format(tab + "Издатель: {0}", GetCertRdNoStr(item.IssuerInfo, " "));
+      return string.Format(tab + "Издатель: {0}", GetCertRdnStr(item.IssuerInfo, " "));
     }
 
     /// <summary>
@@ -437,7 +437,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
         var crl = (NATIVE.CrlInfo) item.Object;
 
         result = string.Format(tab + "Тип субъекта: Список отзыва\n", " ");
-        result += string.Format(tab + "Субъект: {0}", GetCertRdNoStr(crl.IsuerInfo, " "));
+        result += string.Format(tab + "Субъект: {0}", GetCertRdnStr(crl.IsuerInfo, " "));
         result += string.Format(tab + "Время действия: с {0} по {1}\n",
           CreateTimeStr(crl.EffectiveDate), CreateTimeStr(crl.ExpiryDate));
         result += string.Format(tab + "Версия: {0}\n", crl.Version);
@@ -452,8 +452,8 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       if (item == null)
         return string.Empty;
 
-      return string.Format(tab + "Субъект: {0}", GetCertRdNoStrShot(item.SubjectInfo, " "))
-             + string.Format(tab + "Издатель: {0}", GetCertRdNoStrShot(item.IssuerInfo, " "))
+      return string.Format(tab + "Субъект: {0}", GetCertRdnStrShot(item.SubjectInfo, " "))
+             + string.Format(tab + "Издатель: {0}", GetCertRdnStrShot(item.IssuerInfo, " "))
              + string.Format(tab + "Время действия: с {0} по {1}\n",
                CreateTimeStr(item.EffectiveDate), CreateTimeStr(item.ExpiryDate))
              + string.Format(tab + "Алгоритм открытого ключа: {0}\n",
@@ -478,7 +478,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
     /// Formats the RDN through its ToString and adds a newline. The tab argument is used as a
     /// prefix, which can be a tab or a space.
     /// </summary>
-    protected string GetCertRdNoStr(NATIVE.CertRdn item, string tab)
+    protected string GetCertRdnStr(NATIVE.CertRdn item, string tab)
     {
       if (item == null)
         return string.Empty;
@@ -486,7 +486,7 @@ namespace CYSAVEX.RALMEDEX.ClientCore.Class.DVCS_Parser
       return string.Format(tab + "{0}\n", item);
     }
 
-    protected string GetCertRdNoStrShot(NATIVE.CertRdn item, string tab)
+    protected string GetCertRdnStrShot(NATIVE.CertRdn item, string tab)
     {
       if (item == null)
         return string.Empty;
